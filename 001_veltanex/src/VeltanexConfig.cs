@@ -107,7 +107,7 @@ namespace veltanex {
             // The AppDomain setting alone is not enough, because ConfigurationManager caches its
             // state. The reset forces it to re-read from the new path.
             AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", path);
-            ResetConfigMechanism();
+            ResetConfigMechanism(path);
             if (!File.Exists(path)) {
                 Logging.Error("Configuration file not found at " + path + ", using default values for everything");
             } else {
@@ -121,7 +121,7 @@ namespace veltanex {
                     // Clearing the path keeps later reads from hitting the same parse error; all
                     // properties then use their defaults.
                     AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", "");
-                    ResetConfigMechanism();
+                    ResetConfigMechanism("");
                     Logging.Error("Configuration file " + path + " invalid, using default values for everything");
                 }
             }
@@ -135,17 +135,25 @@ namespace veltanex {
         /// </summary>
         public static VeltanexConfig GetDirectConfig(string c) {
             AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", c);
-            ResetConfigMechanism();
+            ResetConfigMechanism(c);
 
             return new VeltanexConfig();
         }
 
         /// <summary>
         /// Clears private static state of ConfigurationManager and ClientConfigPaths through
-        /// reflection so the next access reloads APP_CONFIG_FILE. GetField returns null if a field
-        /// name differs, which ends in a NullReferenceException.
+        /// reflection so the next access reloads APP_CONFIG_FILE (on Mono, path).
         /// </summary>
-        static void ResetConfigMechanism() {
+        static void ResetConfigMechanism(string path) {
+            if (Type.GetType("Mono.Runtime") != null) {
+                // Mono ignores APP_CONFIG_FILE and has none of the fields below: it reads path from
+                // the AppDomainSetup's ConfigurationFile and caches the parsed file in configSystem.cfg.
+                var setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AppDomain.CurrentDomain);
+                setup.ConfigurationFile = path;
+                object configSystem = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                configSystem.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(configSystem, null);
+                return;
+            }
             typeof(System.Configuration.ConfigurationManager)
                 .GetField("s_initState", System.Reflection.BindingFlags.NonPublic |
                                          System.Reflection.BindingFlags.Static)
