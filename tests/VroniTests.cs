@@ -26,6 +26,12 @@ namespace veltanex.tests {
                 Assert.Contains("USER>vroni<", Harness.Get("http://127.0.0.1:33334/state.cst?cmd=auth"));
                 CardState log = CardState.deserializeFromBase64(ask("log"));
                 Assert.Contains(log.LogData, l => l[1].EndsWith("login vroni"));
+                Process cli = Harness.Start("veltanex-cli.exe", "-t -c log", null, dir, true);
+                cli.StandardInput.Close();
+                string output = cli.StandardOutput.ReadToEnd();
+                cli.WaitForExit();
+                Assert.Contains("Log-Count: ", output);
+                Assert.Contains("login vroni", output);
                 Assert.Equal("", ask("reboot"));
                 // the card forgot the session: the next poll gets its login page and drops it
                 Assert.True(Harness.WaitUntil(() => ask("state_system") == "Not logged in!"));

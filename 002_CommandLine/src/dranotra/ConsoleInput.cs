@@ -15,6 +15,17 @@ namespace dranotra
         /// </summary>
         static List<string> commandBacklog = new List<string>();
 
+        /// <summary>
+        /// Key reading needs a console; redirected input is read by the callers' line fallbacks.
+        /// </summary>
+        static void ThrowIfRedirected()
+        {
+            if (Console.IsInputRedirected)
+            {
+                throw new InvalidOperationException("Console input is redirected");
+            }
+        }
+
         static void ClearCommandline(int length)
         {
             // Backspace, then spaces, then backspace again: this erases the last length characters
@@ -34,6 +45,7 @@ namespace dranotra
 
         public static string ReadLineMasked(char mask)
         {
+            ThrowIfRedirected();
             var pw = new System.Text.StringBuilder();
             // Reads with intercept true so the real characters are never echoed, and only the mask
             // is printed.
@@ -59,6 +71,7 @@ namespace dranotra
 
         public static string ReadCommand(Command rootCmd)
         {
+            ThrowIfRedirected();
             var sb = new System.Text.StringBuilder();
             var offerIndex = 0;
             var offerCompletions = false;
@@ -202,6 +215,7 @@ namespace dranotra
         /// </summary>
         public static bool ReadLineInterruptable(out string str)
         {
+            ThrowIfRedirected();
             var strb = new System.Text.StringBuilder();
             var keyInfo = Console.ReadKey(true);
             while (keyInfo.Key != ConsoleKey.Enter && keyInfo.Key != ConsoleKey.Escape)

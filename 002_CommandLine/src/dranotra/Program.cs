@@ -102,9 +102,12 @@ namespace dranotra
 					// Fallback function, if input is redirected ReadCommand is the one producing this
 					input = Console.ReadLine();
 				}
-				// Empty lines are skipped, but a null (end of redirected input) still reaches
-				// ProcessCmd.
-				if (input != null && input.Equals(""))
+				// The end of redirected input ends the program like "exit"; empty lines are skipped.
+				if (input == null)
+				{
+					Environment.Exit(0);
+				}
+				if (input.Equals(""))
 				{
 					continue;
 				}
@@ -448,9 +451,8 @@ namespace dranotra
 			Func<RSACryptoServiceProvider> getKeyContainer = () =>
 			{
 				WindowsIdentity userId = WindowsIdentity.GetCurrent();
-				// S-1-5-32-544 is the well-known SID of the local Administrators group; the key
-				// container is only opened for its members.
-				if (userId.Groups.Any(g => g.ToString() == "S-1-5-32-544"))
+				// The key container is only opened for members of the local Administrators group.
+				if (new WindowsPrincipal(userId).IsInRole(WindowsBuiltInRole.Administrator))
 				{
 					return MachineAuth.GetKeyFromContainer(MachineAuth.KeyName);
 				}
@@ -508,6 +510,7 @@ namespace dranotra
 				RSACryptoServiceProvider importKey = MachineAuth.CreateKeyInContainer(MachineAuth.KeyName);
 				try {
 					importKey.ImportParameters(param);
+					importKey.PersistKeyInCsp = true;
 				} catch {
 					MachineAuth.DeleteKeyFromContainer(MachineAuth.KeyName);
 					throw;
@@ -537,6 +540,7 @@ namespace dranotra
 				try
 				{
 					importKey.ImportParameters(param);
+					importKey.PersistKeyInCsp = true;
 				}
 				catch
 				{
@@ -626,7 +630,7 @@ namespace dranotra
 			});
 			cmdProfileCreate.RegisterChild("bt", "Creates a new Bluetooth profile", (string[] a) =>
 			{
-				return createFunc("bt", a);
+				return createFunc("bluetooth", a);
 			});
 			cmdProfileCreate.RegisterChild("pppoe", "Creates a new PPPoE profile", (string[] a) =>
 			{
