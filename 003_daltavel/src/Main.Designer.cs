@@ -115,6 +115,8 @@ namespace daltavel {
             this.DateColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();
             this.MessageColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();
             this.protocolBinding = new System.Windows.Forms.BindingSource(this.components);
+            // Mono applies the sort below at once, so the sortable list is bound before BeginInit.
+            this.protocolBinding.DataSource = this.protocolSource;
             this.notificationsTab = new System.Windows.Forms.TabPage();
             this.notificationPanel = new System.Windows.Forms.TableLayoutPanel();
             this.notificationList = new System.Windows.Forms.ListView();

@@ -1865,10 +1865,10 @@ namespace daltavel {
 
                 switch (cardJob.State) {
                     case Veltanex.JobState.Failed:
-                    case Veltanex.JobState.Timeout:
+                    case Veltanex.JobState.Canceled:
                         addProtocol(ProtocolSeverity.ERROR, jobText);
                         break;
-                    case Veltanex.JobState.Finished:
+                    case Veltanex.JobState.Success:
                         addProtocol(ProtocolSeverity.INFO, jobText);
                         break;
                 }
@@ -1886,7 +1886,7 @@ namespace daltavel {
         }
 
         void UpdateInternetProfiles(CardState state) {
-            var currentInternetProfiles = state.Networks.Where(n => n.NetworkType == CardNetwork.NetType.Profile);
+            var currentInternetProfiles = state.Networks.Where(n => n.NetworkType == CardNetwork.NetType.INTERNET);
 
             // This is a deferred LINQ query, so each Any and Except below builds fresh entries.
             // The lambda reads latestState when it is called, not when it is created, so CanEdit

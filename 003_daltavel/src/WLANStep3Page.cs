@@ -128,7 +128,7 @@ namespace daltavel
 			
 			AddAssoc(encBox, "interfaces.3.subtype.physical.wifi_encrypt", encLabs);
 			
-			AddAssoc(passwdBox, "interfaces.3.subtype.physical.wifi_psk", veltanexErasesSecrets: true);
+			AddAssoc(passwdBox, "interfaces.3.subtype.physical.wifi_psk", emptyWhenDisabled: true);
 			// The repeat box only fills from the stored key and never writes, so just passwdBox
 			// sets the key.
 			AddAssoc<TextBox>(repeatBox, "interfaces.3.subtype.physical.wifi_psk",
