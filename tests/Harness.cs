@@ -82,10 +82,13 @@ namespace veltanex.tests {
         public readonly string EventLogDir = Path.Combine(Path.GetTempPath(), "veltanex-eventlog-" + Guid.NewGuid().ToString("N"));
         public Process Card, Service;
 
-        public ServiceFixture() {
+        public ServiceFixture() : this("--machine-key \"" + Path.Combine(Harness.Root, "tests", "data", "machinekey.pem") + "\"") {
+        }
+
+        protected ServiceFixture(string cardArgs) {
             Environment.SetEnvironmentVariable("TEST", "true");
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogDir);
-            Card = Harness.Start("veltanex-card.exe", "--machine-key \"" + Path.Combine(Harness.Root, "tests", "data", "machinekey.pem") + "\"");
+            Card = Harness.Start("veltanex-card.exe", cardArgs);
             Harness.WaitUntil(() => Harness.Get("http://127.0.0.2/index.cst").Contains("passwd"));
             StartService();
         }
@@ -108,6 +111,18 @@ namespace veltanex.tests {
             Harness.Stop(Card);
         }
     }
+
+    /// <summary>
+    /// For the GUI: a card whose login page has no hidden password, so the service never logs in
+    /// by itself with a cached name and the GUI asks for name and password; and a rekey request.
+    /// </summary>
+    public class GuiServiceFixture : ServiceFixture {
+        public GuiServiceFixture() : base("--hidden-password \"\"") {
+        }
+    }
+
+    [Xunit.CollectionDefinition("gui")]
+    public class GuiCollection : Xunit.ICollectionFixture<GuiServiceFixture> { }
 
     [Xunit.CollectionDefinition("service")]
     public class ServiceCollection : Xunit.ICollectionFixture<ServiceFixture> { }

@@ -48,6 +48,7 @@ namespace veltanex.tests {
         [Fact]
         public void TestConfigIsReadAndMalformedFallsBackToDefaults() {
             Environment.SetEnvironmentVariable("TEST", "true");
+            string original = File.Exists(ConfigPath()) ? File.ReadAllText(ConfigPath()) : null;
             try {
                 File.WriteAllText(ConfigPath(), @"<?xml version=""1.0""?><configuration><appSettings>
 <add key=""PollingInterval"" value=""1234""/><add key=""GuiTheme"" value=""dark""/><add key=""GuiLoggingLevel"" value=""NOSUCHLEVEL""/>
@@ -70,6 +71,7 @@ namespace veltanex.tests {
                 Assert.Equal("elvolia", (string)VeltanexConfig.GetConfig().GuiTheme);
             } finally {
                 File.Delete(ConfigPath());
+                if (original != null) File.WriteAllText(ConfigPath(), original);
                 VeltanexConfig.ReloadConfig();
             }
         }

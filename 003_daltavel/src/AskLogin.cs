@@ -86,20 +86,22 @@ namespace daltavel {
                 abort();
                 DialogResult = DialogResult.Abort;
             } else {
+                if (cancel != null) {
+                    cancel();
+                }
                 DialogResult = DialogResult.Cancel;
             }
         }
 
         private void AskLogin_FormClosing(object sender, FormClosingEventArgs e) {
-            if (DialogResult == DialogResult.OK || DialogResult == DialogResult.Abort) {
+            if (DialogResult != DialogResult.None) {
                 return;
             }
-            if (waiting) {
-                abort();
-            }
-            DialogResult = DialogResult.Cancel;
-            if (cancel != null) {
-                cancel();
+            if (e.CloseReason == CloseReason.UserClosing) {
+                cancelBtn_Click(this, EventArgs.Empty);
+            } else {
+                // Closed by the program: the main window reached READY while the login ran.
+                DialogResult = waiting ? DialogResult.OK : DialogResult.Cancel;
             }
         }
 

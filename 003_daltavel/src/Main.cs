@@ -1130,7 +1130,9 @@ namespace daltavel {
             if (WindowState == FormWindowState.Minimized) {
                 // Minimizing sends the window to the tray only.
                 this.Hide();
-            } else {
+            } else if (Visible) {
+                // A hidden window stays hidden: Mono resizes it in the normal state when it
+                // recreates it for ShowInTaskbar.
                 MakeVisible();
                 // Shows a login that ShowAuthenticateForm deferred while the window was minimized.
                 if (authPending) {

@@ -359,6 +359,7 @@ namespace veltanex_card {
             else {
                 Pin = pin;
                 Log(unlock ? "PIN unlocked" : "PIN changed");
+                infos.Add(new Item { ID = (nextId++).ToString(), Text = unlock ? "The PIN of the smartcard was unlocked." : "The PIN of the smartcard was changed." });
             }
         }
 
