@@ -37,7 +37,7 @@ namespace veltanex.tests {
         /// <summary>
         /// As Program does: Application.Run shows the new window.
         /// </summary>
-        Main Start(bool hidden = false) {
+        public Main Start(bool hidden = false) {
             main = Gui.Get(() => {
                 var m = new Main(true, hidden);
                 if (!hidden) {
@@ -56,7 +56,7 @@ namespace veltanex.tests {
             return Gui.Get(() => Gui.Field<T>(main, name));
         }
 
-        void LogIn() {
+        public void LogIn() {
             AskLogin login = Gui.Open<AskLogin>();
             Gui.Do(() => {
                 Gui.Field<TextBox>(login, "nameBox").Text = "user1";
@@ -123,7 +123,7 @@ namespace veltanex.tests {
             LogIn();
         }
 
-        System.Collections.Generic.List<string> Protocol() {
+        public System.Collections.Generic.List<string> Protocol() {
             return Gui.Get(() => Gui.Field<SortableBindingList<ProtocolEntry>>(main, "protocolSource").Select(p => p.Message).ToList());
         }
 

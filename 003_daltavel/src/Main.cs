@@ -2445,8 +2445,9 @@ namespace daltavel {
                     }
                 },false);
 
-                // Closes the wizard after the result has been queued for display.
-                InvokeIfRequired(form, new Action(form.Close), false);
+                // Closes the wizard after the result has been queued for display. Mono closes no
+                // disabled form, so it is enabled first.
+                InvokeIfRequired(form, new Action(() => { form.Enabled = true; form.Close(); }), false);
             });
 
             wizard.ShowDialog();
@@ -2495,7 +2496,7 @@ namespace daltavel {
                     }
 
                 },false);
-                InvokeIfRequired(form, new Action(form.Close), false);
+                InvokeIfRequired(form, new Action(() => { form.Enabled = true; form.Close(); }), false);
             });
 
             wizard.ShowDialog();

@@ -288,7 +288,7 @@ namespace daltavel
         // Radio Buttons displaying all the connection types
         RadioButton[] radioBtns = new RadioButton[types.Length];
 
-        static string[] types = { "lan", "wifi", "usb", "pppoe" };
+        static string[] types = { "lan", "wifi", "usb", "pppoe", "bluetooth" };
 
         public override Tuple<string, string, string> GetStepDescr()
         {
@@ -340,7 +340,7 @@ namespace daltavel
                     wizardForm.SetTotalPageCount(3);
                     return CreateNextPage<LANStep2Page>();
                 case "wifi":
-                    // The wireless path has one more step than the other three.
+                    // The wireless and Bluetooth paths have one more step than the other three.
                     wizardForm.SetTotalPageCount(4);
                     return CreateNextPage<WLANStep2Page>();
                 case "usb":
@@ -349,11 +349,14 @@ namespace daltavel
                 case "pppoe":
                     wizardForm.SetTotalPageCount(3);
                     return CreateNextPage<PPPOEStep2Page>();
+                case "bluetooth":
+                    wizardForm.SetTotalPageCount(4);
+                    return CreateNextPage<BTStep2Page>();
                 default:
                     break;
             }
 
-            // Reached only if a button's tag is not one of the four types.
+            // Reached only if a button's tag is not one of the five types.
             throw new InvalidOperationException();
         }
     }

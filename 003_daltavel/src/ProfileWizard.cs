@@ -94,6 +94,8 @@ namespace daltavel
 					return new USBStep2Page();
 				case "pppoe":
 					return new PPPOEStep2Page();
+				case "bluetooth":
+					return new BTStep3Page();
 			}
 			// An unrecognised type throws out of the constructor, so no form is created.
 			throw new ArgumentException("Unknown connection type: " + type);

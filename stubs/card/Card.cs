@@ -113,7 +113,8 @@ namespace veltanex_card {
             string body;
             lock (sync) {
                 Session session = cookie != null && sessions.ContainsKey(cookie.Value) ? sessions[cookie.Value] : null;
-                if (ctx.Request.Url.AbsolutePath == "/index.cst") {
+                // "/" is the web interface's start page, the login page.
+                if (ctx.Request.Url.AbsolutePath == "/index.cst" || ctx.Request.Url.AbsolutePath == "/") {
                     body = Index(ctx, args, session, cookie);
                 } else if (ctx.Request.Url.AbsolutePath == "/state.cst") {
                     body = session == null ? LoginPage() : State(args, session);
@@ -400,7 +401,8 @@ namespace veltanex_card {
                 if (error != null) errors[kv.Key] = error;
             }
             const string psk = "interfaces.3.subtype.physical.wifi_psk";
-            if (wizard.ContainsKey("interfaces.3.subtype.physical.wifi_encrypt") && !errors.ContainsKey(psk)) {
+            // The key is checked once it is given, or on saving.
+            if (wizard.ContainsKey("interfaces.3.subtype.physical.wifi_encrypt") && (save || wizard.ContainsKey(psk)) && !errors.ContainsKey(psk)) {
                 string enc = wizard["interfaces.3.subtype.physical.wifi_encrypt"], key = wizard.ContainsKey(psk) ? wizard[psk] : "";
                 if (enc == "wpa" && (key.Length < 8 || key.Length > 63)) errors[psk] = "A WPA key has 8 to 63 characters";
                 else if (enc == "wep" && key.Length != 5 && key.Length != 13) errors[psk] = "A WEP key has 5 or 13 characters";
