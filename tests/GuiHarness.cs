@@ -34,6 +34,10 @@ namespace veltanex.tests {
             Environment.SetEnvironmentVariable("HOME", home);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+            // The command stand-ins (ipconfig, cmd.exe, xdg-open) on the PATH, as the README's start
+            // command puts them.
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Harness.Root, "stubs", "commands") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("TMPDIR", home);
             // A window manager, as on a desktop: without one a window cannot be minimized.
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("twm") { UseShellExecute = false, RedirectStandardError = true });
             Thread.Sleep(500);
@@ -51,6 +55,8 @@ namespace veltanex.tests {
             ready.WaitOne();
             host = created;
         }
+
+        public static string Home { get { return Environment.GetEnvironmentVariable("HOME"); } }
 
         public static void AsUser() { Syscall.seteuid(User); }
         public static void AsRoot() { Syscall.seteuid(0); }
