@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Threading;
 using veltanex;
 using Xunit;
 
@@ -229,9 +230,14 @@ namespace veltanex.tests {
         }
 
         [Fact]
-        public void CleanStopOnSigterm() {
+        public void CleanStopOnSigtermEndsTheLogonScreenGui() {
+            // a GUI started from the install folder (here as root: the logon-screen copy)
+            var gui = Harness.Start("veltanex-gui.exe", "/test", f.Env());
+            Thread.Sleep(2000);
+            Assert.False(gui.HasExited);
             Harness.Stop(f.Service);
             Assert.Equal(0, f.Service.ExitCode);
+            Assert.True(gui.WaitForExit(10000));
             Assert.Contains("Stopped service", Veltanex.GetServiceEventLog(500));
             Assert.Equal("Service Not Responding", Veltanex.ServiceVersion());
             f.StartService();

@@ -64,8 +64,8 @@ namespace veltanex_service
         /// </summary>
         public void TerminateSystemProcess(string exe)
         {
-            string name = Path.GetFileNameWithoutExtension(exe.Split('\\', '/').Last());
-            foreach (Process p in Process.GetProcessesByName(name))
+            // Every process is checked: under Mono the process name of a program is not its own.
+            foreach (Process p in Process.GetProcesses())
             {
                 try
                 {
