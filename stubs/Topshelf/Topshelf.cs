@@ -2,9 +2,9 @@
 // serves. It holds only what 004_veltanexservice/src/Program.cs calls. Instead of installing or
 // running a Windows service it runs the configured service in the foreground: construct it,
 // WhenStarted, wait for SIGINT or SIGTERM, WhenStopped. Install-time settings (account, start
-// mode, recovery, names) are kept but have no effect here, and no session-change events occur.
+// mode, recovery, names other than the service name) have no effect here, and no session-change
+// events occur.
 using System;
-using System.Collections.Generic;
 using Mono.Unix;
 using Mono.Unix.Native;
 using Topshelf.Logging;
@@ -52,12 +52,6 @@ namespace Topshelf {
     public class HostConfigurator {
         internal Action<string> Runner = name => { throw new InvalidOperationException("No service configured"); };
         internal string ServiceName = "";
-        internal string DisplayName = "";
-        internal string Description = "";
-        internal bool LocalSystem;
-        internal bool Automatic;
-        internal bool SessionChanged;
-        internal ServiceRecoveryConfigurator Recovery = new ServiceRecoveryConfigurator();
 
         public void Service<T>(Action<ServiceConfigurator<T>> configure) where T : class {
             var service = new ServiceConfigurator<T>();
@@ -65,32 +59,31 @@ namespace Topshelf {
             Runner = service.Run;
         }
 
-        public void RunAsLocalSystem() { LocalSystem = true; }
-        public void StartAutomatically() { Automatic = true; }
-        public void EnableSessionChanged() { SessionChanged = true; }
-        public void EnableServiceRecovery(Action<ServiceRecoveryConfigurator> configure) { configure(Recovery); }
-        public void SetDescription(string description) { Description = description; }
-        public void SetDisplayName(string displayName) { DisplayName = displayName; }
+        // Install-time settings of a Windows service: nothing here installs one.
+        public void RunAsLocalSystem() { }
+        public void StartAutomatically() { }
+        public void EnableSessionChanged() { }
+        public void EnableServiceRecovery(Action<ServiceRecoveryConfigurator> configure) { configure(new ServiceRecoveryConfigurator()); }
+        public void SetDescription(string description) { }
+        public void SetDisplayName(string displayName) { }
         public void SetServiceName(string serviceName) { ServiceName = serviceName; }
         public void UseLog4Net() { HostLogger.UseLog4Net(); }
     }
 
     public class ServiceRecoveryConfigurator {
-        internal List<int> RestartDelaysMinutes = new List<int>();
-
-        public void RestartService(int delayInMinutes) { RestartDelaysMinutes.Add(delayInMinutes); }
+        public void RestartService(int delayInMinutes) { }
     }
 
     public class ServiceConfigurator<T> where T : class {
         private Func<string, T> factory;
         private Action<T> started = s => { };
         private Action<T> stopped = s => { };
-        private Action<T, SessionChangedArguments> sessionChanged = (s, a) => { };
 
         public void ConstructUsing(Func<string, T> factory) { this.factory = factory; }
         public void WhenStarted(Action<T> action) { started = action; }
         public void WhenStopped(Action<T> action) { stopped = action; }
-        public void WhenSessionChanged(Action<T, SessionChangedArguments> action) { sessionChanged = action; }
+        // No session-change events occur here, so the handler is never called.
+        public void WhenSessionChanged(Action<T, SessionChangedArguments> action) { }
 
         internal void Run(string name) {
             T service = factory(name);
