@@ -20,8 +20,12 @@ namespace veltanex.tests {
             return dir;
         }
 
-        public static Process Start(string exe, string args, IDictionary<string, string> env = null, string dir = null, bool redirectInput = false) {
-            var psi = new ProcessStartInfo("mono", "--debug \"" + Path.Combine(dir ?? Bin, exe) + "\" " + args) {
+        /// <summary>
+        /// Runs the program with mono; asUser runs it as an ordinary user (nobody).
+        /// </summary>
+        public static Process Start(string exe, string args, IDictionary<string, string> env = null, string dir = null, bool redirectInput = false, bool asUser = false) {
+            var psi = new ProcessStartInfo(asUser ? "setpriv" : "mono", (asUser ? "--reuid=65534 --regid=65534 --clear-groups mono " : "") +
+                                           "--debug \"" + Path.Combine(dir ?? Bin, exe) + "\" " + args) {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
@@ -31,6 +35,19 @@ namespace veltanex.tests {
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             if (env != null) {
                 foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
+            }
+            if (asUser) {
+                // a home of the user's own, with a copy of root's X authority file
+                string home = Path.Combine(Path.GetTempPath(), "veltanex-user-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(home);
+                foreach (string name in new[] { "HOME", "XDG_CONFIG_HOME", "XDG_DATA_HOME", "TMPDIR" }) psi.EnvironmentVariables[name] = home;
+                string xauth = Environment.GetEnvironmentVariable("XAUTHORITY");
+                if (xauth != null) {
+                    psi.EnvironmentVariables["XAUTHORITY"] = Path.Combine(home, "Xauthority");
+                    File.Copy(xauth, psi.EnvironmentVariables["XAUTHORITY"]);
+                    Mono.Unix.Native.Syscall.chown(psi.EnvironmentVariables["XAUTHORITY"], 65534, 65534);
+                }
+                Mono.Unix.Native.Syscall.chown(home, 65534, 65534);
             }
             var p = Process.Start(psi);
             p.OutputDataReceived += (s, e) => { };
@@ -62,6 +79,15 @@ namespace veltanex.tests {
             }
         }
 
+        /// <summary>
+        /// Waits until the program answers; fails at once, with the reason, when it ended instead.
+        /// </summary>
+        public static void WaitStarted(Process p, string name, Func<bool> answers) {
+            bool answered = WaitUntil(() => p.HasExited || answers());
+            if (p.HasExited) throw new InvalidOperationException(name + " did not start: it ended with exit code " + p.ExitCode);
+            if (!answered) throw new TimeoutException(name + " did not start: it does not answer");
+        }
+
         public static bool WaitUntil(Func<bool> condition, int timeoutMs = 20000) {
             var sw = Stopwatch.StartNew();
             while (sw.ElapsedMilliseconds < timeoutMs) {
@@ -81,16 +107,26 @@ namespace veltanex.tests {
     public class ServiceFixture : IDisposable {
         public readonly string EventLogDir = Path.Combine(Path.GetTempPath(), "veltanex-eventlog-" + Guid.NewGuid().ToString("N"));
         public Process Card, Service;
+        readonly string cardArgs;
 
         public ServiceFixture() : this("--machine-key \"" + Path.Combine(Harness.Root, "tests", "data", "machinekey.pem") + "\"") {
         }
 
         protected ServiceFixture(string cardArgs) {
+            this.cardArgs = cardArgs;
             Environment.SetEnvironmentVariable("TEST", "true");
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventLogDir);
-            Card = Harness.Start("veltanex-card.exe", cardArgs);
-            Harness.WaitUntil(() => Harness.Get("http://127.0.0.2/index.cst").Contains("passwd"));
+            StartCard();
             StartService();
+        }
+
+        /// <summary>
+        /// Starts the card stand-in anew, with other arguments or else the fixture's own.
+        /// </summary>
+        public void StartCard(string args = null) {
+            Harness.Stop(Card);
+            Card = Harness.Start("veltanex-card.exe", args ?? cardArgs);
+            Harness.WaitStarted(Card, "The card stand-in", () => Harness.Get("http://127.0.0.2/index.cst").Contains("passwd"));
         }
 
         public Dictionary<string, string> Env() {
@@ -98,8 +134,16 @@ namespace veltanex.tests {
         }
 
         public void StartService() {
+            Harness.Stop(Service);
             Service = Harness.Start("veltanex-service.exe", "", Env());
-            Harness.WaitUntil(() => Ask("reachable") == "True");
+            Harness.WaitStarted(Service, "The service", () => Ask("reachable") == "True");
+        }
+
+        /// <summary>
+        /// While held, the card keeps connections and jobs in their current step.
+        /// </summary>
+        public void Hold(bool on) {
+            Harness.Get("http://127.0.0.2/hold?on=" + (on ? "1" : "0"));
         }
 
         public string Ask(string cmd) {
@@ -114,7 +158,7 @@ namespace veltanex.tests {
 
     /// <summary>
     /// For the GUI: a card whose login page has no hidden password, so the service never logs in
-    /// by itself with a cached name and the GUI asks for name and password; and a rekey request.
+    /// by itself with a cached name and the GUI asks for name and password.
     /// </summary>
     public class GuiServiceFixture : ServiceFixture {
         public GuiServiceFixture() : base("--hidden-password \"\"") {

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Threading;
 using veltanex;
 using Xunit;
 
@@ -214,8 +214,7 @@ namespace veltanex.tests {
 
         [Fact]
         public void OldCardVersionDisablesProfileOpsAndScans() {
-            Harness.Stop(f.Card);
-            f.Card = Harness.Start("veltanex-card.exe", "--version 1.0");
+            f.StartCard("--version 1.0");
             try {
                 Assert.True(Harness.WaitUntil(() => Veltanex.Login("user1", "secret").StartsWith("Logged in")));
                 Assert.Equal("Failed NotSupported", Veltanex.CreateProfile(Lan("x", "192.0.2.9")));
@@ -223,24 +222,38 @@ namespace veltanex.tests {
                 Assert.Equal("Failed NotSupported", Veltanex.RekeySmartcard("1234"));
                 Assert.Equal("", f.Ask("log"));
             } finally {
-                Harness.Stop(f.Card);
-                f.Card = Harness.Start("veltanex-card.exe", "--machine-key \"" + Path.Combine(Harness.Root, "tests", "data", "machinekey.pem") + "\"");
-                Harness.WaitUntil(() => Harness.Get("http://127.0.0.2/index.cst").Contains("passwd"));
+                f.StartCard();
             }
         }
 
         [Fact]
-        public void CleanStopOnSigtermEndsTheLogonScreenGui() {
-            // a GUI started from the install folder (here as root: the logon-screen copy)
+        public void StopAtAnyMomentEndsOnlyTheLogonScreenGui() {
+            // the logon-screen copy (a GUI of the service's account, here root), a desktop user's
+            // GUI and another program that has the GUI's file open
             var gui = Harness.Start("veltanex-gui.exe", "/test", f.Env());
-            Thread.Sleep(2000);
-            Assert.False(gui.HasExited);
-            Harness.Stop(f.Service);
-            Assert.Equal(0, f.Service.ExitCode);
-            Assert.True(gui.WaitForExit(10000));
-            Assert.Contains("Stopped service", Veltanex.GetServiceEventLog(500));
-            Assert.Equal("Service Not Responding", Veltanex.ServiceVersion());
-            f.StartService();
+            var userGui = Harness.Start("veltanex-gui.exe", "/test", f.Env(), asUser: true);
+            var tail = Process.Start("tail", "-f \"" + Path.Combine(Harness.Bin, "veltanex-gui.exe") + "\"");
+            try {
+                Harness.Stop(f.Service);
+                Assert.Equal(0, f.Service.ExitCode);
+                Assert.True(gui.WaitForExit(10000));
+                Assert.Contains("Stopped service", Veltanex.GetServiceEventLog(500));
+                Assert.Equal("Service Not Responding", Veltanex.ServiceVersion());
+
+                // a stop signal while the service is still starting
+                f.Service = Harness.Start("veltanex-service.exe", "", f.Env());
+                Harness.WaitStarted(f.Service, "The service", () => f.Ask("ping") == "Pong");
+                Harness.Signal(f.Service, "TERM");
+                Assert.True(f.Service.WaitForExit(10000));
+                Assert.Equal(0, f.Service.ExitCode);
+                Assert.False(userGui.HasExited);
+                Assert.False(tail.HasExited);
+            } finally {
+                foreach (Process p in new[] { gui, userGui, tail }) {
+                    if (!p.HasExited) p.Kill();
+                }
+                f.StartService();
+            }
             Assert.Equal("Pong", f.Ask("ping"));
         }
     }

@@ -60,16 +60,18 @@ namespace veltanex_service
         }
 
         /// <summary>
-        /// Ends every process whose executable is exe; other programs of the same file name stay.
+        /// Ends every process of the account this service runs as whose executable is exe; other
+        /// programs of the same file name and other users' copies stay.
         /// </summary>
         public void TerminateSystemProcess(string exe)
         {
+            Process self = Process.GetCurrentProcess();
             // Every process is checked: under Mono the process name of a program is not its own.
             foreach (Process p in Process.GetProcesses())
             {
                 try
                 {
-                    if (!SamePath(ExecutableOf(p), exe))
+                    if (!SamePath(ExecutableOf(p, self.MainModule.FileName), exe) || !SameAccount(p, self))
                     {
                         continue;
                     }
@@ -84,13 +86,13 @@ namespace veltanex_service
             }
         }
 
-        private static string ExecutableOf(Process p)
+        private static string ExecutableOf(Process p, string runtime)
         {
             string file = p.MainModule.FileName;
             string cmdline = "/proc/" + p.Id + "/cmdline";
-            if (Type.GetType("Mono.Runtime") != null && File.Exists(cmdline))
+            if (Type.GetType("Mono.Runtime") != null && File.Exists(cmdline) && SamePath(file, runtime))
             {
-                // Under Mono the process image is the runtime; the program is its first
+                // A program run by Mono has the runtime as its image; the program is its first
                 // argument that is not an option, relative to the process's working directory.
                 string assembly = File.ReadAllText(cmdline).Split('\0').Skip(1).FirstOrDefault(a => !a.StartsWith("-"));
                 if (assembly != null)
@@ -105,6 +107,22 @@ namespace veltanex_service
         private static string WorkingDirectoryOf(Process p)
         {
             return Mono.Unix.UnixPath.ReadLink("/proc/" + p.Id + "/cwd");
+        }
+
+        // Under Mono the account is the owner of /proc/<pid>; on Windows desktop users have
+        // sessions of their own, apart from the service's.
+        private static bool SameAccount(Process p, Process self)
+        {
+            if (Type.GetType("Mono.Runtime") != null && Directory.Exists("/proc/" + p.Id))
+            {
+                return OwnerOf(p) == OwnerOf(self);
+            }
+            return p.SessionId == self.SessionId;
+        }
+
+        private static long OwnerOf(Process p)
+        {
+            return new Mono.Unix.UnixDirectoryInfo("/proc/" + p.Id).OwnerUserId;
         }
 
         private static bool SamePath(string a, string b)

@@ -5,6 +5,7 @@
 // mode, recovery, names other than the service name) have no effect here, and no session-change
 // events occur.
 using System;
+using System.Linq;
 using Mono.Unix;
 using Mono.Unix.Native;
 using Topshelf.Logging;
@@ -90,7 +91,11 @@ namespace Topshelf {
             var signals = new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
             started(service);
             HostLogger.Info("Service " + name + " running, stop with Ctrl+C or SIGTERM");
-            UnixSignal.WaitAny(signals);
+            // A signal that came while the service started is counted (IsSet) but never wakes
+            // WaitAny, so the signals' own state is what ends the wait.
+            while (!signals.Any(s => s.IsSet)) {
+                UnixSignal.WaitAny(signals, 1000);
+            }
             HostLogger.Info("Stopping service " + name);
             stopped(service);
         }
