@@ -36,9 +36,17 @@ namespace veltanex.tests {
         public void DetailsCollectSearchSaveAndClose() {
             Main m = main.Start();
             main.LogIn();
-            Gui.Post(() => Gui.Call(m, "Main_KeyDown", m, new KeyEventArgs(Keys.Control | Keys.D)));
-            Details d = Gui.Open<Details>();
-            Assert.True(Gui.WaitFor(() => Gui.Field<Button>(d, "updateBtn").Enabled && Gui.Field<TreeView>(d, "treeView").Nodes.Count > 3));
+            Details d;
+            // processes that end while the report lists them are skipped, the rest is collected
+            var churn = System.Diagnostics.Process.Start("sh", "-c 'while :; do sleep 0.005 & sleep 0.005 & sleep 0.005; done'");
+            try {
+                Gui.Post(() => Gui.Call(m, "Main_KeyDown", m, new KeyEventArgs(Keys.Control | Keys.D)));
+                d = Gui.Open<Details>();
+                Assert.True(Gui.WaitFor(() => Gui.Field<Button>(d, "updateBtn").Enabled && Gui.Field<TreeView>(d, "treeView").Nodes.Count > 3));
+            } finally {
+                churn.Kill();
+            }
+            Assert.Contains(System.Diagnostics.Process.GetCurrentProcess().Id + " (", Gui.Get(() => Node(d, "System", "Process-Dump").Name));
             Assert.Contains("Host Name", Gui.Get(() => Node(d, "System", "IP-Config").Name));
             Assert.Contains("WTSGetActiveConsoleSessionId: ", Gui.Get(() => Node(d, "System", "Session-Dump").Name));
             Assert.Contains("Logged in", Gui.Get(() => Node(d, "GUI-Protocol").Name));

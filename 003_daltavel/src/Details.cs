@@ -294,12 +294,17 @@ namespace daltavel {
                 }
                 // The process id is right-aligned to five characters. Example: id 4 in session 0
                 // named System with an unreadable module prints "    4 (0): System ()".
-                processString.AppendLine(
-                    String.Format(
-                        "{0,5} ({1}): {2} ({3})", p.Id,
-                        p.SessionId,
-                        p.ProcessName,
-                        moduleName));
+                try {
+                    processString.AppendLine(
+                        String.Format(
+                            "{0,5} ({1}): {2} ({3})", p.Id,
+                            p.SessionId,
+                            p.ProcessName,
+                            moduleName));
+                } catch (InvalidOperationException ex) {
+                    // The process exited after the list was taken: it is skipped.
+                    Logging.Debug(ex);
+                }
             }
             return processString.ToString();
         }
