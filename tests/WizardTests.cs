@@ -86,6 +86,7 @@ namespace veltanex.tests {
             WaitStep(w, "Connection type");
             Continue(w);
             WaitStep(w, "LAN settings");
+            Assert.Equal("IP address/prefix*:", All<Label>(w)[0].Text);
             // mandatory fields first, then the card's syntax check marks the wrong field
             Continue(w);
             Assert.True(Gui.WaitFor(() => Boxes(w)[0].BackColor == System.Drawing.Color.Coral));
@@ -122,6 +123,7 @@ namespace veltanex.tests {
             Type(w, "secret12", "secret13", "1400");
             Continue(w);
             Assert.True(Gui.WaitFor(() => Boxes(w)[1].BackColor == System.Drawing.Color.Coral));
+            Assert.Equal("The key and its repetition do not match.", Gui.Get(() => Gui.Field<ToolTip>(w, "errorToolTip").GetToolTip(Boxes(w)[1])));
             Type(w, null, "secret12");
             Gui.Do(() => All<CheckBox>(w).Last().Checked = true);
             Continue(w);
