@@ -1120,8 +1120,10 @@ namespace daltavel {
 
             Logging.Info("Quitting");
             // Polling stops before the window goes away, and fullclose lets Main_FormClosing pass.
+            // The tray icon goes while the display is open: its finalizer would touch the closed one.
             poller.Stop();
             fullclose = true;
+            notifyIcon.Dispose();
             Application.Exit();
         }
 
