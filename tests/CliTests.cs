@@ -35,9 +35,10 @@ namespace veltanex.tests {
         }
 
         /// <summary>
-        /// A terminal session: each step is sent after the delay before it.
+        /// A terminal session: steps are pairs of a text and the keys sent once the output after
+        /// the previous text shows it.
         /// </summary>
-        Run Terminal(string args, params string[] keys) {
+        Run Terminal(string args, params string[] steps) {
             var psi = new ProcessStartInfo("script", "-qfec \"stty cols 150 rows 50; mono " + Path.Combine(Harness.Bin, "veltanex-cli.exe") + " " + args + "\" /dev/null") {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
             };
@@ -45,14 +46,30 @@ namespace veltanex.tests {
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             psi.EnvironmentVariables["TERM"] = "xterm";
             Process p = Process.Start(psi);
-            var stdout = p.StandardOutput.ReadToEndAsync();
-            foreach (string k in keys) {
-                Thread.Sleep(1500);
-                p.StandardInput.Write(k);
+            var output = new StringBuilder();
+            var reader = new Thread(() => {
+                int c;
+                while ((c = p.StandardOutput.Read()) >= 0) {
+                    lock (output) output.Append((char)c);
+                }
+            });
+            reader.Start();
+            int seen = 0;
+            for (int i = 0; i < steps.Length; i += 2) {
+                string text = steps[i];
+                Assert.True(Harness.WaitUntil(() => {
+                    lock (output) {
+                        int at = output.ToString().IndexOf(text, seen, StringComparison.Ordinal);
+                        if (at >= 0) seen = at + text.Length;
+                        return at >= 0;
+                    }
+                }), "no \"" + text + "\" in " + output);
+                p.StandardInput.Write(steps[i + 1]);
                 p.StandardInput.Flush();
             }
             Assert.True(p.WaitForExit(30000));
-            return new Run { ExitCode = p.ExitCode, Out = stdout.Result };
+            reader.Join();
+            return new Run { ExitCode = p.ExitCode, Out = output.ToString() };
         }
 
         [Fact]
@@ -183,7 +200,9 @@ namespace veltanex.tests {
         [Fact]
         public void TerminalLoginCompletionHistoryAndEsc() {
             Cli("-t -c logout");
-            Run r = Terminal("-t", "login\r", "user1\r", "secret\r", "sta\t\t\t\r", "\u001bOA\r", "profile create wifi\r", "\u001b", "exit\r");
+            Run r = Terminal("-t", "> ", "login\r", "Loginname: ", "user1\r", "Password: ", "secret\r", "> ", "sta\t\t\t\r",
+                             "Service status:", "", "> ", "\u001bOA\r", "Service status:", "", "> ", "profile create wifi\r",
+                             "Needed arguments (press Esc to cancel):", "\u001b", "> ", "exit\r");
             Assert.Contains("Loginname: ", r.Out);
             Assert.Contains("Password: ******", r.Out);
             Assert.DoesNotContain("secret", r.Out);

@@ -149,11 +149,17 @@ namespace veltanex.tests {
             Start();
             LogIn();
             Select("internetBox", "i1");
-            Gui.Post(() => Control<Button>("internetBtn").PerformClick());
-            Assert.True(Gui.WaitFor(() => Gui.Field(main, "internetState").ToString() == "CONNECTING"));
-            // the button cancels a running connect after asking
-            Gui.Post(() => Control<Button>("internetBtn").PerformClick());
-            Gui.Answer("Are you sure?", DialogResult.Yes);
+            f.Hold(true);
+            try {
+                Gui.Post(() => Control<Button>("internetBtn").PerformClick());
+                Assert.True(Gui.WaitFor(() => Gui.Field(main, "internetState").ToString() == "CONNECTING"));
+                // the button cancels a running connect after asking
+                Gui.Post(() => Control<Button>("internetBtn").PerformClick());
+                Gui.Answer("Are you sure?", DialogResult.Yes);
+                Assert.True(Gui.WaitFor(() => Gui.Field(main, "internetState").ToString() == "DISCONNECTING"));
+            } finally {
+                f.Hold(false);
+            }
             Assert.True(Gui.WaitFor(() => Gui.Field(main, "internetState").ToString() == "DISCONNECTED"));
 
             Gui.Post(() => Control<Button>("internetBtn").PerformClick());
@@ -212,9 +218,14 @@ namespace veltanex.tests {
         public void RunningJobPanelAndJobLogging() {
             Start();
             LogIn();
-            Assert.Equal("Successful", Veltanex.RekeySmartcard("1234"));
-            Assert.True(Gui.WaitFor(() => Gui.Field(main, "_runningJobPanel") != null));
-            Assert.False(Gui.Get(() => Control<TableLayoutPanel>("tableLayoutPanel6").Visible));
+            f.Hold(true);
+            try {
+                Assert.Equal("Successful", Veltanex.RekeySmartcard("1234"));
+                Assert.True(Gui.WaitFor(() => Gui.Field(main, "_runningJobPanel") != null));
+                Assert.False(Gui.Get(() => Control<TableLayoutPanel>("tableLayoutPanel6").Visible));
+            } finally {
+                f.Hold(false);
+            }
             Assert.True(Gui.WaitFor(() => Protocol().Any(p => p.StartsWith("Job Success: Rekeying the smartcard"))));
             Assert.True(Gui.WaitFor(() => Gui.Field(main, "_runningJobPanel") == null));
             Assert.True(Gui.Get(() => Control<TableLayoutPanel>("tableLayoutPanel6").Visible));
@@ -315,6 +326,21 @@ namespace veltanex.tests {
             Gui.Answer("Quit", DialogResult.No);
             Assert.True(Gui.WaitFor(() => !Gui.Field<bool>(main, "exitVisible")));
             Assert.True(Gui.Get(() => main.Visible));
+            // answered Yes, the tray icon goes before the program ends; a window of the test's own
+            // that refuses to close stops Application.Exit before it ends the test's UI thread
+            var last = Gui.Get(() => new Form { ShowInTaskbar = false });
+            try {
+                Gui.Do(() => {
+                    last.FormClosing += (s, e) => e.Cancel = e.CloseReason == CloseReason.ApplicationExitCall;
+                    last.Show();
+                });
+                Gui.Post(() => Control<ToolStripMenuItem>("closeToolStripMenuItem").PerformClick());
+                Gui.Answer("Quit", DialogResult.Yes);
+                Assert.True(Gui.WaitFor(() => main.IsDisposed));
+                Assert.Null(Gui.Get(() => Control<NotifyIcon>("notifyIcon").Icon));
+            } finally {
+                Gui.Do(() => last.Dispose());
+            }
         }
 
         [Fact]
@@ -360,8 +386,7 @@ namespace veltanex.tests {
         [Fact]
         public void RekeyingPromptWhenTheCardAsks() {
             Gui.AsRoot();
-            Harness.Stop(f.Card);
-            f.Card = Harness.Start("veltanex-card.exe", "--hidden-password \"\" --rekey");
+            f.StartCard("--hidden-password \"\" --rekey");
             Gui.AsUser();
             try {
                 Start();
@@ -383,9 +408,7 @@ namespace veltanex.tests {
                 Assert.True(Gui.WaitFor(() => !pin.Visible));
             } finally {
                 Gui.AsRoot();
-                Harness.Stop(f.Card);
-                f.Card = Harness.Start("veltanex-card.exe", "--hidden-password \"\"");
-                Harness.WaitUntil(() => Harness.Get("http://127.0.0.2/index.cst").Contains("passwd"));
+                f.StartCard();
                 Gui.AsUser();
             }
         }

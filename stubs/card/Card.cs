@@ -9,6 +9,8 @@
 //
 // --machine-key takes the machine's PEM key; only its public half is used, to check the answers
 // to X-Auth-Challenge. --vroni accepts the Vroni variant's dummy login (vroni/none).
+// /hold?on=1 (a test's control, not the card's) keeps connections and jobs in their current step
+// until /hold?on=0, so that a test sees a passing state for as long as it needs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -49,7 +51,7 @@ namespace veltanex_card {
         readonly object sync = new object();
         readonly DateTime started = DateTime.UtcNow;
         public string Version = "1.6", HiddenPassword = "HIDDEN&PW", Pin = "1234", Puk = "12345678";
-        public bool Rekey, Vroni;
+        public bool Rekey, Vroni, Hold;
         public RSAParameters? MachineKey;
         public Dictionary<string, string> Users = new Dictionary<string, string>();
         readonly Dictionary<string, Session> sessions = new Dictionary<string, Session>();
@@ -118,6 +120,9 @@ namespace veltanex_card {
                     body = Index(ctx, args, session, cookie);
                 } else if (ctx.Request.Url.AbsolutePath == "/state.cst") {
                     body = session == null ? LoginPage() : State(args, session);
+                } else if (ctx.Request.Url.AbsolutePath == "/hold") {
+                    Hold = args["on"] == "1";
+                    body = "";
                 } else {
                     ctx.Response.StatusCode = 404;
                     body = "not found";
@@ -307,6 +312,7 @@ namespace veltanex_card {
         // One step per state answer: connecting and disconnecting last StepPolls answers, a job
         // finishes after StepPolls answers, a WISPr login is decided on the next answer.
         void Advance() {
+            if (Hold) return;
             if (internet == null && !autoSuppressed) {
                 var auto = profiles.FirstOrDefault(p => p.Kind == "INTERNET" && p.Params.ContainsKey("profile_isauto") && p.Params["profile_isauto"] == "1");
                 if (auto != null) {
