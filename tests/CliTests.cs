@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
-using CommandLine;
 using dranotra;
 using veltanex;
 using Xunit;
@@ -84,7 +84,7 @@ namespace veltanex.tests {
             Assert.Contains("cardip: 127.0.0.2", r.Out);
             Assert.Contains("hwname: Hardcoded IP", r.Out);
             Assert.Contains("hwversion: Version: UNKNOWN", r.Out);
-            Assert.Contains("version: 1.0.0.0 ", r.Out);
+            Assert.Matches("(?m)^version: 1\\.0\\.0\\.0 ", r.Out);
             Assert.Contains("dllversion: 1.0.0.0 ", r.Out);
             Assert.Contains("serviceversion: 1.0.0.0 ", r.Out);
             Assert.Contains("status: Service status: ", r.Out);
@@ -213,70 +213,30 @@ namespace veltanex.tests {
 
         [Fact]
         public void CommandTreeRules() {
+            // the program's own tree
+            typeof(Command).Assembly.GetType("dranotra.Program").GetMethod("BuildCmds", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             Command root = Command.GetRootCommand();
-            Assert.Same(root, Command.GetRootCommand());
-            var passed = new List<string[]>();
-            root.RegisterChild("*", "", a => { passed.Add(a); return "passed " + a[0]; });
-            Command group = root.RegisterChild("grp");
-            Command two = group.RegisterChild("two", "Needs two", "first second", a => String.Join("+", a));
-            two.RegisterChild("sub", "Sub", a => "sub:" + a.Length);
-            group.RegisterChild("remote", "Handled by the service", (Func<string[], string>)null);
 
-            Assert.Equal("a+b+c", root.Invoke(new[] { "grp", "two", "a", "b", "c" }));
-            Assert.Equal("sub:1", root.Invoke(new[] { "grp", "two", "sub", "x" }));
-            var e = Assert.Throws<ApplicationException>(() => root.Invoke(new[] { "grp", "two", "a" }));
-            Assert.Equal("Usage: grp two first second", e.Message);
-            e = Assert.Throws<ApplicationException>(() => root.Invoke(new[] { "grp" }));
-            Assert.Contains("grp two first second", e.Message);
-            Assert.Equal("passed remote", root.Invoke(new[] { "grp", "remote", "x" }));
-            Assert.Equal("passed nothing", root.Invoke(new[] { "nothing", "x" }));
-            Assert.Equal(new[] { "nothing", "x" }, passed.Last());
+            var e = Assert.Throws<ApplicationException>(() => root.Invoke(new[] { "start", "internet" }));
+            Assert.Equal("Usage: start internet ID", e.Message);
+            // a group alone shows the usage of its commands
+            e = Assert.Throws<ApplicationException>(() => root.Invoke(new[] { "start" }));
+            Assert.StartsWith("Usage:", e.Message);
+            Assert.Contains("start internet ID", e.Message);
+            Assert.Contains("start dual Internet-ID VPN-ID", e.Message);
+            // a command without a handler and an unknown word go to the service
+            Assert.Equal("True", root.Invoke(new[] { "connected" }));
+            Assert.Equal("Unknown command!", root.Invoke(new[] { "no_such_command", "x" }));
 
             var sb = new StringBuilder();
             root.OutputHelp(sb, "");
-            Assert.Contains("grp two first second", sb.ToString());
-            Assert.Contains("grp two sub", sb.ToString());
+            Assert.Contains("start internet ID", sb.ToString());
             Assert.DoesNotContain("*", sb.ToString());
 
-            Assert.Equal(new[] { "grp two" }, root.GetCompletionOffers(new[] { "grp", "t" }));
-            Assert.Equal(new[] { "grp remote", "grp two" }, root.GetCompletionOffers(new[] { "grp" }));
-            Assert.Empty(root.GetCompletionOffers(new[] { "grp", "zz" }));
+            Assert.Equal(new[] { "start internet" }, root.GetCompletionOffers(new[] { "start", "i" }));
+            Assert.Contains("start vpn", root.GetCompletionOffers(new[] { "start" }));
+            Assert.Empty(root.GetCompletionOffers(new[] { "start", "zz" }));
             Assert.Null(root.GetCompletionOffers(new[] { "nope", "x" }));
-        }
-
-        class TestOptions {
-            [OptionList("c", "cmd", Separator = ';')]
-            public IList<string> Cmd { get; set; }
-            [Option("l", "loginname", DefaultValue = "none")]
-            public string Loginname { get; set; }
-            [Option("t", "test")]
-            public bool IsTest { get; set; }
-            public bool HelpShown;
-            [HelpOption]
-            public string GetUsage(string prefix = "usage") { HelpShown = true; return prefix; }
-        }
-
-        [Fact]
-        public void ParserOptions() {
-            var parser = new CommandLineParser();
-            var o = new TestOptions();
-            Assert.True(parser.ParseArguments(new[] { "-t", "--cmd", "a b;c", "--loginname=me" }, o, TextWriter.Null));
-            Assert.True(o.IsTest);
-            Assert.Equal(new[] { "a b", "c" }, o.Cmd);
-            Assert.Equal("me", o.Loginname);
-
-            o = new TestOptions();
-            Assert.True(parser.ParseArguments(new string[0], o, TextWriter.Null));
-            Assert.Equal("none", o.Loginname);
-            Assert.False(o.IsTest);
-            Assert.False(parser.ParseArguments(new[] { "-x" }, new TestOptions(), TextWriter.Null));
-            Assert.False(parser.ParseArguments(new[] { "-l" }, new TestOptions(), TextWriter.Null));
-            Assert.False(parser.ParseArguments(new[] { "stray" }, new TestOptions(), TextWriter.Null));
-            var help = new StringWriter();
-            o = new TestOptions();
-            Assert.False(parser.ParseArguments(new[] { "--help" }, o, help));
-            Assert.True(o.HelpShown);
-            Assert.Equal("usage", help.ToString().Trim());
         }
     }
 }

@@ -34,7 +34,7 @@ namespace veltanex.tests {
             Environment.SetEnvironmentVariable("HOME", home);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-            // The command stand-ins (ipconfig, cmd.exe, xdg-open) on the PATH, as the README's start
+            // The command stand-ins (ipconfig, cmd.exe) on the PATH, as the README's start
             // command puts them.
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Harness.Root, "stubs", "commands") + ":" + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("TMPDIR", home);

@@ -260,7 +260,7 @@ namespace veltanex.tests {
 
             // each change left a message: a popup for each, and closing it acknowledges it
             Notification popup = Gui.Open<Notification>();
-            Assert.Contains("The PIN of the smartcard was changed.", Gui.Get(() => Gui.Field<TextBox>(popup, "messageBox") ?? popup.Controls.OfType<TextBox>().First()).Text);
+            Assert.Contains("The PIN of the smartcard was changed.", Gui.Get(() => popup.Controls.OfType<TextBox>().First().Text));
             Assert.True(Gui.WaitFor(() => Application.OpenForms.OfType<Notification>().Count() == 2));
             Assert.Equal(2, Gui.Get(() => Control<ListView>("notificationList").Items.Count));
             Gui.Do(() => {

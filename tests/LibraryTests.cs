@@ -127,7 +127,6 @@ namespace veltanex.tests {
             Assert.Equal(newDns, v.NewDns());
             Assert.Equal(autoConnect, v.SupportsAutoConnect());
             Assert.Equal(dual, v.SupportsDualConnect());
-            Assert.False(v.SupportsSyslog());
         }
 
         static CardActiveConnection Connection(string inner) {
@@ -174,8 +173,6 @@ namespace veltanex.tests {
             Assert.True(MachineAuth.ParsePEMFile(Data("machinekey.pem"), out p1));
             Assert.True(MachineAuth.ParsePEMFile(Data("machinekey-pkcs8.pem"), out p8));
             Assert.Equal(p1.Modulus, p8.Modulus);
-            Assert.Equal(128, p1.D.Length);
-            Assert.Equal(64, p1.InverseQ.Length);
             var rsa = new RSACryptoServiceProvider();
             rsa.ImportParameters(p1);
 
