@@ -57,16 +57,45 @@ namespace veltanex {
             hierarchy.Configured = true;
         }
 
-        public static void Debug(string msg) { log.Debug(msg); }
-        public static void Debug(string msg, Exception e) { log.Debug(msg, e); }
-        public static void Debug(string msg, int eventId) { WithEventId(eventId, () => log.Debug(msg)); }
-        public static void Debug(Exception e) { log.Debug(e.Message, e); }
-        public static void Info(string msg) { log.Info(msg); }
-        public static void Info(string msg, int eventId) { WithEventId(eventId, () => log.Info(msg)); }
-        public static void Error(string msg) { log.Error(msg); }
-        public static void Error(string msg, Exception e) { log.Error(msg, e); }
-        public static void Error(string msg, Exception e, int eventId) { WithEventId(eventId, () => log.Error(msg, e)); }
-        public static void Error(Exception e) { log.Error(e.Message, e); }
+        public static void Debug(string msg) {
+            log.Debug(msg);
+        }
+
+        public static void Debug(string msg, Exception e) {
+            log.Debug(msg, e);
+        }
+
+        public static void Debug(string msg, int eventId) {
+            WithEventId(eventId, () => log.Debug(msg));
+        }
+
+        public static void Debug(Exception e) {
+            log.Debug(e.Message, e);
+        }
+
+        public static void Info(string msg) {
+            log.Info(msg);
+        }
+
+        public static void Info(string msg, int eventId) {
+            WithEventId(eventId, () => log.Info(msg));
+        }
+
+        public static void Error(string msg) {
+            log.Error(msg);
+        }
+
+        public static void Error(string msg, Exception e) {
+            log.Error(msg, e);
+        }
+
+        public static void Error(string msg, Exception e, int eventId) {
+            WithEventId(eventId, () => log.Error(msg, e));
+        }
+
+        public static void Error(Exception e) {
+            log.Error(e.Message, e);
+        }
 
         private static void WithEventId(int eventId, Action write) {
             if (eventId == 0) {

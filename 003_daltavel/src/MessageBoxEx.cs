@@ -4,21 +4,19 @@ using System.Windows.Forms;
 
 namespace daltavel {
     /// <summary>
-    /// A message box that closes itself with its default button after a timeout.
+    /// A message box that closes itself with its default button after a timeout. Its caller asks
+    /// a Yes/No question, so that is the one set of buttons and the one icon it shows.
     /// </summary>
     public static class MessageBoxEx {
         public static DialogResult Show(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton defaultButton, uint timeoutMs) {
-            DialogResult[] results = ResultsOf(buttons);
-            int defaultIndex = Math.Min(defaultButton == MessageBoxDefaultButton.Button3 ? 2 : defaultButton == MessageBoxDefaultButton.Button2 ? 1 : 0, results.Length - 1);
+            DialogResult[] results = { DialogResult.Yes, DialogResult.No };
+            int defaultIndex = defaultButton == MessageBoxDefaultButton.Button2 ? 1 : 0;
             using (var form = new Form { Text = caption, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false,
                                          StartPosition = FormStartPosition.CenterScreen, TopMost = true, ClientSize = new Size(400, 140) })
             using (var timer = new Timer { Interval = (int)Math.Max(1, Math.Min(timeoutMs, int.MaxValue)) }) {
                 var label = new Label { Text = text, Dock = DockStyle.Fill, Padding = new Padding(10), TextAlign = ContentAlignment.MiddleLeft };
                 var panel = new FlowLayoutPanel { FlowDirection = FlowDirection.RightToLeft, Dock = DockStyle.Bottom, AutoSize = true };
-                Icon systemIcon = IconOf(icon);
-                if (systemIcon != null) {
-                    form.Controls.Add(new PictureBox { Image = systemIcon.ToBitmap(), Dock = DockStyle.Left, Width = 48, SizeMode = PictureBoxSizeMode.CenterImage });
-                }
+                form.Controls.Add(new PictureBox { Image = SystemIcons.Question.ToBitmap(), Dock = DockStyle.Left, Width = 48, SizeMode = PictureBoxSizeMode.CenterImage });
                 for (int i = results.Length - 1; i >= 0; i--) {
                     var button = new Button { Text = results[i].ToString(), DialogResult = results[i], AutoSize = true };
                     panel.Controls.Add(button);
@@ -36,27 +34,6 @@ namespace daltavel {
                 };
                 timer.Start();
                 return form.ShowDialog();
-            }
-        }
-
-        private static DialogResult[] ResultsOf(MessageBoxButtons buttons) {
-            switch (buttons) {
-                case MessageBoxButtons.OKCancel: return new[] { DialogResult.OK, DialogResult.Cancel };
-                case MessageBoxButtons.YesNo: return new[] { DialogResult.Yes, DialogResult.No };
-                case MessageBoxButtons.YesNoCancel: return new[] { DialogResult.Yes, DialogResult.No, DialogResult.Cancel };
-                case MessageBoxButtons.RetryCancel: return new[] { DialogResult.Retry, DialogResult.Cancel };
-                case MessageBoxButtons.AbortRetryIgnore: return new[] { DialogResult.Abort, DialogResult.Retry, DialogResult.Ignore };
-                default: return new[] { DialogResult.OK };
-            }
-        }
-
-        private static Icon IconOf(MessageBoxIcon icon) {
-            switch (icon) {
-                case MessageBoxIcon.Question: return SystemIcons.Question;
-                case MessageBoxIcon.Error: return SystemIcons.Error;
-                case MessageBoxIcon.Warning: return SystemIcons.Warning;
-                case MessageBoxIcon.Information: return SystemIcons.Information;
-                default: return null;
             }
         }
     }

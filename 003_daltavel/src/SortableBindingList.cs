@@ -7,8 +7,7 @@ namespace daltavel
 {
     /// <summary>
     /// A BindingList that sorts its items in place by a property, so a BindingSource with Sort
-    /// set and grid header clicks work. The sort is stable; values that are not comparable sort
-    /// by their text.
+    /// set and grid header clicks work. The sort is stable.
     /// </summary>
     public class SortableBindingList<T> : BindingList<T>
     {
@@ -26,10 +25,7 @@ namespace daltavel
             Comparison<object> compare = (a, b) =>
             {
                 if (a == null || b == null) return a == null ? (b == null ? 0 : -1) : 1;
-                var comparable = a as IComparable;
-                return comparable != null && a.GetType() == b.GetType()
-                    ? comparable.CompareTo(b)
-                    : String.Compare(a.ToString(), b.ToString(), StringComparison.CurrentCulture);
+                return ((IComparable)a).CompareTo(b);
             };
             List<T> sorted = direction == ListSortDirection.Ascending
                 ? Items.OrderBy(i => prop.GetValue(i), Comparer<object>.Create(compare)).ToList()

@@ -33,7 +33,6 @@ namespace CommandLine
 
 		public OptionListAttribute(string shortName, string longName) : base(shortName, longName)
 		{
-			Separator = ':';
 		}
 	}
 
@@ -46,14 +45,10 @@ namespace CommandLine
 		public string ShortName { get; private set; }
 		public string LongName { get; private set; }
 
-		public HelpOptionAttribute() : this("h", "help")
+		public HelpOptionAttribute()
 		{
-		}
-
-		public HelpOptionAttribute(string shortName, string longName)
-		{
-			ShortName = shortName;
-			LongName = longName;
+			ShortName = "h";
+			LongName = "help";
 		}
 	}
 
@@ -96,8 +91,8 @@ namespace CommandLine
 	}
 
 	/// <summary>
-	/// Fills the [Option] properties of an options object from "-s value", "--long value" and
-	/// "--long=value" arguments; a bool option is a flag. Returns false on an unknown option, a
+	/// Fills the [Option] properties of an options object from "-s value" and "--long value"
+	/// arguments; a bool option is a flag. Returns false on an unknown option, a
 	/// missing or invalid value, or help (which writes the usage to the help writer).
 	/// </summary>
 	public class CommandLineParser : ICommandLineParser
@@ -124,16 +119,10 @@ namespace CommandLine
 			{
 				while (arguments.MoveNext() && (state & ParserState.Failure) == 0)
 				{
-					string arg = arguments.Current, name, value = null;
+					string arg = arguments.Current, name;
 					if (arg.StartsWith("--"))
 					{
 						name = arg.Substring(2);
-						int eq = name.IndexOf('=');
-						if (eq >= 0)
-						{
-							value = name.Substring(eq + 1);
-							name = name.Substring(0, eq);
-						}
 					}
 					else if (arg.StartsWith("-") && arg.Length > 1)
 					{
@@ -153,25 +142,22 @@ namespace CommandLine
 						return false;
 					}
 					var target = properties.FirstOrDefault(p => name == p.Option.ShortName || name == p.Option.LongName);
-					state = target == null ? ParserState.Failure : SetValue(target.Property, target.Option, options, value, arguments);
+					state = target == null ? ParserState.Failure : SetValue(target.Property, target.Option, options, arguments);
 				}
 			}
 			return (state & ParserState.Failure) == 0;
 		}
 
-		private static ParserState SetValue(PropertyInfo property, OptionAttribute option, object options, string value, IArgumentEnumerator arguments)
+		private static ParserState SetValue(PropertyInfo property, OptionAttribute option, object options, IArgumentEnumerator arguments)
 		{
-			if (property.PropertyType == typeof(bool) && value == null)
+			if (property.PropertyType == typeof(bool))
 			{
 				property.SetValue(options, true, null);
 				return ParserState.Success;
 			}
-			if (value == null)
-			{
-				if (arguments.IsLast) return ParserState.Failure;
-				arguments.MoveNext();
-				value = arguments.Current;
-			}
+			if (arguments.IsLast) return ParserState.Failure;
+			arguments.MoveNext();
+			string value = arguments.Current;
 			try
 			{
 				var list = option as OptionListAttribute;
@@ -198,17 +184,15 @@ namespace CommandLine.Text
 	public class HeadingInfo
 	{
 		private readonly string _programName;
-		private readonly string _version;
 
-		public HeadingInfo(string programName, string version = null)
+		public HeadingInfo(string programName)
 		{
 			_programName = programName;
-			_version = version;
 		}
 
 		public override string ToString()
 		{
-			return String.IsNullOrEmpty(_version) ? _programName : _programName + " " + _version;
+			return _programName;
 		}
 	}
 
@@ -223,19 +207,9 @@ namespace CommandLine.Text
 			_years = years;
 		}
 
-		/// <summary>
-		/// Consecutive years are shown as a range: 2012, 2013, 2014 gives "2012 - 2014".
-		/// </summary>
 		public override string ToString()
 		{
-			var parts = new List<string>();
-			for (int i = 0; i < _years.Length; i++)
-			{
-				int start = i;
-				while (i + 1 < _years.Length && _years[i + 1] == _years[i] + 1) i++;
-				parts.Add(i > start ? _years[start] + " - " + _years[i] : _years[i].ToString());
-			}
-			return String.Format("Copyright (C) {0} {1}", String.Join(", ", parts), _author);
+			return String.Format("Copyright (C) {0} {1}", String.Join(", ", _years), _author);
 		}
 	}
 

@@ -26,26 +26,16 @@ namespace Topshelf {
     public class SessionChangedArguments {
         public SessionChangeReasonCode ReasonCode { get; private set; }
         public int SessionId { get; private set; }
-
-        public SessionChangedArguments(SessionChangeReasonCode reasonCode, int sessionId) {
-            ReasonCode = reasonCode;
-            SessionId = sessionId;
-        }
     }
 
     public static class HostFactory {
-        /// <summary>
-        /// Returns the process exit code: 0 after a clean stop, 1 when the service failed.
-        /// </summary>
-        public static int Run(Action<HostConfigurator> configure) {
+        public static void Run(Action<HostConfigurator> configure) {
             var host = new HostConfigurator();
             configure(host);
             try {
                 host.Runner(host.ServiceName);
-                return 0;
             } catch (Exception e) {
                 HostLogger.Error("The service failed", e);
-                return 1;
             }
         }
     }

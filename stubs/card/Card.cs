@@ -115,8 +115,7 @@ namespace veltanex_card {
             string body;
             lock (sync) {
                 Session session = cookie != null && sessions.ContainsKey(cookie.Value) ? sessions[cookie.Value] : null;
-                // "/" is the web interface's start page, the login page.
-                if (ctx.Request.Url.AbsolutePath == "/index.cst" || ctx.Request.Url.AbsolutePath == "/") {
+                if (ctx.Request.Url.AbsolutePath == "/index.cst") {
                     body = Index(ctx, args, session, cookie);
                 } else if (ctx.Request.Url.AbsolutePath == "/state.cst") {
                     body = session == null ? LoginPage() : State(args, session);
