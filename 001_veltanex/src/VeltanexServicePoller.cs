@@ -140,40 +140,43 @@ namespace veltanex {
             while (updateRunning) { System.Threading.Thread.Sleep(100); }
             updateRunning = true;
 
+            // The flag is released in any case: a caller aborted while it polls (a connection
+            // start that a stop cancels) or a failing StateUpdated handler would otherwise leave it
+            // set, and every later pollerUpdate would wait forever in the loop above.
             try {
 
-                // technical
-                serviceState.service = (Veltanex.IsTestEnv() || Veltanex.ServiceIsRunning()) && Veltanex.ServiceResponding();
-                serviceState.connected = serviceState.service && Veltanex.Connected();
-                serviceState.reachable = serviceState.connected && Veltanex.Reachable();
-                serviceState.auth = serviceState.reachable && Veltanex.AuthStatus(isinitial);
-                serviceState.machineAuth = serviceState.auth && Veltanex.MachineAuthStatus() != "FAILED";
-                Logging.Debug("Service state: " + serviceState.ToString());
-                // read out card state
-                if (serviceState.auth) {
-                    // Reads the card state only while authenticated. Otherwise latestState keeps
-                    // its previous value, which can be out of date.
-                    latestState = CardState.deserializeFromBase64(Veltanex.PassCommand("full_state_object&isinitial=" + isinitial, 1f));
-                    // isinitial stays true until a card state has actually been read. Start, and a
-                    // resume from sleep, set it back to true, so the next successful read sends
-                    // isinitial=True again.
-                    isinitial = false;
+                try {
+
+                    // technical
+                    serviceState.service = (Veltanex.IsTestEnv() || Veltanex.ServiceIsRunning()) && Veltanex.ServiceResponding();
+                    serviceState.connected = serviceState.service && Veltanex.Connected();
+                    serviceState.reachable = serviceState.connected && Veltanex.Reachable();
+                    serviceState.auth = serviceState.reachable && Veltanex.AuthStatus(isinitial);
+                    serviceState.machineAuth = serviceState.auth && Veltanex.MachineAuthStatus() != "FAILED";
+                    Logging.Debug("Service state: " + serviceState.ToString());
+                    // read out card state
+                    if (serviceState.auth) {
+                        // Reads the card state only while authenticated. Otherwise latestState keeps
+                        // its previous value, which can be out of date.
+                        latestState = CardState.deserializeFromBase64(Veltanex.PassCommand("full_state_object&isinitial=" + isinitial, 1f));
+                        // isinitial stays true until a card state has actually been read. Start, and a
+                        // resume from sleep, set it back to true, so the next successful read sends
+                        // isinitial=True again.
+                        isinitial = false;
+                    }
                 }
-            }
-            catch (Exception e) {
-                this.RaiseErrorOccured(e);
-                Logging.Error("Error while polling", e);
-            }
+                catch (Exception e) {
+                    this.RaiseErrorOccured(e);
+                    Logging.Error("Error while polling", e);
+                }
             
-            // call event with data
-            RaiseStateUpdated(serviceState, latestState);
 
-
-            // This is not in a finally block. An exception thrown by a StateUpdated handler leaves
-            // the flag set, and every later pollerUpdate then waits forever in the loop above.
-            updateRunning = false;
-
-
+                // call event with data
+                RaiseStateUpdated(serviceState, latestState);
+            }
+            finally {
+                updateRunning = false;
+            }
         }
 
         /// <summary>
