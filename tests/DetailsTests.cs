@@ -75,7 +75,7 @@ namespace veltanex.tests {
             });
             string report = File.ReadAllText(file);
             Assert.StartsWith("veltanex state report", report);
-            Assert.Contains("IP-Config => Host Name", report);
+            Assert.Contains("IP-Config => " + Gui.Get(() => Node(d, "System", "IP-Config").Name), report);
             Gui.Do(() => Gui.Call(d, "closeBtn_Click", d, EventArgs.Empty));
             Assert.True(Gui.WaitFor(() => !d.Visible));
         }

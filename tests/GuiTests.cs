@@ -20,13 +20,24 @@ namespace veltanex.tests {
 
         public void Dispose() {
             if (main != null) {
+                var poller = Gui.Get(() => Gui.Field<VeltanexServicePoller>(main, "poller"));
                 Gui.Do(() => {
-                    Gui.Field<VeltanexServicePoller>(main, "poller").Stop();
+                    poller.Stop();
                     Gui.SetField(main, "fullclose", true);
                     Gui.Field<NotifyIcon>(main, "notifyIcon").Visible = false;
-                    foreach (Form form in Application.OpenForms.Cast<Form>().Where(x => x.Visible && x.GetType() != typeof(Form)).ToList()) {
-                        form.Close();
-                    }
+                });
+                // The poller's last round may still open a window: the window closes until the
+                // poller has ended, so that nothing of this test reaches a disposed one.
+                var polling = Gui.Field<Thread>(poller, "pollingThread");
+                Harness.WaitUntil(() => {
+                    Gui.Do(() => {
+                        foreach (Form form in Application.OpenForms.Cast<Form>().Where(x => x.Visible && x.GetType() != typeof(Form)).ToList()) {
+                            form.Close();
+                        }
+                    });
+                    return polling.Join(200);
+                });
+                Gui.Do(() => {
                     main.Close();
                     main.Dispose();
                 });
@@ -35,13 +46,16 @@ namespace veltanex.tests {
         }
 
         /// <summary>
-        /// As Program does: Application.Run shows the new window.
+        /// As Program does: Application.Run shows the new window; a hidden one gets its window
+        /// handle, so that the poller's updates reach it on the UI thread.
         /// </summary>
         public Main Start(bool hidden = false) {
             main = Gui.Get(() => {
                 var m = new Main(true, hidden);
                 if (!hidden) {
                     m.Visible = true;
+                } else {
+                    var handle = m.Handle;
                 }
                 return m;
             });
@@ -93,10 +107,14 @@ namespace veltanex.tests {
 
         [Fact]
         public void StartsHiddenInTheTray() {
-            Start(true);
-            Assert.Equal(FormWindowState.Minimized, Gui.Get(() => main.WindowState));
-            Assert.False(Gui.Get(() => main.ShowInTaskbar));
-            Assert.True(Gui.Get(() => Control<NotifyIcon>("notifyIcon").Visible));
+            // in the start's own turn of the UI thread: the first answer of the service (login
+            // required) brings the window up
+            Gui.Do(() => {
+                Start(true);
+                Assert.Equal(FormWindowState.Minimized, main.WindowState);
+                Assert.False(main.ShowInTaskbar);
+                Assert.True(Control<NotifyIcon>("notifyIcon").Visible);
+            });
         }
 
         [Fact]
@@ -106,8 +124,9 @@ namespace veltanex.tests {
             Assert.Equal("Logged in", Gui.Get(() => Control<NotifyIcon>("notifyIcon").Text));
             Gui.Post(() => Control<ToolStripMenuItem>("loginToolStripMenuItem").PerformClick());
             // logged out, the prompt comes by itself; cancelled, it does not come again
+            // a poll that began before the logout may still bring READY once: the state settles
             AskLogin login = Gui.Open<AskLogin>();
-            Assert.Equal("AUTH_REQUIRED", State());
+            Assert.True(Gui.WaitFor(() => State() == "AUTH_REQUIRED"));
             Gui.Do(() => Gui.Field<Button>(login, "cancelBtn").PerformClick());
             Assert.True(Gui.WaitFor(() => Protocol().Contains("Login cancelled") && Protocol().Contains("Logged out")));
             Assert.False(Gui.Get(() => Gui.Field<bool>(main, "askForLogin")));
@@ -116,8 +135,9 @@ namespace veltanex.tests {
             Gui.Post(() => Control<Button>("internetBtn").PerformClick());
             LogIn();
             // with the automatic prompt off, logging out asks nothing, and the menu logs in
-            Gui.Post(() => Control<ToolStripMenuItem>("loginToolStripMenuItem").PerformClick());
-            Assert.True(Gui.WaitFor(() => Gui.Field(main, "currentState").ToString() == "AUTH_REQUIRED"));
+            // (in the click's own turn, so that such a late READY is handled before the wait)
+            Gui.Do(() => Control<ToolStripMenuItem>("loginToolStripMenuItem").PerformClick());
+            Assert.True(Gui.WaitFor(() => State() == "AUTH_REQUIRED"));
             Assert.Null(Gui.Get(() => Gui.Field(main, "authForm")));
             Gui.Post(() => Control<ToolStripMenuItem>("loginToolStripMenuItem").PerformClick());
             LogIn();

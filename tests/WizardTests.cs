@@ -46,7 +46,9 @@ namespace veltanex.tests {
         }
 
         static Dictionary<string, string> Params(string name) {
-            var net = Veltanex.GetCurrentCardState().Networks.First(n => n.Name == name);
+            CardNetwork net = null;
+            // the service's state shows the new profile with its next poll of the card
+            Assert.True(Harness.WaitUntil(() => (net = Veltanex.GetCurrentCardState().Networks.FirstOrDefault(n => n.Name == name)) != null), "no profile " + name);
             var param = Veltanex.GetProfileParams(net.ID);
             param["id"] = net.ID;
             return param;
