@@ -176,7 +176,7 @@ namespace veltanex.tests {
                 // the button cancels a running connect after asking
                 Gui.Post(() => Control<Button>("internetBtn").PerformClick());
                 Gui.Answer("Are you sure?", DialogResult.Yes);
-                Assert.True(Gui.WaitFor(() => Gui.Field(main, "internetState").ToString() == "DISCONNECTING"));
+                Assert.True(Gui.WaitFor(() => InternetState() == "DISCONNECTING"));
             } finally {
                 f.Hold(false);
             }

@@ -66,12 +66,13 @@ namespace veltanex_service
         public void TerminateSystemProcess(string exe)
         {
             Process self = Process.GetCurrentProcess();
+            string runtime = self.MainModule.FileName;
             // Every process is checked: under Mono the process name of a program is not its own.
             foreach (Process p in Process.GetProcesses())
             {
                 try
                 {
-                    if (!SamePath(ExecutableOf(p, self.MainModule.FileName), exe) || !SameAccount(p, self))
+                    if (!SamePath(ExecutableOf(p, runtime), exe) || !SameAccount(p, self))
                     {
                         continue;
                     }
