@@ -1,8 +1,15 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Xml;
+using Microsoft.Win32;
 using veltanex;
 using Xunit;
 
@@ -52,6 +59,7 @@ namespace veltanex.tests {
             try {
                 File.WriteAllText(ConfigPath(), @"<?xml version=""1.0""?><configuration><appSettings>
 <add key=""PollingInterval"" value=""1234""/><add key=""GuiTheme"" value=""dark""/><add key=""GuiLoggingLevel"" value=""NOSUCHLEVEL""/>
+<add key=""Rate"" value=""1.5""/>
 </appSettings></configuration>");
                 VeltanexConfig.ReloadConfig();
                 VeltanexConfig cfg = VeltanexConfig.GetConfig();
@@ -59,6 +67,15 @@ namespace veltanex.tests {
                 Assert.True(cfg.PollingInterval.WasSetExplicitly());
                 Assert.Equal("dark", (string)cfg.GuiTheme);
                 Assert.Equal("INFO", (string)cfg.GuiLoggingLevel);
+                // an absent key keeps a null default; numbers read the same on every culture
+                Assert.Null((string)new ConfigProperty<string>("NoSuchKey", null));
+                CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                try {
+                    Assert.Equal(1.5m, (decimal)new ConfigProperty<decimal>("Rate", 0m));
+                } finally {
+                    Thread.CurrentThread.CurrentCulture = culture;
+                }
 
                 File.WriteAllText(ConfigPath(), "<configuration><appSettings><add key=");
                 VeltanexConfig.ReloadConfig();
@@ -99,6 +116,57 @@ namespace veltanex.tests {
             Assert.Equal("i2", copy.ActiveInternet.Ref);
             Assert.True(copy.ActiveVpn.IsConnected());
             Assert.Equal(state.getNetworkOverview(), copy.getNetworkOverview());
+
+            // what the service sends comes back; a type it never sends does not
+            var args = Veltanex.DeserializeFromBase64<Dictionary<string, string>>(Veltanex.SerializeToBase64(new Dictionary<string, string> { { "a", "b" } }));
+            Assert.Equal("b", args["a"]);
+            Assert.Single(Veltanex.DeserializeFromBase64<ServiceReturned<List<CardScannedWLAN>>>(new ServiceReturned<List<CardScannedWLAN>>(state.WLANs).Serialize()).Object);
+            Assert.Null(Veltanex.DeserializeFromBase64<object>(Veltanex.SerializeToBase64(new SortedSet<string> { "a" })));
+        }
+
+        [Fact]
+        public void CardDetectionTakesFriendlyNamesAsText() {
+            // a card entry for this machine's interface that is up, with the name Windows gives it
+            NetworkInterface iface = NetworkInterface.GetAllNetworkInterfaces().First(i => i.OperationalStatus == OperationalStatus.Up &&
+                i.GetIPProperties().UnicastAddresses.Any(a => a.Address.AddressFamily == AddressFamily.InterNetwork));
+            string ip = iface.GetIPProperties().UnicastAddresses.First(a => a.Address.AddressFamily == AddressFamily.InterNetwork).Address.ToString();
+            const string usb = @"SYSTEM\CurrentControlSet\Enum\USB";
+            Func<string, RegistryKey> entry = name => {
+                RegistryKey key = Registry.LocalMachine.CreateSubKey(usb + @"\VID_215D&PID_0003\100108000001");
+                key.SetValue("FriendlyName", name);
+                return key;
+            };
+            try {
+                entry(iface.Description).Close();
+                CardAdapter found = CardAdapter.FindActiveVeltanex();
+                Assert.Equal(iface.Description, found.HWName);
+                Assert.Equal(VeltanexVersion.GK2, found.VeltanexVersion);
+                Assert.Equal(VeltanexVersion.GK2, CardAdapter.FindVeltanexByIP(ip).VeltanexVersion);
+
+                // a name with a bracket is no pattern; an interface that no card name fits is none
+                entry(iface.Description + " (").Close();
+                Assert.Null(CardAdapter.FindActiveVeltanex());
+                Assert.Equal(VeltanexVersion.NONE, CardAdapter.FindVeltanexByIP(ip).VeltanexVersion);
+            } finally {
+                Registry.LocalMachine.DeleteSubKeyTree(usb, false);
+            }
+        }
+
+        [Fact]
+        public void PollerStartsAgainAfterStop() {
+            var poller = new VeltanexServicePoller();
+            int updates = 0;
+            poller.StateUpdated += (service, card) => Interlocked.Increment(ref updates);
+            poller.Start();
+            Assert.True(Harness.WaitUntil(() => updates > 0));
+            poller.Stop();
+            poller.Start();
+            int seen = updates;
+            try {
+                Assert.True(Harness.WaitUntil(() => updates > seen + 1));
+            } finally {
+                poller.Stop();
+            }
         }
 
         [Fact]

@@ -95,11 +95,11 @@ namespace veltanex {
                         Logging.Debug("FriendlyName: '" + friendlyName + "'");
                         if (!string.IsNullOrEmpty(friendlyName)) {
                             Logging.Debug("Adding FriendlyName: " + friendlyName);
-                            // The friendly name goes into the pattern unescaped, so any regex
-                            // metacharacters in it act as pattern syntax. The leading ^ makes this
-                            // a prefix match on the interface description. Regex keys compare by
-                            // reference, so the same name added twice does not throw.
-                            VeltanexRegexList.Add(new Regex("^" + friendlyName , RegexOptions.IgnoreCase), version);
+                            // The friendly name is escaped, so it matches as literal text. The
+                            // leading ^ makes this a prefix match on the interface description.
+                            // Regex keys compare by reference, so the same name added twice does
+                            // not throw.
+                            VeltanexRegexList.Add(new Regex("^" + Regex.Escape(friendlyName), RegexOptions.IgnoreCase), version);
                         } else {
                             // A device entry without a FriendlyName adds all three default
                             // patterns.
@@ -216,8 +216,8 @@ namespace veltanex {
 
         /// <summary>
         /// Returns the version of the first card entry whose friendly-name pattern matches the
-        /// interface description. Otherwise it returns whatever the last subkey produced, usually
-        /// NONE.
+        /// interface description. Otherwise it returns NONE, or UNKNOWN when there are no USB
+        /// entries.
         /// </summary>
         private static VeltanexVersion DetectVersion(NetworkInterface networkInterface)
         {
@@ -240,9 +240,9 @@ namespace veltanex {
                         var name = usbdev.OpenSubKey(namekey);
                         var friendlyName = (string)name.GetValue("FriendlyName");
                         Logging.Debug("FriendlyName: '" + friendlyName + "'");
-                        // An empty friendly name falls back to a single default pattern here, not
-                        // the three used in FindActiveVeltanex.
-                        Regex adapterName = string.IsNullOrEmpty(friendlyName) ? new Regex("^Remote NDIS based Internet Sharing Device", RegexOptions.IgnoreCase) : new Regex("^" + friendlyName, RegexOptions.IgnoreCase);
+                        // An empty friendly name falls back to the three default names that
+                        // FindActiveVeltanex uses.
+                        Regex adapterName = string.IsNullOrEmpty(friendlyName) ? new Regex("^(Remote NDIS Compatible Device|Remote NDIS based Internet Sharing Device|Windows Mobile-based Internet Sharing Device)", RegexOptions.IgnoreCase) : new Regex("^" + Regex.Escape(friendlyName), RegexOptions.IgnoreCase);
                         if (adapterName.Match(networkInterface.Description).Success)
                         {
                             return version;
@@ -254,7 +254,7 @@ namespace veltanex {
 
             }
 
-            return version;
+            return version > 0 ? VeltanexVersion.NONE : version;
         }
 
 

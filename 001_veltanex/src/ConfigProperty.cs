@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace veltanex
@@ -36,19 +37,19 @@ namespace veltanex
                 // do the validation
                 if (validator != null && !validator(value)) throw new Exception("Failed validation");
 
-                // try to convert it from string to the appropriate type
-                var parsed = (T)Convert.ChangeType(value, typeof(T));
+                // try to convert it from string to the appropriate type, the same on every culture
+                var parsed = (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
 
                 // A configured value equal to the default leaves _isSet false, so WasSetExplicitly
                 // reports it as not set.
-                if (parsed.Equals(null) || parsed.Equals(def)) return;
+                if (parsed == null || parsed.Equals(def)) return;
 
                 _cached = parsed;
                 _isSet = true;
             }
             catch (Exception ex)
             {
-                Logging.Debug("Can't parse value for setting " + key + ", using default (" + def.ToString() + ")", ex);
+                Logging.Debug("Can't parse value for setting " + key + ", using default (" + def + ")", ex);
             }
         }
 

@@ -9,6 +9,7 @@ using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using System.Threading;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -250,15 +251,15 @@ namespace veltanex {
         }
 
         public static string RekeySmartcard(string pin) {
-            return PassCommand("rekey&lang=" + Culture() + "&pin="+pin, 4.0f);
+            return PassCommand("rekey&lang=" + Culture() + "&pin="+EscapeString(pin), 4.0f);
         }
 
         public static string ChangeSmartcardPin(string oldpin, string newpin) {
-            return PassCommand("change_pin&lang=" + Culture() + "&oldpin="+oldpin+"&newpin="+newpin);
+            return PassCommand("change_pin&lang=" + Culture() + "&oldpin="+EscapeString(oldpin)+"&newpin="+EscapeString(newpin));
         }    
     
         public static string UnlockSmartcardPin(string oldpin, string newpin) {
-            return PassCommand("unlock_pin&lang=" + Culture() + "&oldpin="+oldpin+"&newpin="+newpin);
+            return PassCommand("unlock_pin&lang=" + Culture() + "&oldpin="+EscapeString(oldpin)+"&newpin="+EscapeString(newpin));
         }
 
 
@@ -555,16 +556,17 @@ namespace veltanex {
 
             StringBuilder sb = new StringBuilder();
             Stream s = response.GetResponseStream();
-            String data = null;
+            // The decoder keeps a character that a read splits until its last byte has come.
+            Decoder decoder = System.Text.Encoding.UTF8.GetDecoder();
             int count = 0;
 
             byte[] buf = new byte[8192];
+            char[] data = new char[System.Text.Encoding.UTF8.GetMaxCharCount(buf.Length)];
             do {
 
                 count = s.Read(buf, 0, buf.Length);
                 if (count != 0) {
-                    data = System.Text.Encoding.UTF8.GetString(buf, 0, count);
-                    sb.Append(data);
+                    sb.Append(data, 0, decoder.GetChars(buf, 0, count, data, 0));
                 }
             }
             while (count > 0); // any more?
@@ -599,6 +601,7 @@ namespace veltanex {
 
                 MemoryStream ms = new MemoryStream();
                 BinaryFormatter bf = new BinaryFormatter();
+                bf.Binder = new ServiceTypesBinder();
 
                 byte[] ba = Convert.FromBase64String(data);
                 ms.Write(ba, 0, length);
@@ -649,6 +652,30 @@ namespace veltanex {
 
         public static ServiceReturned<T> Deserialize(string serialized) {
             return Veltanex.DeserializeFromBase64<ServiceReturned<T>>(serialized);
+        }
+    }
+
+    /// <summary>
+    /// Lets the formatter make only the types that the service sends: this library's own, plain
+    /// values, and lists and dictionaries of them. Any other type fails the deserialization.
+    /// </summary>
+    sealed class ServiceTypesBinder : SerializationBinder {
+        static readonly Type[] values = { typeof(string), typeof(object), typeof(decimal), typeof(DateTime), typeof(TimeSpan) };
+        static readonly Type[] collections = { typeof(List<>), typeof(Dictionary<,>), typeof(KeyValuePair<,>), typeof(Nullable<>), EqualityComparer<string>.Default.GetType().GetGenericTypeDefinition() };
+
+        public override Type BindToType(string assemblyName, string typeName) {
+            Type type = Type.GetType(typeName + ", " + assemblyName, true);
+            if (!Allowed(type)) throw new SerializationException("Type not expected from the service: " + typeName);
+            return type;
+        }
+
+        static bool Allowed(Type type) {
+            if (type.IsArray) return Allowed(type.GetElementType());
+            if (type.IsGenericType) {
+                Type definition = type.GetGenericTypeDefinition();
+                return (definition.Assembly == typeof(Veltanex).Assembly || collections.Contains(definition)) && type.GetGenericArguments().All(Allowed);
+            }
+            return type.Assembly == typeof(Veltanex).Assembly || type.IsPrimitive || values.Contains(type);
         }
     }
 }

@@ -54,6 +54,7 @@ namespace veltanex {
         CardState latestState;
 
         volatile bool updateRunning = false;
+        readonly object updateLock = new object();
 
         public VeltanexServicePoller() {
 
@@ -90,6 +91,11 @@ namespace veltanex {
             }
             run = true;
             isinitial = true;
+            // A poller stopped before gets a new thread: a finished one cannot start again.
+            if ((pollingThread.ThreadState & ThreadState.Unstarted) == 0) {
+                pollingThread = new Thread(() => pollerLoop());
+                pollingThread.IsBackground = true;
+            }
             pollingThread.Start();
         }
 
@@ -102,8 +108,8 @@ namespace veltanex {
                 Logging.Debug("Poller not running");
                 return;
             }
-            // This only clears the flag. The loop ends after its current poll and sleep, and the
-            // same thread object cannot be started again, so a second Start after Stop throws.
+            // This only clears the flag. The loop ends after its current poll and sleep; a Start
+            // meanwhile gives the poller a new thread, and the old loop ends all the same.
             run = false;
         }
 
@@ -114,7 +120,7 @@ namespace veltanex {
             // The interval is read once, so changes to the config after Start have no effect on a
             // running loop. The value is passed to Thread.Sleep in milliseconds.
             int pollingInterval = (int)config.PollingInterval;
-            while (run) {
+            while (run && pollingThread == Thread.CurrentThread) {
 
                 Logging.Debug("Polling");
                 pollerUpdate();
@@ -135,10 +141,12 @@ namespace veltanex {
                 return;
             }
 
-            // Waits for any other caller to finish before taking the flag. The check and the set
-            // are two separate steps, so two threads that both see false can still enter together.
-            while (updateRunning) { System.Threading.Thread.Sleep(100); }
-            updateRunning = true;
+            // Waits for any other caller to finish before taking the flag. The lock makes the check
+            // and the set one step, so only one of two threads that both see false enters.
+            lock (updateLock) {
+                while (updateRunning) { System.Threading.Thread.Sleep(100); }
+                updateRunning = true;
+            }
 
             // The flag is released in any case: a caller aborted while it polls (a connection
             // start that a stop cancels) or a failing StateUpdated handler would otherwise leave it
@@ -341,10 +349,10 @@ namespace veltanex {
 
                 string response = veltanex.Veltanex.WisprLogin(login, passwd);
 
-                // This does not return on failure. It still polls and waits below, so WisprFailed
-                // can be raised a second time.
+                // A failed request ends here, so WisprFailed is raised only once.
                 if (response != "sending") {
                     this.RaiseWisprFailed("WisprError");
+                    return;
                 }
 
                 pollerUpdate(); 
