@@ -44,6 +44,17 @@ namespace veltanex.tests {
             Assert.NotEqual("No adapter", Veltanex.GetAdapterProperties());
             Assert.Contains("VeltanexIP = 127.0.0.2", Veltanex.RunningConfig());
             Assert.Equal("Unknown command!", f.Ask("no_such_command"));
+
+            // a request that a browser sends for another page, even without its referrer
+            foreach (var header in new[] { "Sec-Fetch-Site: cross-site", "Origin: http://example.invalid" }) {
+                var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("http://127.0.0.1:33333/?cmd=ping");
+                request.Proxy = null;
+                request.Headers.Add(header);
+                using (var response = request.GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream())) {
+                    Assert.Equal("go away", reader.ReadToEnd());
+                }
+            }
         }
 
         [Fact]
@@ -62,6 +73,11 @@ namespace veltanex.tests {
             // auth without a session logs in again with the cached name and the hidden password
             Assert.True(Veltanex.AuthStatus());
             Assert.Equal("user1", State().SystemState.User);
+
+            // two logins at once: both succeed and one session stays
+            var logins = Enumerable.Range(0, 2).Select(i => System.Threading.Tasks.Task.Run(() => Veltanex.Login("user1", "secret"))).ToArray();
+            Assert.All(logins, login => Assert.StartsWith("Logged in as user1", login.Result));
+            Assert.Contains("Product: veltanex", f.Ask("state_system"));
         }
 
         [Fact]
@@ -204,8 +220,8 @@ namespace veltanex.tests {
             CardState state = null;
             Assert.True(Harness.WaitUntil(() => (state = Veltanex.GetCurrentCardState()).Jobs.Any(j => j.State == Veltanex.JobState.Success)));
             string job = state.Jobs.First().ID;
-            Veltanex.AckJob(job);
-            if (state.Infos.Any()) Veltanex.AckNotification(state.Infos.First().ID);
+            Assert.True(Veltanex.AckJob(job));
+            if (state.Infos.Any()) Assert.True(Veltanex.AckNotification(state.Infos.First().ID));
             state = Veltanex.GetCurrentCardState("full_state_object&isinitial=true");
             Assert.DoesNotContain(state.Jobs, j => j.ID == job);
             Assert.Empty(state.Infos);

@@ -108,7 +108,7 @@ namespace veltanex_service
                     {
                         Logging.Info("Attempting machine authentication...");
                         string MACHResponse = sendMachineAuthResponse(challenge, response.Cookies[0].Value);
-                        if (MACHResponse.Equals("OK"))
+                        if ("OK".Equals(MACHResponse))
                         {
                             MachineAuthStatus = MachineAuthStates.OK;
                         } else
@@ -746,8 +746,9 @@ namespace veltanex_service
         public Boolean acknowledgeNotification(string ID)
         {   try
             {
-                queryState(string.Format("?action.infoack.msg=true&args.msg.0={0}", Veltanex.EscapeString(ID))).SelectSingleNode("/STATE/INFO/MSG[@ID=" + ID + "]");
-                return false;
+                // Acknowledged when the card answers and no longer lists the message.
+                XmlDocument state = queryState(string.Format("?action.infoack.msg=true&args.msg.0={0}", Veltanex.EscapeString(ID)));
+                return state != null && state.SelectSingleNode("/STATE/INFO/MSG[@ID='" + ID + "']") == null;
             }
             catch (XPathException)
             {
@@ -759,8 +760,8 @@ namespace veltanex_service
         {
             try
             {
-                queryState(string.Format("?action.joback.job=true&args.job.0={0}", Veltanex.EscapeString(ID))).SelectSingleNode("/STATE/INFO/JOB[@ID=" + ID + "]");
-                return false;
+                XmlDocument state = queryState(string.Format("?action.joback.job=true&args.job.0={0}", Veltanex.EscapeString(ID)));
+                return state != null && state.SelectSingleNode("/STATE/INFO/JOB[@ID='" + ID + "']") == null;
             }
             catch (XPathException)
             {
@@ -925,10 +926,12 @@ namespace veltanex_service
             
             
             Stream responseStream = response.GetResponseStream();
-            String tmpString = null;
+            // The decoder keeps a character that a read splits until its last byte has come.
+            Decoder decoder = Encoding.UTF8.GetDecoder();
             
             int count = 0;
             byte[] buf = new byte[8192];
+            char[] tmpString = new char[Encoding.UTF8.GetMaxCharCount(buf.Length)];
             
             Logging.Debug("Reading data");
             do
@@ -936,8 +939,7 @@ namespace veltanex_service
                 count = responseStream.Read(buf, 0, buf.Length);
                 if (count != 0)
                 {
-                    tmpString = Encoding.UTF8.GetString(buf, 0, count);
-                    responseData.Append(tmpString);
+                    responseData.Append(tmpString, 0, decoder.GetChars(buf, 0, count, tmpString, 0));
                 }
             } while (count > 0);
             

@@ -412,10 +412,13 @@ namespace veltanex_service
                 {
                     Logging.Error(String.Format("More than one User ({0}) is currently logged in. Stopping all Connections.", pids.Count()));
                     StopAllRunning = true;
-                    foreach (var pair in Connections)
+                    lock (Connections)
                     {
-                        var cc = pair.Value;
-                        cc.StopAll();
+                        foreach (var pair in Connections)
+                        {
+                            var cc = pair.Value;
+                            cc.StopAll();
+                        }
                     }
                     StopAllRunning = false;
                 }
@@ -442,6 +445,7 @@ namespace veltanex_service
                 // If LogonUI is missing or not a number, TryParse leaves logonui at 0 and nothing
                 // is started. A value stored as a non-string type makes the cast throw.
                 int.TryParse((string) key.GetValue("LogonUI"), out logonui);
+                key.Close();
             }
             else
             {
@@ -451,6 +455,7 @@ namespace veltanex_service
                     return;
                 }
                 int.TryParse((string) key.GetValue("LogonUI"), out logonui);
+                key.Close();
             }
 
             if (logonui == 0)
@@ -537,13 +542,14 @@ namespace veltanex_service
                         _workerThreads.Remove(thread);
                     }
 
-                    // When the number of live workers reaches ServiceMaxRequests, the loop returns
-                    // and no more requests are accepted until the service restarts. Dead threads
-                    // are pruned first, so only running requests count.
+                    // When the number of live workers reaches ServiceMaxRequests, no more requests
+                    // are accepted until one of them ends. Dead threads are pruned first, so only
+                    // running requests count.
                     if (_workerThreads.Count() >= Config.ServiceMaxRequests)
                     {
                         Logging.Info(String.Format("Reached maximum '{0}' of current requests: {1}", Config.ServiceMaxRequests, _workerThreads.Count()));
-                        return;
+                        Thread.Sleep(100);
+                        continue;
                     }
                 }
 
@@ -808,12 +814,13 @@ namespace veltanex_service
                     // poll state from cards if there are is a connection active
                     if (Connections.Count > 0) // are there connections?
                     {
-                        // While the device is unreachable, this sleep takes the place of the one
-                        // at the bottom of the loop, because continue skips it.
+                        // While the device is unreachable, this wait takes the place of the sleep
+                        // at the bottom of the loop, because continue skips it. It gives up the
+                        // lock while it waits.
                         if (!Reachable)
                         {
                             Logging.Debug("No veltanex connected.");
-                            Thread.Sleep(sleep);
+                            Monitor.Wait(Connections, sleep);
                             continue;
                         }
                         // A snapshot is iterated because entries are removed inside the loop.
@@ -914,7 +921,10 @@ namespace veltanex_service
             Logging.Info(String.Format("Starting new veltanex session for '{0}' ({1})", winuser, sessionid));
             lock (Connections)
             {
-                Connections.Add(sessionid, connection);
+                // A connect for the same session that ran alongside this one is replaced, as above.
+                CardConnection concurrent;
+                if (Connections.TryGetValue(sessionid, out concurrent)) concurrent.disconnect();
+                Connections[sessionid] = connection;
             }
 
 

@@ -29,8 +29,10 @@ namespace veltanex_service {
 			Dictionary<String, String> args;
 
 			try {
-				if (context.Request.UrlReferrer != null) {
-					Logging.Debug(String.Format("UrlRefferer is set '{0}'. rejecting request", context.Request.UrlReferrer), 0);
+				// A browser marks a request of another page by its referrer, its origin or its fetch
+				// site, even when the page suppresses the referrer; the clients send none of them.
+				if (context.Request.UrlReferrer != null || context.Request.Headers["Origin"] != null || (context.Request.Headers["Sec-Fetch-Site"] ?? "none") != "none") {
+					Logging.Debug(String.Format("Request of another page (referrer '{0}', origin '{1}', fetch site '{2}'). rejecting request", context.Request.UrlReferrer, context.Request.Headers["Origin"], context.Request.Headers["Sec-Fetch-Site"]), 0);
 					sendResponse("go away");
 					context.Response.Close();
 					return;
@@ -97,6 +99,7 @@ namespace veltanex_service {
 									genuKey.DeleteValue("CachedLoginname");
 								}
 							}
+							if (genuKey != null) genuKey.Close();
 						}
 					}
 					if (returnXML && service.Connection(iscp) != null) {
