@@ -145,9 +145,10 @@ namespace veltanex.tests {
         [Fact]
         public void ProfileCreateWithArgumentsAndPromptsAndDelete() {
             Cli("-t -l user1 -p secret -c login");
-            Run r = Cli("-t -c \"profile create lan profile_name=Lab profile_isauto=0 permanent=true addresses.lan.addr=192.0.2.7 addresses.lan.addr.prefixlen=24 interfaces.1.mtu=1500 interfaces.1.dhcp=0 general.defaultgw=192.0.2.1 dnssrv.parent.1=192.0.2.53\"");
+            Run r = Cli("-t -c \"profile create lan profile_name=Lab=1 profile_isauto=0 permanent=true addresses.lan.addr=192.0.2.7 addresses.lan.addr.prefixlen=24 interfaces.1.mtu=1500 interfaces.1.dhcp=0 general.defaultgw=192.0.2.1 dnssrv.parent.1=192.0.2.53\"");
             Assert.Contains("Successful i", r.Out);
             string id = r.Out.Substring(r.Out.IndexOf("Successful ") + 11).Trim();
+            Assert.True(Harness.WaitUntil(() => Cli("-t -c \"state networks\"").Out.Contains(": Lab=1")));
             Assert.Contains("Successful", Cli("-t -c \"profile delete " + id + "\"").Out);
 
             // missing fields are asked for, one line each
@@ -195,6 +196,7 @@ namespace veltanex.tests {
             Assert.Contains("Unknown command!", r.Out);
             Assert.Contains("Error: Usage:", r.Err);
             Assert.Equal(0, Cli("-t", "exit\nstatus\n").ExitCode);
+            Assert.Contains("Usage: veltanex-cli [-d|--debug ]", Cli("-h").Out);
         }
 
         [Fact]

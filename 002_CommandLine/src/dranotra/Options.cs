@@ -38,7 +38,7 @@ namespace dranotra
 Usage: veltanex-cli [-d|--debug ] [-t|--test] [-p|--password pass]
                     [-l|--loginname login] [-c|--cmd command]");
 
-			if (rootCmd == null) return help.ToString();
+			if (rootCmd == null) return sb.ToString();
 
 			sb.AppendLine("\nKnown Commands:");
 			// The command tree appends its own help, starting with an empty prefix at the root.

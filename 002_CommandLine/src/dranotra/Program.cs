@@ -557,11 +557,11 @@ namespace dranotra
 				var args = new Dictionary<string, string>();
 				foreach (var arg in argArray)
 				{
-					// Only "key=value" arguments are used; anything else is ignored. Split takes
-					// the text after the first '=' only, so "a=b=c" stores "b".
+					// Only "key=value" arguments are used; anything else is ignored. The value is
+					// all the text after the first '=', so "a=b=c" stores "b=c".
 					if (arg.Contains('='))
 					{
-						string[] tmp = arg.Split('=');
+						string[] tmp = arg.Split(new char[] { '=' }, 2);
 						args[tmp[0]] = tmp[1];
 					}
 				}
