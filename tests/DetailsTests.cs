@@ -67,6 +67,13 @@ namespace veltanex.tests {
             Assert.Equal(1, Gui.Get(() => Gui.Field<int>(d, "_searchCount")));
             Gui.Do(() => Gui.Call(d, "searchbackward_Click", d, EventArgs.Empty));
             Assert.Equal(0, Gui.Get(() => Gui.Field<int>(d, "_searchCount")));
+            // an invalid pattern is reported, and a node can still be chosen
+            Gui.Do(() => {
+                Gui.Field<TextBox>(d, "searchField").Text = "(";
+                Gui.Call(d, "searchPicture_Click", d, EventArgs.Empty);
+                Gui.Field<TreeView>(d, "treeView").SelectedNode = Node(d, "GUI-Protocol");
+            });
+            Assert.Equal("Error while searching", Gui.Get(() => Gui.Field<ToolStripStatusLabel>(d, "searchResultLbl").Text));
 
             string file = Path.Combine(Gui.Home, "report.txt");
             Gui.Do(() => {
@@ -81,10 +88,55 @@ namespace veltanex.tests {
         }
 
         [Fact]
+        public void DetailsCollectOffTheUiThreadAndReportFailures() {
+            Main m = main.Start();
+            main.LogIn();
+            // an ipconfig that runs until the test lets it end
+            string bin = Path.Combine(Gui.Home, "slow-bin"), started = Path.Combine(bin, "started"), go = Path.Combine(bin, "go");
+            Directory.CreateDirectory(bin);
+            File.WriteAllText(Path.Combine(bin, "ipconfig"), "#!/bin/sh\ntouch " + started + "\nwhile [ ! -e " + go + " ]; do sleep 0.1; done\necho slow ipconfig\n");
+            Mono.Unix.Native.Syscall.chmod(Path.Combine(bin, "ipconfig"), Mono.Unix.Native.FilePermissions.ACCESSPERMS);
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            try {
+                Details d = null;
+                // collected from the window's start, then again with Update
+                foreach (Action collect in new Action[] {
+                    () => Gui.Post(() => Gui.Call(m, "Main_KeyDown", m, new KeyEventArgs(Keys.Control | Keys.D))),
+                    () => Gui.Do(() => Gui.Field<Button>(d, "updateBtn").PerformClick()) }) {
+                    collect();
+                    // while it collects, the window answers and its tree stays empty
+                    Assert.True(Harness.WaitUntil(() => File.Exists(started)));
+                    var answered = new System.Threading.ManualResetEvent(false);
+                    Gui.Post(() => answered.Set());
+                    Assert.True(answered.WaitOne(10000));
+                    d = Gui.Open<Details>();
+                    Assert.Equal(0, Gui.Get(() => Gui.Field<TreeView>(d, "treeView").Nodes.Count));
+                    Assert.StartsWith("Collecting information", Gui.Get(() => Gui.Field<ToolStripStatusLabel>(d, "currentPathLbl").Text));
+                    File.WriteAllText(go, "");
+                    Assert.True(Gui.WaitFor(() => Gui.Field<Button>(d, "updateBtn").Enabled));
+                    Assert.Equal("slow ipconfig", Gui.Get(() => Node(d, "System", "IP-Config").Name.Trim()));
+                    File.Delete(go);
+                    File.Delete(started);
+                }
+                // a step that fails is reported, and no part of the tree is shown
+                Environment.SetEnvironmentVariable("PATH", "/usr/bin:/bin");
+                Gui.Do(() => Gui.Field<Button>(d, "updateBtn").PerformClick());
+                Assert.True(Gui.WaitFor(() => Gui.Field<ToolStripStatusLabel>(d, "currentPathLbl").Text == "The information could not be collected."));
+                Assert.False(Gui.Get(() => Gui.Field<TreeView>(d, "treeView").Visible));
+                Gui.Do(() => d.Close());
+            } finally {
+                Environment.SetEnvironmentVariable("PATH", path);
+                File.WriteAllText(go, "");
+            }
+        }
+
+        [Fact]
         public void VpnScriptsRunOnConnectAndDisconnect() {
             string log = Path.Combine(Gui.Home, "vpn-scripts.log");
             VeltanexConfig config = VeltanexConfig.GetConfig();
-            config.GuiOnVpnStart.Value = "echo up >> " + log;
+            // the start script writes more than a pipe holds
+            config.GuiOnVpnStart.Value = "head -c 200000 /dev/zero; echo up >> " + log;
             config.GuiOnVpnStop.Value = "echo down >> " + log;
             try {
                 Main m = main.Start();

@@ -398,6 +398,8 @@ namespace veltanex.tests {
                 Gui.Do(() => Gui.SetField(main, "vpnStartTime", (DateTime?)DateTime.Now.AddMinutes(-2)));
                 Gui.Answer("VPN timeout", DialogResult.Yes);
                 Assert.True(Gui.WaitFor(() => Gui.Field(main, "internetState").ToString() == "DISCONNECTED"));
+                // without the VPN there is no start time: a new connection is timed anew
+                Assert.True(Gui.WaitFor(() => Gui.Field(main, "vpnStartTime") == null));
             } finally {
                 VeltanexConfig.GetConfig().GuiVpnTimeout.Value = 0;
             }

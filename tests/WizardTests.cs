@@ -179,13 +179,9 @@ namespace veltanex.tests {
             Assert.False(Gui.Get(() => w.continueBtn.Enabled));
             Gui.Post(() => All<Button>(w)[1].PerformClick());
             Gui.Answer("Pairing", DialogResult.OK);
-            // paired, the row shows it; chosen again, the wizard may go on
+            // paired, the row shows it and the wizard may go on
             Assert.True(Gui.WaitFor(() => All<ListView>(w)[0].Items["b2"].ImageIndex == 1));
-            Gui.Do(() => {
-                All<ListView>(w)[0].Items["b2"].Selected = false;
-                All<ListView>(w)[0].Items["b2"].Selected = true;
-            });
-            Assert.True(Gui.WaitFor(() => w.continueBtn.Enabled));
+            Assert.True(Gui.Get(() => w.continueBtn.Enabled));
             Continue(w);
             WaitStep(w, "Modem settings");
             Type(w, "user", "pw", "*99#", "web", "ATD", "1500");
@@ -219,6 +215,16 @@ namespace veltanex.tests {
             WaitStep(w, "Connection type");
             Gui.Do(() => Gui.Call(w, "abortBtn_Click", w, EventArgs.Empty));
             Assert.True(Gui.WaitFor(() => !w.Visible));
+
+            // the last page shows without a card state (here: logged out meanwhile)
+            w = OpenWizard(m, "createConnBtn");
+            Continue(w);
+            WaitStep(w, "LAN settings");
+            Veltanex.Logout();
+            Gui.Do(() => Gui.Call(w, "showPage", Gui.Call(Gui.Field(w, "currentPage"), "GetNextPage")));
+            Assert.True(Gui.WaitFor(() => Gui.Field<Label>(w, "stepLbl").Text.EndsWith("Name and options")));
+            Gui.Do(() => Gui.Call(w, "abortBtn_Click", w, EventArgs.Empty));
+            main.LogIn();
 
             Gui.Do(() => Gui.Field<ToolStripMenuItem>(m, "profilesToolStripMenuItem").PerformClick());
             int row = Gui.Get(() => Gui.Field<DataGridView>(m, "profileView").Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[1].Value == "Office LAN").Index);

@@ -200,6 +200,8 @@ namespace daltavel
                         var selectedIndex = btList.Items.IndexOfKey((string)id);
                         if (selectedIndex == -1) return;
                         btList.Items[selectedIndex].ImageIndex = 1;
+                        // The selection need not change, so Continue follows the new icon here too.
+                        wizardForm.continueBtn.Enabled = btList.SelectedItems.Count > 0 && btList.SelectedItems[0].ImageIndex == 1;
                     });
                     return true;
                 }

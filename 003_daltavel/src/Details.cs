@@ -68,10 +68,10 @@ namespace daltavel {
 
         private void backgroundWorker_DoWork(object sender, DoWorkEventArgs e) {
             try {
-                SetData();
+                TreeNode collected = SetData();
                 // MaxEntriesShow (100) doubles as the success code for ProgressChanged, and 0 is
                 // the failure code; the value carries no percentage.
-                backgroundWorker.ReportProgress(MaxEntriesShow);
+                backgroundWorker.ReportProgress(MaxEntriesShow, collected);
             } catch (Exception ex) {
                 backgroundWorker.ReportProgress(0);
                 Logging.Error("Error while collecting details", ex);
@@ -93,6 +93,12 @@ namespace daltavel {
                 return;
             }
 
+            // The collected nodes move into the tree here, on the UI thread.
+            TreeNode collected = (TreeNode)e.UserState;
+            foreach (TreeNode node in collected.Nodes.Cast<TreeNode>().ToList()) {
+                node.Remove();
+                treeView.Nodes.Add(node);
+            }
             currentPathLbl.Text = "";
             toolStripProgressBar.Visible = false;
             treeView.Visible = true;
@@ -100,20 +106,19 @@ namespace daltavel {
         }
 
         /// <summary>
-        /// Called on the worker thread. Once the form's handle exists, all collection is queued
-        /// onto the UI thread with a non-blocking BeginInvoke, so this returns as soon as the
-        /// delegate is queued. The nodes, and any exception thrown while building them, appear
-        /// later on the UI thread, outside DoWork's catch.
+        /// Called on the worker thread, where all collection runs. The nodes are built below a
+        /// root of their own, apart from the form's tree, and this returns once all exist; an
+        /// exception thrown while building them reaches DoWork's catch.
         /// </summary>
-        private void SetData() {
-            InvokeIfRequired(this,
-                             new MethodInvoker(() => {
+        private TreeNode SetData() {
+            var collected = new TreeNode();
+            new MethodInvoker(() => {
                                  // TreeNodeCollection.Add(key, text) takes the key first, so the
                                  // collected content goes into Name and the short label into Text.
                                  // ResetMatch shows Name in the text pane, PrintRecursive writes
                                  // "Text => Name", and the search looks at both, so keep this
                                  // argument order everywhere.
-                                 var system = treeView.Nodes.Add("System");
+                                 var system = collected.Nodes.Add("System");
                                  system.Nodes.Add(Environment.MachineName, "Hostname");
                                  system.Nodes.Add(Environment.UserName, "User");
                                  // The bitness here and in GUI-Version is that of this process,
@@ -135,7 +140,7 @@ namespace daltavel {
 
                                  var eventLog = Veltanex.GetServiceEventLogAsList(
                                      MaxEntriesCheck, MaxEntriesShow);
-                                 var eventLogNode = treeView.Nodes.Add("EventLog (" + eventLog.Count + ")");
+                                 var eventLogNode = collected.Nodes.Add("EventLog (" + eventLog.Count + ")");
                                  foreach (EventLogEntry logEntry in eventLog) {
                                      string text = "[Index] " + logEntry.Index +
                                                           "\n" + "[EventID] " + logEntry.InstanceId +
@@ -160,7 +165,7 @@ namespace daltavel {
                                      // Encoding.Default reads it in the system ANSI code page.
                                      f = Path.GetTempPath() + Guid.NewGuid() + ".txt";
                                      File.Copy(myFile, f);
-                                     treeView.Nodes.Add(File.ReadAllText(f, Encoding.Default), "GUI-Log");
+                                     collected.Nodes.Add(File.ReadAllText(f, Encoding.Default), "GUI-Log");
                                      File.Delete(f);
                                  }
 
@@ -169,7 +174,7 @@ namespace daltavel {
                                  if (File.Exists(myFile)) {
                                      logonLogFilePath = Path.GetTempPath() + Guid.NewGuid() + ".txt";
                                      File.Copy(myFile, logonLogFilePath);
-                                     treeView.Nodes.Add(File.ReadAllText(logonLogFilePath, Encoding.Default), "LogonUI-Log");
+                                     collected.Nodes.Add(File.ReadAllText(logonLogFilePath, Encoding.Default), "LogonUI-Log");
                                      File.Delete(logonLogFilePath);
                                  }
 
@@ -178,9 +183,9 @@ namespace daltavel {
                                      protocolContent.AppendLine(
                                          entry.Date + " => " + entry.SeverityEnum + ": " + entry.Message);
                                  }
-                                 treeView.Nodes.Add(protocolContent.ToString(), "GUI-Protocol");
+                                 collected.Nodes.Add(protocolContent.ToString(), "GUI-Protocol");
 
-                                 var veltanex = treeView.Nodes.Add("veltanex Infos");
+                                 var veltanex = collected.Nodes.Add("veltanex Infos");
 
                                  var connections = veltanex.Nodes.Add("Connections");
                                  var cState = Veltanex.GetCurrentCardState("full_state_object");
@@ -213,9 +218,8 @@ namespace daltavel {
                                  var networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
                                  foreach (NetworkInterface networkInterface in networkInterfaces) {
                                      // The whole description must match the hardware name,
-                                     // ignoring case. The name is used as a pattern, so regex
-                                     // characters in it keep their regex meaning.
-                                     var regEx = new Regex("^" + interfaceName + "$", RegexOptions.IgnoreCase);
+                                     // ignoring case. The name is escaped, so it matches as text.
+                                     var regEx = new Regex("^" + Regex.Escape(interfaceName) + "$", RegexOptions.IgnoreCase);
                                      Match m = regEx.Match(networkInterface.Description);
                                      if (!m.Success) {
                                          continue;
@@ -259,16 +263,17 @@ namespace daltavel {
                                  }
                                  var sb = new StringBuilder();
                                  VeltanexConfig.GetConfig().GetInstanceDump(sb, false);
-                                 TreeNode configNode = treeView.Nodes.Add("Configuration");
+                                 TreeNode configNode = collected.Nodes.Add("Configuration");
                                  configNode.Nodes.Add(sb.ToString(), "Client Config");
                                  configNode.Nodes.Add(Veltanex.RunningConfig(), "Service Config");
 
                                  // Runs after all nodes exist, so each node's final child count
                                  // decides its icon.
-                                 foreach (TreeNode node in treeView.Nodes) {
+                                 foreach (TreeNode node in collected.Nodes) {
                                      setIcons(node);
                                  }
-                             }), false);
+                             }).Invoke();
+            return collected;
         }
 
         private string ProcessDump() {
@@ -413,13 +418,16 @@ namespace daltavel {
                 _matchedContent = new Dictionary<int, TreeNode>();
 
                 Logging.Debug("Searching for " + searchField.Text);
+                searchResultLbl.Text = "";
                 foreach (TreeNode node in treeView.Nodes) {
                     DoSearch(node);
                 }
-                searchResultLbl.Text = String.Format("{0}: {1} {2} ({3})",
-                                                     i18n.T("Search"),
-                                                     _hits,
-                                                     i18n.T("Results"), _searchedString);
+                // An error that DoSearch shows stays.
+                if (searchResultLbl.Text != i18n.T("ErrorSearching"))
+                    searchResultLbl.Text = String.Format("{0}: {1} {2} ({3})",
+                                                         i18n.T("Search"),
+                                                         _hits,
+                                                         i18n.T("Results"), _searchedString);
                 // The position starts at the first hit, so backward is always greyed; forward
                 // lights up only with at least two hits.
                 if (_hits > 1) {
@@ -441,13 +449,15 @@ namespace daltavel {
             _matchedContent = new Dictionary<int, TreeNode>();
 
             Logging.Debug("Searching for " + searchField.Text);
+            searchResultLbl.Text = "";
             foreach (TreeNode node in treeView.Nodes) {
                 DoSearch(node);
             }
-            searchResultLbl.Text = String.Format("{0}: {1} {2} ({3})",
-                                                 i18n.T("Search"),
-                                                 _hits,
-                                                 i18n.T("Results"), _searchedString);
+            if (searchResultLbl.Text != i18n.T("ErrorSearching"))
+                searchResultLbl.Text = String.Format("{0}: {1} {2} ({3})",
+                                                     i18n.T("Search"),
+                                                     _hits,
+                                                     i18n.T("Results"), _searchedString);
 
             if (_hits > 1) {
                 searchbackward.Image = Properties.Resources.skip_backward_grey_16;
@@ -461,11 +471,12 @@ namespace daltavel {
 
         private void DoSearch(TreeNode node) {
             _searchedString = searchField.Text;
-            // With an empty pattern, only the direct children of this node lose their highlight,
-            // the selected node's text is reloaded without highlighting, and recursion stops here.
+            // With an empty pattern, this node and all below it lose their highlight, and the
+            // selected node's text is reloaded without highlighting.
             if (_searchedString.Equals("")) {
+                node.BackColor = Color.White;
                 foreach (TreeNode childNode in node.Nodes) {
-                    childNode.BackColor = Color.White;
+                    DoSearch(childNode);
                 }
                 ResetMatch(treeView.SelectedNode);
                 searchResultLbl.Text = "";
@@ -585,8 +596,16 @@ namespace daltavel {
                 richTextBox.Select(0, 0);
                 return;
             }
-            var regEx = new Regex(_searchedString, RegexOptions.IgnoreCase);
+            Regex regEx;
+            try {
+                regEx = new Regex(_searchedString, RegexOptions.IgnoreCase);
+            } catch (ArgumentException) {
+                // The search has shown that the pattern is invalid; there is nothing to mark.
+                return;
+            }
             MatchCollection matches = regEx.Matches(richTextBox.Text);
+            // The pane holds the hits numbered from the node's first key on.
+            int first = _matchedContent.FirstOrDefault(a => a.Value == treeView.SelectedNode).Key;
             int count = 0;
             foreach (Match m in matches) {
                 int start = m.Index;
@@ -595,11 +614,10 @@ namespace daltavel {
                 richTextBox.Select(start, end);
                 richTextBox.SelectionBackColor = Color.LightBlue;
                 Logging.Debug("searchCount: " + _searchCount + " matchesCount: " + matches.Count + " count: " + count);
-                // Scrolls to one hit per pane: the hit whose position in this text equals
-                // _searchCount modulo the number of hits in the pane. Example: _searchCount 4 with
-                // 3 hits scrolls to the second one (4 % 3 = 1). With no hits the loop body never
-                // runs, so the modulo never divides by zero.
-                if ((_searchCount%matches.Count) == count) {
+                // Scrolls to the current hit: the one whose position in this text is _searchCount
+                // less the node's first key. Example: _searchCount 4 in a node whose hits start at
+                // 3 scrolls to the second one.
+                if (_searchCount - first == count) {
                     Logging.Debug("ScrollToCaret: " + count);
                     richTextBox.ScrollToCaret();
                 }
@@ -771,6 +789,7 @@ namespace daltavel {
             // builder and their lines can interleave; the final null Data of each stream appends
             // an empty line.
             proc.WaitForExit();
+            proc.Close();
             return output.ToString();
         }
 

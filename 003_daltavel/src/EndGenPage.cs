@@ -80,9 +80,10 @@ namespace daltavel
             panAuto.Controls.Add(radAutoN);
 
             var cardState = Veltanex.GetCurrentCardState();
-            // The auto-connect prompt is hidden when the device's API version does not support it.
-            // The panel is still added and associated, so "No" ("0") is still recorded.
-            if (!cardState.APIVersion.SupportsAutoConnect())
+            // The auto-connect prompt is hidden when the device's API version does not support it,
+            // or no card state is to be had. The panel is still added and associated, so "No"
+            // ("0") is still recorded.
+            if (cardState == null || !cardState.APIVersion.SupportsAutoConnect())
             {
                 lblAutoPrompt.Visible = false;
                 radAutoY.Visible = false;

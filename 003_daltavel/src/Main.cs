@@ -505,6 +505,9 @@ namespace daltavel {
                         vpnStartTime = DateTime.Now;
                         vpnTimeoutDialogOpen = false;
                     }
+                } else {
+                    // The next connection is timed from its own start.
+                    vpnStartTime = null;
                 }
                 // reset change flags
                 stateChanged    = false;
@@ -2666,6 +2669,11 @@ namespace daltavel {
                     RedirectStandardOutput = true
                 });
 
+                // Both pipes are read while the script runs, so a script with much output does not
+                // wait on a full pipe while this thread waits for its end.
+                var outputRead = process.StandardOutput.ReadToEndAsync();
+                var errorRead  = process.StandardError.ReadToEndAsync();
+
                 int timeout = (int) config.ScriptTimeout;
                 if (timeout != 0) {
                     Logging.Debug("Using ScriptTimeout: " + timeout);
@@ -2675,8 +2683,8 @@ namespace daltavel {
                     process.WaitForExit();
                 }
 
-                output   = process.StandardOutput.ReadToEnd();
-                error    = process.StandardError.ReadToEnd();
+                output   = outputRead.Result;
+                error    = errorRead.Result;
                 exitCode = process.ExitCode;
 
                 if (exitCode == 0) {
@@ -2695,6 +2703,7 @@ namespace daltavel {
                 process.Close();
             } catch (ThreadAbortException) {
                 Logging.Debug("ThreadAbortException");
+                if (process != null) process.Close();
             } catch (Exception ex) {
                 Logging.Error("Error Running Command", ex);
                 Logging.Error(ScriptReport(type, command, exitCode, output, error));

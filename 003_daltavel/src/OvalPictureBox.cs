@@ -106,6 +106,7 @@ namespace daltavel
             path.AddArc(bounds.X + bounds.Width - CornerRadius, bounds.Y + bounds.Height - CornerRadius, CornerRadius, CornerRadius, 0, 90);
             path.AddArc(bounds.X, bounds.Y + bounds.Height - CornerRadius, CornerRadius, CornerRadius, 90, 90);
             this.Region = new Region(path);
+            path.Dispose();
         }
 
         protected override void OnMouseHover(EventArgs e)

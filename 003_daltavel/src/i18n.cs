@@ -29,7 +29,7 @@ namespace daltavel
 			foreach(Match m in dm)
 				deBabel[m.Groups["name"].Value] = WebUtility.HtmlDecode(m.Groups["val"].Value);
 			foreach(Match m in em)
-				enBabel[m.Groups["name"].Value] = m.Groups["val"].Value;
+				enBabel[m.Groups["name"].Value] = WebUtility.HtmlDecode(m.Groups["val"].Value);
 			culture = Veltanex.Culture();
 		}
 
