@@ -92,6 +92,7 @@ namespace veltanex {
                     foreach (string namekey in usbdev.GetSubKeyNames()) {
                         var name = usbdev.OpenSubKey(namekey);
                         var friendlyName = (string)name.GetValue("FriendlyName");
+                        name.Close();
                         Logging.Debug("FriendlyName: '" + friendlyName + "'");
                         if (!string.IsNullOrEmpty(friendlyName)) {
                             Logging.Debug("Adding FriendlyName: " + friendlyName);
@@ -109,8 +110,10 @@ namespace veltanex {
                             VeltanexRegexList.Add(new Regex("^Windows Mobile-based Internet Sharing Device(.*)$", RegexOptions.IgnoreCase), version);
                         }
                     }
+                    usbdev.Close();
                 }
             }
+            usb.Close();
 
             NetworkInterface[] interfaces = FindAdapters(VeltanexRegexList.Keys.ToList());
             // FindAdapters returns null when the system reports no interfaces, and an empty array
@@ -239,20 +242,25 @@ namespace veltanex {
                     {
                         var name = usbdev.OpenSubKey(namekey);
                         var friendlyName = (string)name.GetValue("FriendlyName");
+                        name.Close();
                         Logging.Debug("FriendlyName: '" + friendlyName + "'");
                         // An empty friendly name falls back to the three default names that
                         // FindActiveVeltanex uses.
                         Regex adapterName = string.IsNullOrEmpty(friendlyName) ? new Regex("^(Remote NDIS Compatible Device|Remote NDIS based Internet Sharing Device|Windows Mobile-based Internet Sharing Device)", RegexOptions.IgnoreCase) : new Regex("^" + Regex.Escape(friendlyName), RegexOptions.IgnoreCase);
                         if (adapterName.Match(networkInterface.Description).Success)
                         {
+                            usbdev.Close();
+                            usb.Close();
                             return version;
                         }
                     }
+                    usbdev.Close();
 
                 }
 
 
             }
+            usb.Close();
 
             return version > 0 ? VeltanexVersion.NONE : version;
         }

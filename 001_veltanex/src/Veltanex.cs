@@ -450,6 +450,7 @@ namespace veltanex {
                                       "\n-----------------------------------------------\n");
                     }
                 }
+                el.Close();
             }
             catch (Exception e)
             {
@@ -532,8 +533,12 @@ namespace veltanex {
             
             HttpWebResponse response = Veltanex.SendHTTPRequest(url, (int)((int)cfg.VeltanexTimeout * timeoutFactor) + 2000);
             if (response == null) return "Service Not Responding";
-            string result = ReadData(response);
-            response.Close();
+            string result;
+            try {
+                result = ReadData(response);
+            } finally {
+                response.Close();
+            }
             
             return result;
         }
