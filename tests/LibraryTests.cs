@@ -153,23 +153,6 @@ namespace veltanex.tests {
         }
 
         [Fact]
-        public void PollerStartsAgainAfterStop() {
-            var poller = new VeltanexServicePoller();
-            int updates = 0;
-            poller.StateUpdated += (service, card) => Interlocked.Increment(ref updates);
-            poller.Start();
-            Assert.True(Harness.WaitUntil(() => updates > 0));
-            poller.Stop();
-            poller.Start();
-            int seen = updates;
-            try {
-                Assert.True(Harness.WaitUntil(() => updates > seen + 1));
-            } finally {
-                poller.Stop();
-            }
-        }
-
-        [Fact]
         public void StateWithoutSystemThrowsButBrokenOptionalSectionIsKeptUpToTheFault() {
             Assert.ThrowsAny<Exception>(() => Parse("<STATE VERSION=\"1.6\"><CONFIG/></STATE>"));
             string broken = FullState.Replace("<MSG ID=\"7\">", "<MSG>").Replace("<INFO>", "<INFO><MSG ID=\"1\">first</MSG>");

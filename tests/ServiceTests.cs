@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Threading;
 using veltanex;
 using Xunit;
 
@@ -78,6 +79,33 @@ namespace veltanex.tests {
             var logins = Enumerable.Range(0, 2).Select(i => System.Threading.Tasks.Task.Run(() => Veltanex.Login("user1", "secret"))).ToArray();
             Assert.All(logins, login => Assert.StartsWith("Logged in as user1", login.Result));
             Assert.Contains("Product: veltanex", f.Ask("state_system"));
+        }
+
+        [Fact]
+        public void PollerGoesOnAfterAFailingHandlerAndAfterStop() {
+            var poller = new VeltanexServicePoller();
+            int updates = 0;
+            bool fail = true;
+            poller.StateUpdated += (service, card) => {
+                Interlocked.Increment(ref updates);
+                if (fail) {
+                    fail = false;
+                    throw new InvalidOperationException("a failing handler");
+                }
+            };
+            // the handler fails in the poll that a login runs
+            poller.StartAuth("user1", "wrong");
+            Assert.True(Harness.WaitUntil(() => !fail));
+            poller.Start();
+            Assert.True(Harness.WaitUntil(() => updates > 1));
+            poller.Stop();
+            poller.Start();
+            int seen = updates;
+            try {
+                Assert.True(Harness.WaitUntil(() => updates > seen + 1));
+            } finally {
+                poller.Stop();
+            }
         }
 
         [Fact]
