@@ -105,8 +105,10 @@ namespace daltavel
             path.AddArc(bounds.X + bounds.Width - CornerRadius, bounds.Y, CornerRadius, CornerRadius, 270, 90);
             path.AddArc(bounds.X + bounds.Width - CornerRadius, bounds.Y + bounds.Height - CornerRadius, CornerRadius, CornerRadius, 0, 90);
             path.AddArc(bounds.X, bounds.Y + bounds.Height - CornerRadius, CornerRadius, CornerRadius, 90, 90);
+            Region replaced = this.Region;
             this.Region = new Region(path);
             path.Dispose();
+            if (replaced != null) replaced.Dispose();
         }
 
         protected override void OnMouseHover(EventArgs e)
