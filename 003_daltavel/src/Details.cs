@@ -474,10 +474,12 @@ namespace daltavel {
             // With an empty pattern, this node and all below it lose their highlight, and the
             // selected node's text is reloaded without highlighting.
             if (_searchedString.Equals("")) {
-                node.BackColor = Color.White;
-                foreach (TreeNode childNode in node.Nodes) {
-                    DoSearch(childNode);
-                }
+                Action<TreeNode> clear = null;
+                clear = n => {
+                    n.BackColor = Color.White;
+                    foreach (TreeNode childNode in n.Nodes) clear(childNode);
+                };
+                clear(node);
                 ResetMatch(treeView.SelectedNode);
                 searchResultLbl.Text = "";
                 return;
