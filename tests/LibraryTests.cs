@@ -131,20 +131,18 @@ namespace veltanex.tests {
                 i.GetIPProperties().UnicastAddresses.Any(a => a.Address.AddressFamily == AddressFamily.InterNetwork));
             string ip = iface.GetIPProperties().UnicastAddresses.First(a => a.Address.AddressFamily == AddressFamily.InterNetwork).Address.ToString();
             const string usb = @"SYSTEM\CurrentControlSet\Enum\USB";
-            Func<string, RegistryKey> entry = name => {
-                RegistryKey key = Registry.LocalMachine.CreateSubKey(usb + @"\VID_215D&PID_0003\100108000001");
-                key.SetValue("FriendlyName", name);
-                return key;
+            Action<string> entry = name => {
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(usb + @"\VID_215D&PID_0003\100108000001")) key.SetValue("FriendlyName", name);
             };
             try {
-                entry(iface.Description).Close();
+                entry(iface.Description);
                 CardAdapter found = CardAdapter.FindActiveVeltanex();
                 Assert.Equal(iface.Description, found.HWName);
                 Assert.Equal(VeltanexVersion.GK2, found.VeltanexVersion);
                 Assert.Equal(VeltanexVersion.GK2, CardAdapter.FindVeltanexByIP(ip).VeltanexVersion);
 
                 // a name with a bracket is no pattern
-                entry(iface.Description + " (").Close();
+                entry(iface.Description + " (");
                 Assert.Null(CardAdapter.FindActiveVeltanex());
                 Assert.NotNull(CardAdapter.FindVeltanexByIP(ip));
             } finally {
