@@ -73,7 +73,7 @@ namespace veltanex {
         /// there is none.
         /// </summary>
         public static CardAdapter FindActiveVeltanex() {
-            var VeltanexRegexList = new Dictionary<Regex, VeltanexVersion>();
+            var cardNamePatterns = new Dictionary<Regex, VeltanexVersion>();
 
             Logging.Debug("Checking PID and VID");
             VeltanexVersion version = VeltanexVersion.UNKNOWN;
@@ -100,14 +100,14 @@ namespace veltanex {
                             // leading ^ makes this a prefix match on the interface description.
                             // Regex keys compare by reference, so the same name added twice does
                             // not throw.
-                            VeltanexRegexList.Add(new Regex("^" + Regex.Escape(friendlyName), RegexOptions.IgnoreCase), version);
+                            cardNamePatterns.Add(new Regex("^" + Regex.Escape(friendlyName), RegexOptions.IgnoreCase), version);
                         } else {
                             // A device entry without a FriendlyName adds all three default
                             // patterns.
                             Logging.Debug("Adding default friendly names");
-                            VeltanexRegexList.Add(new Regex("^Remote NDIS Compatible Device", RegexOptions.IgnoreCase), version);
-                            VeltanexRegexList.Add(new Regex("^Remote NDIS based Internet Sharing Device", RegexOptions.IgnoreCase), version);
-                            VeltanexRegexList.Add(new Regex("^Windows Mobile-based Internet Sharing Device(.*)$", RegexOptions.IgnoreCase), version);
+                            cardNamePatterns.Add(new Regex("^Remote NDIS Compatible Device", RegexOptions.IgnoreCase), version);
+                            cardNamePatterns.Add(new Regex("^Remote NDIS based Internet Sharing Device", RegexOptions.IgnoreCase), version);
+                            cardNamePatterns.Add(new Regex("^Windows Mobile-based Internet Sharing Device(.*)$", RegexOptions.IgnoreCase), version);
                         }
                     }
                     usbdev.Close();
@@ -115,7 +115,7 @@ namespace veltanex {
             }
             usb.Close();
 
-            NetworkInterface[] interfaces = FindAdapters(VeltanexRegexList.Keys.ToList());
+            NetworkInterface[] interfaces = FindAdapters(cardNamePatterns.Keys.ToList());
             // FindAdapters returns null when the system reports no interfaces, and an empty array
             // when nothing matches.
             if (interfaces == null || !interfaces.Any()) {
@@ -161,8 +161,7 @@ namespace veltanex {
                 Logging.Debug("Found multiple veltanexs fitting IP " + IP + ", using first one: " + string.Join(", ", interfaces.Select(a => a.Description)));
             }
             NetworkInterface ad = interfaces.First();
-            var veltanex = new CardAdapter(ad, IP, ad.Description, DetectVersion(ad));
-            return veltanex;
+            return new CardAdapter(ad, IP, ad.Description, DetectVersion(ad));
         }
 
         public static CardAdapter GetPseudoAdapter(string IP) {
@@ -177,9 +176,9 @@ namespace veltanex {
             IsPermPseudo = true;
         }
 
-        private static Regex CardRegistryName = new Regex(@"^VID_215d.PID_0002", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static Regex CardRegistryName2 = new Regex(@"^VID_215d.PID_0003", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static Regex CardRegistryName3 = new Regex(@"^VID_215d.PID_0004", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static Regex Gk1RegistryName = new Regex(@"^VID_215d.PID_0002", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static Regex Gk2RegistryName = new Regex(@"^VID_215d.PID_0003", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static Regex Gk3RegistryName = new Regex(@"^VID_215d.PID_0004", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         /// <summary>
         /// The patterns are tried in order and the first match wins. A name that matches none gives
         /// NONE; UNKNOWN is returned only if matching throws.
@@ -191,15 +190,15 @@ namespace veltanex {
             {
 
 
-                if (CardRegistryName.Match(subkey).Success)
+                if (Gk1RegistryName.Match(subkey).Success)
                 {
                     version = VeltanexVersion.GK1;
                 }
-                else if (CardRegistryName2.Match(subkey).Success)
+                else if (Gk2RegistryName.Match(subkey).Success)
                 {
                     version = VeltanexVersion.GK2;
                 }
-                else if (CardRegistryName3.Match(subkey).Success)
+                else if (Gk3RegistryName.Match(subkey).Success)
                 {
                     version = VeltanexVersion.GK3;
                 }
@@ -318,7 +317,7 @@ namespace veltanex {
                     }
                 }
                 return false;
-            }).ToArray(); ;
+            }).ToArray();
         }
 
 

@@ -72,9 +72,8 @@ namespace veltanex
 
 			Dictionary<Type, Action> typeToStringMap = new Dictionary<Type, Action>();
 			// IEnumerable<object> matches only collections of reference types through covariance,
-			// so a List<int> or string[] falls through to ToString; a string matches as
-			// IEnumerable<char>? No: char is a value type, so strings also fall through and print
-			// whole.
+			// so a List<int> falls through to ToString, and so does a string (char is a value
+			// type), which prints whole.
 			typeToStringMap[typeof(System.Collections.Generic.IEnumerable<object>)] = () =>
 			{
 				var enumerable = (System.Collections.IEnumerable)obj;
@@ -301,12 +300,11 @@ namespace veltanex
 			ActionBabel = WebUtility.HtmlDecode(job.SelectSingleNode("./ACTION_BABEL").InnerText).Trim();
 			// TIME holds seconds since the Unix epoch in UTC; 3600 gives 01:00 UTC on 1 January
 			// 1970, shown in local time. An unparsable value leaves Time at DateTime.MinValue.
-			DateTime tempDateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+			DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 			long jobTime;
 			if (long.TryParse(job.SelectSingleNode("./TIME").InnerText, out jobTime))
 			{
-				var utc = tempDateTime.AddSeconds(jobTime);
-				Time = utc.ToLocalTime();
+				Time = unixEpoch.AddSeconds(jobTime).ToLocalTime();
 			}
 			var state = job.SelectSingleNode("./STATE").InnerText;
 			// An unknown state leaves State at the enum's default value.
@@ -855,10 +853,10 @@ namespace veltanex
 			{
 				Time = 0;
 			}
-			var lfNode = info.SelectSingleNode("./BUSY");
+			var busyNode = info.SelectSingleNode("./BUSY");
 			// Each flag is true only for the exact upper-case text "TRUE"; a missing node or any
 			// other text gives false.
-			if (lfNode != null && lfNode.InnerText == "TRUE")
+			if (busyNode != null && busyNode.InnerText == "TRUE")
 			{
 				Busy = true;
 			}
@@ -866,8 +864,8 @@ namespace veltanex
 			{
 				Busy = false;
 			}
-			XmlNode rkNode = info.SelectSingleNode("./REKEY");
-			if (rkNode != null && rkNode.InnerText == "TRUE")
+			XmlNode rekeyNode = info.SelectSingleNode("./REKEY");
+			if (rekeyNode != null && rekeyNode.InnerText == "TRUE")
 			{
 				Rekey = true;
 			}
@@ -884,8 +882,8 @@ namespace veltanex
 			{
 				Lockdown = false;
 			}
-			XmlNode ayprNode = info.SelectSingleNode("./AUTH_PIN");
-			if (ayprNode != null && ayprNode.InnerText == "TRUE")
+			XmlNode authPinNode = info.SelectSingleNode("./AUTH_PIN");
+			if (authPinNode != null && authPinNode.InnerText == "TRUE")
 			{
 				AuthPin = true;
 			}
