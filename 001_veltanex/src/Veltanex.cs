@@ -30,7 +30,7 @@ namespace veltanex {
         public static string Culture() {
             try {
                 VeltanexConfig cfg = VeltanexConfig.GetConfig("");
-                string lang = String.IsNullOrEmpty((string)cfg.GuiLanguage) ? System.Threading.Thread.CurrentThread.CurrentUICulture.ToString() : (string)cfg.GuiLanguage;
+                string lang = String.IsNullOrEmpty(cfg.GuiLanguage) ? System.Threading.Thread.CurrentThread.CurrentUICulture.ToString() : cfg.GuiLanguage;
                 if (lang.StartsWith("de"))
                     return "de";
                 else
@@ -196,8 +196,7 @@ namespace veltanex {
 
         public static CardAdapter GetAdapter() {
             try {
-                string adap_serial = PassCommand("adapter");
-                return DeserializeFromBase64<CardAdapter>(adap_serial);
+                return DeserializeFromBase64<CardAdapter>(PassCommand("adapter"));
             } catch {
                 return null;
             }
@@ -205,8 +204,7 @@ namespace veltanex {
 
         public static VeltanexVersion GetVeltanexVersion() {
             try {
-                CardAdapter adap = GetAdapter();
-                return adap.VeltanexVersion;
+                return GetAdapter().VeltanexVersion;
             } catch {
                 return VeltanexVersion.UNKNOWN;
             }
@@ -433,7 +431,7 @@ namespace veltanex {
                 EventLog el = new EventLog("Application");
                 EventLogEntry ee = null;
                 EventLogEntryCollection ec = el.Entries;
-                int minimum = (int)ec.Count - (int)maxentries;
+                int minimum = ec.Count - maxentries;
                 if (minimum < 0) minimum = 0;
                 for (int i = ec.Count - 1; i >= minimum; i--)
                 {
@@ -468,7 +466,7 @@ namespace veltanex {
                 EventLogEntry ee = null;
                 EventLogEntryCollection ec = el.Entries;
                 int count = 0;
-                int minimum = (int)ec.Count - (int)maxentries;
+                int minimum = ec.Count - maxentries;
                 if (minimum < 0) minimum = 0;
                 for (int i = ec.Count - 1; i >= minimum; i--)
                 {
@@ -501,8 +499,7 @@ namespace veltanex {
             string logUrl = url.Split('?')[0];
 
             try {
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                return response;
+                return (HttpWebResponse)request.GetResponse();
             } catch (WebException we) {
                 if (we.Status != WebExceptionStatus.Timeout) {
                     Logging.Error(String.Format("HTTP request for URL {0} failed with status {1}", logUrl, we.Status.ToString()));
@@ -528,10 +525,10 @@ namespace veltanex {
             Logging.Debug("AskService: " + what.Split('&')[0]);
             if (!IsTestEnv() && !ServiceIsRunning()) return "Service Not Running";
             VeltanexConfig cfg = VeltanexConfig.GetConfig("");
-            string url = "http://" + (string)cfg.ListenOn + @"/" + what;
+            string url = "http://" + cfg.ListenOn + @"/" + what;
             if (IsCpContext()) url += "&cp=true";
             
-            HttpWebResponse response = Veltanex.SendHTTPRequest(url, (int)((int)cfg.VeltanexTimeout * timeoutFactor) + 2000);
+            HttpWebResponse response = Veltanex.SendHTTPRequest(url, (int)(cfg.VeltanexTimeout * timeoutFactor) + 2000);
             if (response == null) return "Service Not Responding";
             string result;
             try {
@@ -546,8 +543,7 @@ namespace veltanex {
         public static CardState GetCurrentCardState(string cmd = "full_state_object") {
             if (!IsTestEnv() && !ServiceIsRunning()) return null;
             try {
-                string serialized_state_hex = PassCommand(cmd);
-                return CardState.deserializeFromBase64(serialized_state_hex);
+                return CardState.deserializeFromBase64(PassCommand(cmd));
             } catch {
                 return null;
             }

@@ -119,7 +119,7 @@ namespace veltanex {
         private void pollerLoop() {
             // The interval is read once, so changes to the config after Start have no effect on a
             // running loop. The value is passed to Thread.Sleep in milliseconds.
-            int pollingInterval = (int)config.PollingInterval;
+            int pollingInterval = config.PollingInterval;
             while (run && pollingThread == Thread.CurrentThread) {
 
                 Logging.Debug("Polling");
@@ -289,7 +289,7 @@ namespace veltanex {
 
         public bool AcknowledgeNotification(string ID) {
             try {
-                return veltanex.Veltanex.AckNotification(ID);
+                return Veltanex.AckNotification(ID);
             } catch (Exception e) {
                 Logging.Error("Error while acknowledging notification", e);
                 return false;
@@ -326,7 +326,7 @@ namespace veltanex {
                 }
             }
             // terminate pending WISPr login
-            veltanex.Veltanex.CancelWisprLogin();
+            Veltanex.CancelWisprLogin();
 
         }
 
@@ -347,7 +347,7 @@ namespace veltanex {
             // Try to login, parse output
             try {
 
-                string response = veltanex.Veltanex.WisprLogin(login, passwd);
+                string response = Veltanex.WisprLogin(login, passwd);
 
                 // A failed request ends here, so WisprFailed is raised only once.
                 if (response != "sending") {
