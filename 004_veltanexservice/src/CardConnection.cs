@@ -107,15 +107,15 @@ namespace veltanex_service
                     if (challenge != null && response.Cookies.Count > 0)
                     {
                         Logging.Info("Attempting machine authentication...");
-                        string MACHResponse = sendMachineAuthResponse(challenge, response.Cookies[0].Value);
-                        if ("OK".Equals(MACHResponse))
+                        string machineAuthResult = sendMachineAuthResponse(challenge, response.Cookies[0].Value);
+                        if ("OK".Equals(machineAuthResult))
                         {
                             MachineAuthStatus = MachineAuthStates.OK;
                         } else
                         {
                             MachineAuthStatus = MachineAuthStates.FAILED;
                         }
-                        respstring = String.Format("Logged in as {0}, machine authentication status: {1}", name, MACHResponse);
+                        respstring = String.Format("Logged in as {0}, machine authentication status: {1}", name, machineAuthResult);
                     } else
                     {
                         respstring = String.Format("Logged in as {0}", name);
@@ -152,8 +152,8 @@ namespace veltanex_service
                 {
                     return "No private key found in store";
                 }
-                string MAResponse = MachineAuth.GetAuthResponse(MachineAuth.GetKeyFromContainer(MachineAuth.KeyName), challenge, sessionID);
-                response = queryIndex("?auth_response=" + MAResponse);
+                string authResponse = MachineAuth.GetAuthResponse(MachineAuth.GetKeyFromContainer(MachineAuth.KeyName), challenge, sessionID);
+                response = queryIndex("?auth_response=" + authResponse);
                 string result = response.Headers["X-Auth-Result"];
                 response.Close();
                 return result;

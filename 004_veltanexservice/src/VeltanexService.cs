@@ -462,10 +462,10 @@ namespace veltanex_service
             {
                 return;
             }
-            var startter = new PreLogonStart();
+            var starter = new PreLogonStart();
             // The screen is started on the Winlogon desktop so it appears before any user has
             // logged on.
-            startter.Start(@"WinSta0\Winlogon", Veltanex.LogonUiExe());
+            starter.Start(@"WinSta0\Winlogon", Veltanex.LogonUiExe());
         }
 
         public void StopLogon()

@@ -81,25 +81,25 @@ namespace veltanex_service {
 					if (service.Connection(iscp) == null) {
 						// dummy login on vroni
 						if (Veltanex.IsVroni()) {
-							var snafu = service.Connect("vroni", "none", lang, iscp);
-							Logging.Debug("Dummy Login-Response: " + snafu, 0);
+							var loginResponse = service.Connect("vroni", "none", lang, iscp);
+							Logging.Debug("Dummy Login-Response: " + loginResponse, 0);
 						} else {
 							string CachedLogin = null;
-							var genuKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\elvolia mbh\\veltanex-client");
-							if (genuKey != null) {
-								CachedLogin = genuKey.GetValue("CachedLoginname") as string;
+							var clientKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\elvolia mbh\\veltanex-client");
+							if (clientKey != null) {
+								CachedLogin = clientKey.GetValue("CachedLoginname") as string;
 							}
 							if (!String.IsNullOrEmpty(CachedLogin) && service.VeltanexAdapter != null && !String.IsNullOrEmpty(service.VeltanexAdapter.HiddenPassword)) {
 								Logging.Info("Using Cached Loginname: " + CachedLogin);
-								var snafu = service.Connect(CachedLogin, service.VeltanexAdapter.HiddenPassword, lang, iscp);
-								Logging.Debug("Dummy Login-Response: " + snafu);
-								if (service.Connection(iscp) == null && !snafu.ToLower().Contains("pin pad")) {
+								var loginResponse = service.Connect(CachedLogin, service.VeltanexAdapter.HiddenPassword, lang, iscp);
+								Logging.Debug("Dummy Login-Response: " + loginResponse);
+								if (service.Connection(iscp) == null && !loginResponse.ToLower().Contains("pin pad")) {
 									// login failed
 									Logging.Info("Login failed. Removing Cached Loginname: " + CachedLogin);
-									genuKey.DeleteValue("CachedLoginname");
+									clientKey.DeleteValue("CachedLoginname");
 								}
 							}
-							if (genuKey != null) genuKey.Close();
+							if (clientKey != null) clientKey.Close();
 						}
 					}
 					if (returnXML && service.Connection(iscp) != null) {
