@@ -317,12 +317,10 @@ namespace veltanex_service
 
         public string serializedState()
         {
-            string r;
             lock(this.CurrentState)
             {
-                r = CardState.serializeToBase64(this.CurrentState);
+                return CardState.serializeToBase64(this.CurrentState);
             }
-            return r;
         }
 
         public void StopAll()
@@ -339,7 +337,7 @@ namespace veltanex_service
                     this.stopConnection("vpn");
                 }
                 currentTimeout++;
-                Thread.Sleep((int)this.config.PollingInterval);
+                Thread.Sleep(this.config.PollingInterval);
 
             }
             currentTimeout = 0;
@@ -352,7 +350,7 @@ namespace veltanex_service
                     this.stopConnection("internet");
                 }
                 currentTimeout++;
-                Thread.Sleep((int)this.config.PollingInterval);
+                Thread.Sleep(this.config.PollingInterval);
             }
         }
 
@@ -371,7 +369,7 @@ namespace veltanex_service
 
             string url = String.Format("http://{0}/state.cst{1}", veltanexAdapter.IPAddr, arguments);
 
-            HttpWebResponse response = Veltanex.SendHTTPRequest(url, (int)((int)config.VeltanexTimeout * timeoutFactor), true, veltanexCookies, true);
+            HttpWebResponse response = Veltanex.SendHTTPRequest(url, (int)(config.VeltanexTimeout * timeoutFactor), true, veltanexCookies, true);
 
             if (response == null)
             {
@@ -412,13 +410,7 @@ namespace veltanex_service
         {
             Logging.Debug("queryIndex('" + MaskSecrets(arguments) + "')");
             string url = String.Format("http://{0}/index.cst{1}", veltanexAdapter.IPAddr, arguments);
-            HttpWebResponse response = Veltanex.SendHTTPRequest(url, (int)config.VeltanexTimeout, true, veltanexCookies, true);
-
-            if (response == null)
-            {
-                return null;
-            }
-            return response;
+            return Veltanex.SendHTTPRequest(url, config.VeltanexTimeout, true, veltanexCookies, true);
 
         }
 
@@ -551,7 +543,7 @@ namespace veltanex_service
                 return "Failed NoType";
             }
 
-            string type = (string)connectionArgs["internet_type"];
+            string type = connectionArgs["internet_type"];
 
             // Parameters the API expects to be specified for every connection type
             if(!Veltanex.argsForConnType.ContainsKey(type))
@@ -572,7 +564,7 @@ namespace veltanex_service
 
                 if(connectionArgs.ContainsKey("dnssrv.parent.1"))
                 {
-                    connectionArgs.Add("dnssrv.0.parent.1", (string)connectionArgs["dnssrv.parent.1"]);
+                    connectionArgs.Add("dnssrv.0.parent.1", connectionArgs["dnssrv.parent.1"]);
                     connectionArgs.Remove("dnssrv.parent.1");
                 }
             }
@@ -807,8 +799,7 @@ namespace veltanex_service
             {
                 return null;
             }
-            var retval = this.refreshState("?submenu=syslogc");
-            return retval;               
+            return this.refreshState("?submenu=syslogc");
         }
 
         public ServiceReturned<List<CardScannedWLAN>> scanWLANs()

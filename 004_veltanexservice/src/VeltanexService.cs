@@ -331,9 +331,7 @@ namespace veltanex_service
                         if (Connections.ContainsKey((uint) id))
                         {
                             var cc = Connections[(uint) id];
-                            // Config values are nullable and cast directly, so a missing setting
-                            // throws here instead of defaulting to false.
-                            if ((bool) Config.StopConnectionsOnLogout)
+                            if (Config.StopConnectionsOnLogout)
                             {
                                 Logging.Info(String.Format("Session '{0}' stopped. Stopping connection for '{1}'.", id, cc.WinUserName));
                                 StopAllRunning = true;
@@ -403,7 +401,7 @@ namespace veltanex_service
             }
             // This check runs after every event, so a second active session stops all connections
             // whatever the reason code was.
-            if (!(bool) Config.AllowMultipleActiveSessions)
+            if (!Config.AllowMultipleActiveSessions)
             {
                 // Only one active session allowed. see if there are more than one and stopall connections
 
@@ -497,7 +495,7 @@ namespace veltanex_service
         }
 
         /// <summary>
-        ///     Stops all checks and the server at the end of this last lopp
+        ///     Stops all checks and the server at the end of this last loop
         /// </summary>
         public void Stop()
         {
@@ -595,7 +593,7 @@ namespace veltanex_service
                             string target = string.Format("http://{0}/index.cst", Config.BridgingIP);
                             // Each request waits a tenth of VeltanexTimeout. For example, 30000
                             // gives a 3000 ms wait.
-                            var resp = Veltanex.SendHTTPRequest(target, (int) Config.VeltanexTimeout/10, false);
+                            var resp = Veltanex.SendHTTPRequest(target, Config.VeltanexTimeout/10, false);
 
                             Logging.Debug(String.Format("Checker BridgingIP Response: {0}", resp == null ? "NULL" : resp.ToString()));
                             if (resp != null)
@@ -788,7 +786,7 @@ namespace veltanex_service
                         Logging.Error("Lost connection to veltanex");
                     }
                 }
-                // If we lost the reachable state of genucad Null the known adapter so it blocks a connection
+                // If we lost the reachable state of the veltanex Null the known adapter so it blocks a connection
                 if (!Reachable)
                 {
                     // After the connection is lost, save the last adapter
