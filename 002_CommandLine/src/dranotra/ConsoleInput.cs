@@ -202,11 +202,11 @@ namespace dranotra
                 }
                 keyInfo = Console.ReadKey(true);
             }
-            var input2 = sb.ToString();
+            var line = sb.ToString();
             // Every line entered goes into history, empty or duplicate lines included.
-            commandBacklog.Insert(0, input2);
+            commandBacklog.Insert(0, line);
             Console.WriteLine();
-            return input2;
+            return line;
         }
 
         /// <summary>

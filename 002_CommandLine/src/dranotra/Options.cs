@@ -12,7 +12,7 @@ namespace dranotra
 		/// Several commands can be passed in one argument, separated by semicolons.
 		/// </summary>
 		[OptionList("c", "cmd", Separator = ';')]
-		public System.Collections.Generic.IList<string> Cmd {get; set;}
+		public IList<string> Cmd {get; set;}
 
 		[Option("l", "loginname", DefaultValue = "")]
 		public string Loginname { get; set; }

@@ -172,8 +172,8 @@ namespace dranotra
 			_rootCmd.RegisterChild("login", "Tries to login at the veltanex", (string[] a) =>
 			{
 				VeltanexConfig conf = VeltanexConfig.GetConfig();
-				string loginname = (string)conf.Loginname;
-				string password = (string)conf.Password;
+				string loginname = conf.Loginname;
+				string password = conf.Password;
 				// Only ask for these values, if they are empty
 				if (String.IsNullOrEmpty(loginname))
 				{
@@ -551,7 +551,7 @@ namespace dranotra
 			});
 
 			// profile
-			Func<string, string[], string> createFunc = new Func<string, string[], string>((type, argArray) =>
+			Func<string, string[], string> createFunc = (type, argArray) =>
 			{
 				// Parse key-value pairs
 				var args = new Dictionary<string, string>();
@@ -561,8 +561,8 @@ namespace dranotra
 					// all the text after the first '=', so "a=b=c" stores "b=c".
 					if (arg.Contains('='))
 					{
-						string[] tmp = arg.Split(new char[] { '=' }, 2);
-						args[tmp[0]] = tmp[1];
+						string[] keyValue = arg.Split(new char[] { '=' }, 2);
+						args[keyValue[0]] = keyValue[1];
 					}
 				}
 				// Add profile type
@@ -580,17 +580,17 @@ namespace dranotra
 					foreach (string arg in arguments)
 					{
 						string name = arg;
-						string[] tmp = arg.Split(new char[] { '=' });
+						string[] nameDefault = arg.Split(new char[] { '=' });
 						// A spec "name=default" shows its unescaped default; any other spec is
 						// shown as the name itself.
-						if (tmp.Length != 2)
+						if (nameDefault.Length != 2)
 						{
 							Console.Write("{0}: ", arg);
 						}
 						else
 						{
-							name = tmp[0];
-							string defVal = Veltanex.UnescapeString(tmp[1]).Trim();
+							name = nameDefault[0];
+							string defVal = Veltanex.UnescapeString(nameDefault[1]).Trim();
 							Console.Write("{0} ({1}): ", name, defVal);
 						}
 						string val;
@@ -613,7 +613,7 @@ namespace dranotra
 					response = Veltanex.CreateProfile(args);
 				}
 				return response;
-			});
+			};
 			Command cmdProfile = _rootCmd.RegisterChild("profile");
 			Command cmdProfileCreate = cmdProfile.RegisterChild("create");
 			cmdProfileCreate.RegisterChild("lan", "Creates a new LAN profile", (string[] a) =>
