@@ -176,10 +176,10 @@ namespace daltavel
             {
                 string[] pairs = syntaxId.Substring("Syntax ".Length).Split('&');
 
-                IEnumerable<d<string, string>> pairs_to_report =
+                var pairs_to_report =
                     from str in pairs
                     let split = str.Split('=')
-                    select new d<string, string>(split[0], Veltanex.UnescapeString(split[1]));
+                    select new { key = split[0], msg = Veltanex.UnescapeString(split[1]) };
 
 
                 foreach (var pair in pairs_to_report)
