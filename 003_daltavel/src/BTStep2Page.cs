@@ -80,7 +80,7 @@ namespace daltavel
         void doWithProgress(int maxTime, Func<bool> action, Action reset)
         {
             Action progStep = () => progBar.PerformStep();
-            Action progReset = () => progBar.Value = progBar.Maximum;
+            Action progFinish = () => progBar.Value = progBar.Maximum;
             Action barSetup = () => {
                 progBar.Step = 500;
                 progBar.Maximum = maxTime;
@@ -112,7 +112,7 @@ namespace daltavel
                 progThread.Abort();
                 reset();
                 if (progBar.IsHandleCreated)
-                    if (ret) progBar.Invoke(progReset);
+                    if (ret) progBar.Invoke(progFinish);
                     else progBar.Invoke(barSetup);
             }
         }
@@ -256,10 +256,10 @@ namespace daltavel
             // selected.
             wizardForm.continueBtn.Enabled = false;
             btList.SelectedIndexChanged += delegate(object sender, EventArgs e) {
-                var something = (btList.SelectedItems.Count > 0);
-                wizardForm.continueBtn.Enabled = something && 
+                var hasSelection = (btList.SelectedItems.Count > 0);
+                wizardForm.continueBtn.Enabled = hasSelection && 
                     (btList.SelectedItems[0].ImageIndex == 1);
-                pairBtn.Enabled = something;
+                pairBtn.Enabled = hasSelection;
             };
 
             panel.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
@@ -322,13 +322,13 @@ namespace daltavel
             // contypes stores the lowercase value for each combo index: "DUN" maps to "dun" and
             // "PAN" maps to "pan".
             var contypes = new string[]{ "dun", "pan" };
-            var conQuary = new ComboBox();
-            conQuary.DropDownStyle = ComboBoxStyle.DropDownList;
-            conQuary.Items.AddRange(new string[]{"DUN", "PAN"});
-            conQuary.SelectedIndex = 0;
-            conQuary.Anchor = AnchorStyles.Left | AnchorStyles.Right;
-            AddToPanel(panel, conQuary, 1, 0);
-            AddAssoc(conQuary, "interfaces.4.subtype.modem.bt_contype", contypes);
+            var conTypeBox = new ComboBox();
+            conTypeBox.DropDownStyle = ComboBoxStyle.DropDownList;
+            conTypeBox.Items.AddRange(new string[]{"DUN", "PAN"});
+            conTypeBox.SelectedIndex = 0;
+            conTypeBox.Anchor = AnchorStyles.Left | AnchorStyles.Right;
+            AddToPanel(panel, conTypeBox, 1, 0);
+            AddAssoc(conTypeBox, "interfaces.4.subtype.modem.bt_contype", contypes);
 
             var paramMap = new [] {
                 new [] { "interfaces.4.subtype.modem.username", "interfaces.subtype.pppoe.username" },

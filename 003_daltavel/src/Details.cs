@@ -158,15 +158,15 @@ namespace daltavel {
                                  }
 
                                  string myFile = Logging.Logfile;
-                                 string f;
+                                 string guiLogFilePath;
                                  if (File.Exists(myFile)) {
                                      // The log is copied to a uniquely named temp file, read from
                                      // that copy, and the copy is deleted right after.
                                      // Encoding.Default reads it in the system ANSI code page.
-                                     f = Path.GetTempPath() + Guid.NewGuid() + ".txt";
-                                     File.Copy(myFile, f);
-                                     collected.Nodes.Add(File.ReadAllText(f, Encoding.Default), "GUI-Log");
-                                     File.Delete(f);
+                                     guiLogFilePath = Path.GetTempPath() + Guid.NewGuid() + ".txt";
+                                     File.Copy(myFile, guiLogFilePath);
+                                     collected.Nodes.Add(File.ReadAllText(guiLogFilePath, Encoding.Default), "GUI-Log");
+                                     File.Delete(guiLogFilePath);
                                  }
 
                                  myFile = Logging.LogonLogfile;
@@ -611,9 +611,8 @@ namespace daltavel {
             int count = 0;
             foreach (Match m in matches) {
                 int start = m.Index;
-                int end = m.Length;
-                // Select takes a start and a length; "end" holds the match length.
-                richTextBox.Select(start, end);
+                int length = m.Length;
+                richTextBox.Select(start, length);
                 richTextBox.SelectionBackColor = Color.LightBlue;
                 Logging.Debug("searchCount: " + _searchCount + " matchesCount: " + matches.Count + " count: " + count);
                 // Scrolls to the current hit: the one whose position in this text is _searchCount

@@ -21,18 +21,18 @@ namespace daltavel
 			panel.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 28));
 			
 			var state = veltanex.Veltanex.GetCurrentCardState();
-			string[][] nvs;
+			string[][] labelsAndKeys;
 			// Cards whose API reports NewDns take the indexed DNS key "dnssrv.0.parent.1"; a null
 			// card state falls back to the older key.
 			if (state != null && state.APIVersion.NewDns()) {
-				nvs = new[] {
+				labelsAndKeys = new[] {
 					new[] { "addr_prefix", "addresses.lan.addr" },
 					new[] { "general.defaultgw", "general.defaultgw" },
 					new[] { "primary_dns", "dnssrv.0.parent.1" },
 					new[] { "MTU", "interfaces.1.mtu" }
 				};
 			} else {
-				nvs = new[] {
+				labelsAndKeys = new[] {
 					new[] { "addr_prefix", "addresses.lan.addr" },
 					new[] { "general.defaultgw", "general.defaultgw" },
 					new[] { "primary_dns", "dnssrv.parent.1" },
@@ -40,8 +40,8 @@ namespace daltavel
 				};
 			}
 			// Row i holds the label in column 0 and the box in column 1, so the rows follow the
-			// order of nvs.
-			for (int i = 0; i < nvs.Length; i++) {
+			// order of labelsAndKeys.
+			for (int i = 0; i < labelsAndKeys.Length; i++) {
 				var label = new Label();
 				label.Anchor = AnchorStyles.Left;
 				AddToPanel(panel, label, 0, i);
@@ -53,15 +53,15 @@ namespace daltavel
 				// wide and takes tab index 0, leaving 1 for the prefix box; the rows below span
 				// three columns and take i+1.
 				if (i == 0) {
-					label.Text = i18n.T(nvs[i][0]) + "*:";
+					label.Text = i18n.T(labelsAndKeys[i][0]) + "*:";
 					AddMandatoryValidator(box);
 					box.TabIndex = 0;
 				} else {
-					label.Text = i18n.T(nvs[i][0]) + ":";
+					label.Text = i18n.T(labelsAndKeys[i][0]) + ":";
 					panel.SetColumnSpan(box, 3);
 					box.TabIndex = i+1;
 				}
-				AddAssoc(box, nvs[i][1]);
+				AddAssoc(box, labelsAndKeys[i][1]);
 			}
 			
 			var slash = new Label();

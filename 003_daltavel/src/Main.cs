@@ -1307,9 +1307,9 @@ namespace daltavel {
             // check if windows logon data is present and coherent
             string loginname = null;
             var localMachine = Registry.LocalMachine;
-            RegistryKey advapi = localMachine.OpenSubKey("SOFTWARE\\elvolia mbh\\veltanex-client");
-            if (advapi != null) {
-                loginname = advapi.GetValue("CachedLoginname") as string;
+            RegistryKey clientKey = localMachine.OpenSubKey("SOFTWARE\\elvolia mbh\\veltanex-client");
+            if (clientKey != null) {
+                loginname = clientKey.GetValue("CachedLoginname") as string;
             }
             // Both values must be non-empty; if either is missing, the dialog is shown.
             if (!string.IsNullOrEmpty(loginname) &&
@@ -1400,12 +1400,12 @@ namespace daltavel {
             MakeVisible();
             //bring the window up and activate it, so we'll get escape and enter key
             this.Activate();
-            var no_focus = wisprForm.ShowDialog(this);
-            if (no_focus == DialogResult.Abort
-               || no_focus == DialogResult.Cancel) {
+            var wisprResponse = wisprForm.ShowDialog(this);
+            if (wisprResponse == DialogResult.Abort
+               || wisprResponse == DialogResult.Cancel) {
                 ShowBalloonTip(1000, i18n.T("WisprAborted"), i18n.T("WisprAbortedLong"), ToolTipIcon.Info);
                 addProtocol(ProtocolSeverity.WARNING, i18n.T("WisprAborted"));
-            } else if (no_focus == DialogResult.OK) {
+            } else if (wisprResponse == DialogResult.OK) {
                 ShowBalloonTip(1000, i18n.T("WisprSuccessful"), i18n.T("WisprSuccessfulLong"), ToolTipIcon.Info);
                 addProtocol(ProtocolSeverity.INFO, i18n.T("WisprSuccessful"));
             }

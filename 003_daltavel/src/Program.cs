@@ -29,7 +29,7 @@ namespace daltavel
         /// <summary>
         /// The domain handler uses this to end the process with exit code 1.
         /// </summary>
-        private static ThreadStart safeStates = new ThreadStart(() =>
+        private static ThreadStart exitWithError = new ThreadStart(() =>
         {
             Environment.Exit(1);
         });
@@ -97,9 +97,9 @@ namespace daltavel
 
             // Exits even after Retry or Ignore, because a domain-level unhandled exception cannot
             // be recovered from.
-            Thread tempthread = new Thread(safeStates);
-            tempthread.Start();
-            tempthread.Join();
+            Thread exitThread = new Thread(exitWithError);
+            exitThread.Start();
+            exitThread.Join();
         }
     }
 }

@@ -21,12 +21,12 @@ namespace daltavel
 			string coreAsmVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
 			// Throws if the program assembly has no informational version attribute.
-			string gucVersionString = ((AssemblyInformationalVersionAttribute)
+			string informationalVersion = ((AssemblyInformationalVersionAttribute)
 			Assembly.GetAssembly(typeof(daltavel.Program))
 					.GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false)[0])
 					.InformationalVersion;
 
-			return String.Format("{0} {1}", coreAsmVersion, gucVersionString);
+			return String.Format("{0} {1}", coreAsmVersion, informationalVersion);
 		}
 	}
 }

@@ -19,7 +19,7 @@ namespace daltavel
 			panel.ColumnCount = 2;
 			panel.RowCount = 7;
 			
-			var nvs = new [] {
+			var labelKeys = new [] {
 				"SSID",
 				"interfaces.subtype.physical.wifi_encrypt",
 				"interfaces.subtype.physical.wifi_psk",
@@ -27,15 +27,15 @@ namespace daltavel
 				"MTU",
 				"wispr.disable"
 			};
-			for (int i = 0; i < nvs.Length; i++)
+			for (int i = 0; i < labelKeys.Length; i++)
 			{
 				var label = new Label();
 				// Rows 1 to 3 (encryption, key, repeat) carry the mandatory star; the SSID row
 				// does not.
 				if (i <= 3 && i != 0)
-					label.Text = i18n.T(nvs[i]) + "*:";
+					label.Text = i18n.T(labelKeys[i]) + "*:";
 				else
-					label.Text = i18n.T(nvs[i]) + ":";
+					label.Text = i18n.T(labelKeys[i]) + ":";
 				label.Anchor = AnchorStyles.Left;
 				AddToPanel(panel, label, 0, i);
 				
@@ -116,10 +116,10 @@ namespace daltavel
 			mtuBox.Dock = DockStyle.Fill;
 			AddToPanel(panel, mtuBox, 1, 4);
 			
-			var disableAd = new CheckBox();
-			disableAd.Text = "";
-			disableAd.Anchor = AnchorStyles.Left;
-			AddToPanel(panel, disableAd, 1, 5);
+			var disableWispr = new CheckBox();
+			disableWispr.Text = "";
+			disableWispr.Anchor = AnchorStyles.Left;
+			AddToPanel(panel, disableWispr, 1, 5);
 			
 			var instrucBox = new Label();
 			instrucBox.Text = i18n.T("mandatory_input");
@@ -136,7 +136,7 @@ namespace daltavel
 			                  (mtb, val) => mtb.Text = val);
 			AddAssoc(mtuBox, "interfaces.3.mtu");
 			// A ticked box writes "1" to no_wispr and an unticked box writes "0".
-			AddAssoc(disableAd, "interfaces.3.no_wispr", "1", "0");
+			AddAssoc(disableWispr, "interfaces.3.no_wispr", "1", "0");
 			// Enable DHCP
 			AddAssoc("1", "interfaces.3.dhcp");
 		}
