@@ -121,7 +121,7 @@ namespace daltavel
         {
             // The bar's total is the configured timeout, so the bar fills when the scan would time
             // out.
-            doWithProgress((int)VeltanexConfig.GetConfig().VeltanexTimeout, () =>
+            doWithProgress(VeltanexConfig.GetConfig().VeltanexTimeout, () =>
             {
                 var scanRes = Veltanex.ScanBluetooth();
                 if (scanRes.Failed)
@@ -181,7 +181,7 @@ namespace daltavel
         void doPair(object id)
         {
             // Pairing gets four times the scan timeout on the progress bar.
-            doWithProgress((int)VeltanexConfig.GetConfig().VeltanexTimeout * 4, () =>
+            doWithProgress(VeltanexConfig.GetConfig().VeltanexTimeout * 4, () =>
             {
                 var pairRes = Veltanex.PairBluetooth((string)id);
                 // Only the exact response "Successful" counts as paired. Anything else is logged

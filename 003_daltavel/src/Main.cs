@@ -305,7 +305,7 @@ namespace daltavel {
                 closeToolStripMenuItem.Visible = false;
             }
 
-            if (!(bool)config.GuiAllowLogout) {
+            if (!config.GuiAllowLogout) {
                 Logging.Debug("Disabling logout");
                 loginToolStripMenuItem.Enabled = false;
                 loginToolStripMenuItem.Visible = false;
@@ -360,7 +360,6 @@ namespace daltavel {
         private void stateUpdated(ServiceState serviceState, CardState cardState) {
             Logging.Debug("Poller updated GUI state");
             InvokeIfRequired(this, (MethodInvoker) delegate {
-                serviceState.Equals(this.serviceState);
                 this.serviceState = serviceState;
 
                 // The first failing check wins, in this order: service, device connection,
@@ -392,7 +391,7 @@ namespace daltavel {
                 bool issuesChanged = !currentIssues.Equals(prevIssues);
 
                 // if we don't know what the the GUI is doing atm, then don't touch it
-                if (!GuiIsReady() || (currentIssues.rekeyingNeeded && (bool)config.EnforceRekeying)) {
+                if (!GuiIsReady() || (currentIssues.rekeyingNeeded && config.EnforceRekeying)) {
                     UpdateJobs(null);
                     InternetTransitionTo(ConnectionState.DISABLED, CurrentInternet(cardState));
                     VPNTransitionTo(ConnectionState.DISABLED, CurrentVPN(cardState));
@@ -546,7 +545,7 @@ namespace daltavel {
 
                 // The dialog is requested again on every update while rekeying is required and
                 // enforced. ShowRekeyingForm returns at once while its dialog is open.
-                if (currentIssues.rekeyingNeeded && (bool)config.EnforceRekeying) {
+                if (currentIssues.rekeyingNeeded && config.EnforceRekeying) {
                     ShowRekeyingForm();
                 }
             }, false);
@@ -1660,7 +1659,7 @@ namespace daltavel {
                 toolTip.SetToolTip(internetPicture, builder.ToString());
             }
             // Saved on every poll while connected, so the next start preselects this uplink.
-            Settings.Default.lastInternetRef       = (string) state.ActiveInternet.Ref;
+            Settings.Default.lastInternetRef       = state.ActiveInternet.Ref;
             Settings.Default.Save();
         }
 
@@ -1676,7 +1675,7 @@ namespace daltavel {
             if (toolTip.GetToolTip(vpnPicture) != builder.ToString()) {
                 toolTip.SetToolTip(vpnPicture, builder.ToString());
             }
-            Settings.Default.lastVpnRef = (string) state.ActiveVpn.Ref;
+            Settings.Default.lastVpnRef = state.ActiveVpn.Ref;
             Settings.Default.Save();
         }
 
@@ -1686,7 +1685,7 @@ namespace daltavel {
 
             // add all keys
             foreach (ListViewItem item in notificationList.Items) {
-                currentNotifications.Add((string) item.Name);
+                currentNotifications.Add(item.Name);
             }
 
             foreach (CardInfo info in state.Infos) {
@@ -2643,10 +2642,10 @@ namespace daltavel {
 
             switch (type.ToString()) {
                 case "StartVpn":
-                    command = (string) config.GuiOnVpnStart;
+                    command = config.GuiOnVpnStart;
                     break;
                 case "StopVpn":
-                    command = (string) config.GuiOnVpnStop;
+                    command = config.GuiOnVpnStop;
                     break;
                 default:
                     Logging.Error("Invalid Script Arg: " + type);
@@ -2674,7 +2673,7 @@ namespace daltavel {
                 var outputRead = process.StandardOutput.ReadToEndAsync();
                 var errorRead  = process.StandardError.ReadToEndAsync();
 
-                int timeout = (int) config.ScriptTimeout;
+                int timeout = config.ScriptTimeout;
                 if (timeout != 0) {
                     Logging.Debug("Using ScriptTimeout: " + timeout);
                     // The timeout is in milliseconds; 0 waits without limit.

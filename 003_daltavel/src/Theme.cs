@@ -30,7 +30,7 @@ namespace daltavel
         public static void Init(VeltanexConfig config)
         {
             Themes = new Dictionary<string, ThemeConfig>();
-            string theme = (string) config.GuiTheme;
+            string theme = config.GuiTheme;
 
             // An empty configured theme means the default one.
             if (theme.Equals("")) {
