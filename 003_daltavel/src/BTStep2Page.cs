@@ -150,17 +150,17 @@ namespace daltavel
                     {
                         btList.BeginUpdate();
                         btList.Items.Clear();
-                        foreach (var cb in btDevices)
+                        foreach (var btDevice in btDevices)
                         {
                             var lvi = new ListViewItem(new string[] {
                                 "",
-                                cb.GetName(),
-                                cb.GetMAC()
+                                btDevice.GetName(),
+                                btDevice.GetMAC()
                             });
-                            lvi.Name = cb.ID;
+                            lvi.Name = btDevice.ID;
                             // A paired flag of "1" selects image 1, the icon that the selection
                             // handler treats as paired.
-                            lvi.ImageIndex = cb.GetPaired() == "1" ? 1 : 0;
+                            lvi.ImageIndex = btDevice.GetPaired() == "1" ? 1 : 0;
                             btList.Items.Add(lvi);
                         }
                         btList.EndUpdate();

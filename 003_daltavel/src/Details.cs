@@ -558,12 +558,12 @@ namespace daltavel {
                 // from the first and last entries, which relies on the dictionary enumerating in
                 // insertion order, i.e. ascending keys. Clicking a matched node moves the step
                 // position to its first hit, unless the position already lies on one of its hits.
-                Dictionary<int, TreeNode> tmpDict = _matchedContent.Where(
+                Dictionary<int, TreeNode> nodeHits = _matchedContent.Where(
                     a => a.Value == node).ToDictionary(
                         a => a.Key, a => a.Value);
-                if (tmpDict.Count > 0) {
-                    int min = tmpDict.First().Key;
-                    int max = tmpDict.Last().Key;
+                if (nodeHits.Count > 0) {
+                    int min = nodeHits.First().Key;
+                    int max = nodeHits.Last().Key;
                     if (_searchCount < min || _searchCount > max) {
                         _searchCount = min;
                     }
