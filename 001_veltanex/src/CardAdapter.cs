@@ -105,9 +105,9 @@ namespace veltanex {
                             // A device entry without a FriendlyName adds all three default
                             // patterns.
                             Logging.Debug("Adding default friendly names");
-                            cardNamePatterns.Add(new Regex("^Remote NDIS Compatible Device", RegexOptions.IgnoreCase), version);
-                            cardNamePatterns.Add(new Regex("^Remote NDIS based Internet Sharing Device", RegexOptions.IgnoreCase), version);
-                            cardNamePatterns.Add(new Regex("^Windows Mobile-based Internet Sharing Device(.*)$", RegexOptions.IgnoreCase), version);
+                            foreach (string defaultName in DefaultFriendlyNames) {
+                                cardNamePatterns.Add(new Regex("^" + defaultName, RegexOptions.IgnoreCase), version);
+                            }
                         }
                     }
                     usbdev.Close();
@@ -175,6 +175,12 @@ namespace veltanex {
         public void SetAsPermanentPseudo() {
             IsPermPseudo = true;
         }
+
+        /// <summary>
+        /// Patterns (after a leading ^) for the interfaces a card entry without a FriendlyName
+        /// stands for.
+        /// </summary>
+        private static readonly string[] DefaultFriendlyNames = { "Remote NDIS Compatible Device", "Remote NDIS based Internet Sharing Device", "Windows Mobile-based Internet Sharing Device(.*)$" };
 
         private static Regex Gk1RegistryName = new Regex(@"^VID_215d.PID_0002", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static Regex Gk2RegistryName = new Regex(@"^VID_215d.PID_0003", RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -245,7 +251,7 @@ namespace veltanex {
                         Logging.Debug("FriendlyName: '" + friendlyName + "'");
                         // An empty friendly name falls back to the three default names that
                         // FindActiveVeltanex uses.
-                        Regex adapterName = string.IsNullOrEmpty(friendlyName) ? new Regex("^(Remote NDIS Compatible Device|Remote NDIS based Internet Sharing Device|Windows Mobile-based Internet Sharing Device)", RegexOptions.IgnoreCase) : new Regex("^" + Regex.Escape(friendlyName), RegexOptions.IgnoreCase);
+                        Regex adapterName = string.IsNullOrEmpty(friendlyName) ? new Regex("^(" + string.Join("|", DefaultFriendlyNames) + ")", RegexOptions.IgnoreCase) : new Regex("^" + Regex.Escape(friendlyName), RegexOptions.IgnoreCase);
                         if (adapterName.Match(networkInterface.Description).Success)
                         {
                             usbdev.Close();
