@@ -736,24 +736,24 @@ namespace veltanex_service
         }
 
         public Boolean acknowledgeNotification(string ID)
-        {   try
-            {
-                // Acknowledged when the card answers and no longer lists the message.
-                XmlDocument state = queryState(string.Format("?action.infoack.msg=true&args.msg.0={0}", Veltanex.EscapeString(ID)));
-                return state != null && state.SelectSingleNode("/STATE/INFO/MSG[@ID='" + ID + "']") == null;
-            }
-            catch (XPathException)
-            {
-                return true;
-            }
+        {
+            return acknowledge("?action.infoack.msg=true&args.msg.0=", "MSG", ID);
         }
 
         public Boolean acknowledgeJob(string ID)
         {
+            return acknowledge("?action.joback.job=true&args.job.0=", "JOB", ID);
+        }
+
+        /// <summary>
+        /// Acknowledged when the card answers and no longer lists the entry.
+        /// </summary>
+        private Boolean acknowledge(string action, string element, string ID)
+        {
             try
             {
-                XmlDocument state = queryState(string.Format("?action.joback.job=true&args.job.0={0}", Veltanex.EscapeString(ID)));
-                return state != null && state.SelectSingleNode("/STATE/INFO/JOB[@ID='" + ID + "']") == null;
+                XmlDocument state = queryState(action + Veltanex.EscapeString(ID));
+                return state != null && state.SelectSingleNode("/STATE/INFO/" + element + "[@ID='" + ID + "']") == null;
             }
             catch (XPathException)
             {
