@@ -550,6 +550,10 @@ namespace veltanex {
         }
 
         public static string ReadData(HttpWebResponse response) {
+            /*
+             * I strongly recommend you read this:
+             * http://blogs.msdn.com/b/csharpfaq/archive/2004/03/26/how-do-i-retrieve-data-from-a-stream.aspx
+             */
 
             if (response == null) {
                 return "";

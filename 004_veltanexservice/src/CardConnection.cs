@@ -904,38 +904,14 @@ namespace veltanex_service
 
         public static String ReadData(HttpWebResponse response)
         {
-            /*
-             * I strongly recommend you read this:
-             * http://blogs.msdn.com/b/csharpfaq/archive/2004/03/26/how-do-i-retrieve-data-from-a-stream.aspx
-             */
             if (response == null)
             {
                 return "";
             }
-            StringBuilder responseData = new StringBuilder();
-            
-            
-            
-            Stream responseStream = response.GetResponseStream();
-            // The decoder keeps a character that a read splits until its last byte has come.
-            Decoder decoder = Encoding.UTF8.GetDecoder();
-            
-            int count = 0;
-            byte[] buf = new byte[8192];
-            char[] tmpString = new char[Encoding.UTF8.GetMaxCharCount(buf.Length)];
-            
             Logging.Debug("Reading data");
-            do
-            {
-                count = responseStream.Read(buf, 0, buf.Length);
-                if (count != 0)
-                {
-                    responseData.Append(tmpString, 0, decoder.GetChars(buf, 0, count, tmpString, 0));
-                }
-            } while (count > 0);
-            
+            string responseData = Veltanex.ReadData(response);
             Logging.Debug(String.Format("Read {0}", responseData.Length));
-            return responseData.ToString();
+            return responseData;
         }
 
         public Boolean DataIsHtml(string data)
