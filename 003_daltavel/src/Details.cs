@@ -112,167 +112,165 @@ namespace daltavel {
         /// </summary>
         private TreeNode SetData() {
             var collected = new TreeNode();
-            new MethodInvoker(() => {
-                                 // TreeNodeCollection.Add(key, text) takes the key first, so the
-                                 // collected content goes into Name and the short label into Text.
-                                 // ResetMatch shows Name in the text pane, PrintRecursive writes
-                                 // "Text => Name", and the search looks at both, so keep this
-                                 // argument order everywhere.
-                                 var system = collected.Nodes.Add("System");
-                                 system.Nodes.Add(Environment.MachineName, "Hostname");
-                                 system.Nodes.Add(Environment.UserName, "User");
-                                 // The bitness here and in GUI-Version is that of this process,
-                                 // not of Windows; a 32-bit build on 64-bit Windows reports 32bit.
-                                 system.Nodes.Add(
-                                     Environment.OSVersion + (Is64BitProcess ? " 64bit" : " 32bit"),
-                                     "Windows Version");
-                                 system.Nodes.Add(Veltanex.Culture(), "Current-Culture");
-                                 system.Nodes.Add(
-                                     Version.AsString() + " (" + (Environment.Is64BitProcess ? "64bit" : "32bit") + ")",
-                                     "GUI-Version");
-                                 system.Nodes.Add(Veltanex.DllVersion(), "Library-Version");
-                                 system.Nodes.Add(Veltanex.ServiceVersion(), "Service-Version");
+            // TreeNodeCollection.Add(key, text) takes the key first, so the
+            // collected content goes into Name and the short label into Text.
+            // ResetMatch shows Name in the text pane, PrintRecursive writes
+            // "Text => Name", and the search looks at both, so keep this
+            // argument order everywhere.
+            var system = collected.Nodes.Add("System");
+            system.Nodes.Add(Environment.MachineName, "Hostname");
+            system.Nodes.Add(Environment.UserName, "User");
+            // The bitness here and in GUI-Version is that of this process,
+            // not of Windows; a 32-bit build on 64-bit Windows reports 32bit.
+            system.Nodes.Add(
+                Environment.OSVersion + (Is64BitProcess ? " 64bit" : " 32bit"),
+                "Windows Version");
+            system.Nodes.Add(Veltanex.Culture(), "Current-Culture");
+            system.Nodes.Add(
+                Version.AsString() + " (" + (Environment.Is64BitProcess ? "64bit" : "32bit") + ")",
+                "GUI-Version");
+            system.Nodes.Add(Veltanex.DllVersion(), "Library-Version");
+            system.Nodes.Add(Veltanex.ServiceVersion(), "Service-Version");
 
-                                 system.Nodes.Add(executeCommand("netstat", "-rn"), "Routing-Table");
-                                 system.Nodes.Add(executeCommand("ipconfig", "/all"), "IP-Config");
-                                 system.Nodes.Add(SessionDump(), "Session-Dump");
-                                 system.Nodes.Add(ProcessDump(), "Process-Dump");
+            system.Nodes.Add(executeCommand("netstat", "-rn"), "Routing-Table");
+            system.Nodes.Add(executeCommand("ipconfig", "/all"), "IP-Config");
+            system.Nodes.Add(SessionDump(), "Session-Dump");
+            system.Nodes.Add(ProcessDump(), "Process-Dump");
 
-                                 var eventLog = Veltanex.GetServiceEventLogAsList(
-                                     MaxEntriesCheck, MaxEntriesShow);
-                                 var eventLogNode = collected.Nodes.Add("EventLog (" + eventLog.Count + ")");
-                                 foreach (EventLogEntry logEntry in eventLog) {
-                                     string text = "[Index] " + logEntry.Index +
-                                                          "\n" + "[EventID] " + logEntry.InstanceId +
-                                                          "\n" + "[TimeWritten] " + logEntry.TimeWritten +
-                                                          "\n" + "[MachineName] " + logEntry.MachineName +
-                                                          "\n" + "[Source] " + logEntry.Source +
-                                                          "\n" + "[UserName] " + logEntry.UserName +
-                                                          "\n" + "[Message] " + logEntry.Message +
-                                                          "\n";
-                                     // Invariant culture keeps the label format independent of the
-                                     // user's locale.
-                                     string item = logEntry.TimeWritten.ToString(
-                                         CultureInfo.InvariantCulture);
-                                     eventLogNode.Nodes.Add(text, item);
-                                 }
+            var eventLog = Veltanex.GetServiceEventLogAsList(
+                MaxEntriesCheck, MaxEntriesShow);
+            var eventLogNode = collected.Nodes.Add("EventLog (" + eventLog.Count + ")");
+            foreach (EventLogEntry logEntry in eventLog) {
+                string text = "[Index] " + logEntry.Index +
+                                     "\n" + "[EventID] " + logEntry.InstanceId +
+                                     "\n" + "[TimeWritten] " + logEntry.TimeWritten +
+                                     "\n" + "[MachineName] " + logEntry.MachineName +
+                                     "\n" + "[Source] " + logEntry.Source +
+                                     "\n" + "[UserName] " + logEntry.UserName +
+                                     "\n" + "[Message] " + logEntry.Message +
+                                     "\n";
+                // Invariant culture keeps the label format independent of the
+                // user's locale.
+                string item = logEntry.TimeWritten.ToString(
+                    CultureInfo.InvariantCulture);
+                eventLogNode.Nodes.Add(text, item);
+            }
 
-                                 string myFile = Logging.Logfile;
-                                 string guiLogFilePath;
-                                 if (File.Exists(myFile)) {
-                                     // The log is copied to a uniquely named temp file, read from
-                                     // that copy, and the copy is deleted right after.
-                                     // Encoding.Default reads it in the system ANSI code page.
-                                     guiLogFilePath = Path.GetTempPath() + Guid.NewGuid() + ".txt";
-                                     File.Copy(myFile, guiLogFilePath);
-                                     collected.Nodes.Add(File.ReadAllText(guiLogFilePath, Encoding.Default), "GUI-Log");
-                                     File.Delete(guiLogFilePath);
-                                 }
+            string myFile = Logging.Logfile;
+            string guiLogFilePath;
+            if (File.Exists(myFile)) {
+                // The log is copied to a uniquely named temp file, read from
+                // that copy, and the copy is deleted right after.
+                // Encoding.Default reads it in the system ANSI code page.
+                guiLogFilePath = Path.GetTempPath() + Guid.NewGuid() + ".txt";
+                File.Copy(myFile, guiLogFilePath);
+                collected.Nodes.Add(File.ReadAllText(guiLogFilePath, Encoding.Default), "GUI-Log");
+                File.Delete(guiLogFilePath);
+            }
 
-                                 myFile = Logging.LogonLogfile;
-                                 string logonLogFilePath;
-                                 if (File.Exists(myFile)) {
-                                     logonLogFilePath = Path.GetTempPath() + Guid.NewGuid() + ".txt";
-                                     File.Copy(myFile, logonLogFilePath);
-                                     collected.Nodes.Add(File.ReadAllText(logonLogFilePath, Encoding.Default), "LogonUI-Log");
-                                     File.Delete(logonLogFilePath);
-                                 }
+            myFile = Logging.LogonLogfile;
+            string logonLogFilePath;
+            if (File.Exists(myFile)) {
+                logonLogFilePath = Path.GetTempPath() + Guid.NewGuid() + ".txt";
+                File.Copy(myFile, logonLogFilePath);
+                collected.Nodes.Add(File.ReadAllText(logonLogFilePath, Encoding.Default), "LogonUI-Log");
+                File.Delete(logonLogFilePath);
+            }
 
-                                 var protocolContent = new StringBuilder();
-                                 foreach (ProtocolEntry entry in _protocollEntries) {
-                                     protocolContent.AppendLine(
-                                         entry.Date + " => " + entry.SeverityEnum + ": " + entry.Message);
-                                 }
-                                 collected.Nodes.Add(protocolContent.ToString(), "GUI-Protocol");
+            var protocolContent = new StringBuilder();
+            foreach (ProtocolEntry entry in _protocollEntries) {
+                protocolContent.AppendLine(
+                    entry.Date + " => " + entry.SeverityEnum + ": " + entry.Message);
+            }
+            collected.Nodes.Add(protocolContent.ToString(), "GUI-Protocol");
 
-                                 var veltanex = collected.Nodes.Add("veltanex Infos");
+            var veltanex = collected.Nodes.Add("veltanex Infos");
 
-                                 var connections = veltanex.Nodes.Add("Connections");
-                                 var cState = Veltanex.GetCurrentCardState("full_state_object");
-                                 var cStateSb = new StringBuilder();
-                                 // Without a state, Connections stays empty, Login is omitted and
-                                 // State-Dump is empty.
-                                 if (cState == null) {
-                                     Logging.Error("Unable to get current state for details");
-                                 } else {
-                                     connections.Nodes.Add(cState.getConnectionsOverview(), "Active Connection");
-                                     connections.Nodes.Add(cState.getNetworkOverview(), "All Connections");
-                                     foreach (CardError error in cState.Errors) {
-                                         connections.Nodes.Add(error.Message, "Error-" + error.Type);
-                                     }
-                                     cState.GetInstanceDump(cStateSb, true);
-                                 }
+            var connections = veltanex.Nodes.Add("Connections");
+            var cState = Veltanex.GetCurrentCardState("full_state_object");
+            var cStateSb = new StringBuilder();
+            // Without a state, Connections stays empty, Login is omitted and
+            // State-Dump is empty.
+            if (cState == null) {
+                Logging.Error("Unable to get current state for details");
+            } else {
+                connections.Nodes.Add(cState.getConnectionsOverview(), "Active Connection");
+                connections.Nodes.Add(cState.getNetworkOverview(), "All Connections");
+                foreach (CardError error in cState.Errors) {
+                    connections.Nodes.Add(error.Message, "Error-" + error.Type);
+                }
+                cState.GetInstanceDump(cStateSb, true);
+            }
 
-                                 var interfaceName = Veltanex.GetVeltanexHwName();
+            var interfaceName = Veltanex.GetVeltanexHwName();
 
-                                 if (cState != null) {
-                                     veltanex.Nodes.Add(cState.LoginResponse, "Login");
-                                 }
-                                 veltanex.Nodes.Add(Veltanex.MachineAuthStatus(), "Machine Auth");
-                                 veltanex.Nodes.Add(Veltanex.GetVeltanexIp(), "veltanex IP");
-                                 veltanex.Nodes.Add(interfaceName, "veltanex Interface");
-                                 veltanex.Nodes.Add(Veltanex.GetVeltanexSerial(), "veltanex Serial");
+            if (cState != null) {
+                veltanex.Nodes.Add(cState.LoginResponse, "Login");
+            }
+            veltanex.Nodes.Add(Veltanex.MachineAuthStatus(), "Machine Auth");
+            veltanex.Nodes.Add(Veltanex.GetVeltanexIp(), "veltanex IP");
+            veltanex.Nodes.Add(interfaceName, "veltanex Interface");
+            veltanex.Nodes.Add(Veltanex.GetVeltanexSerial(), "veltanex Serial");
 
-                                 var networkString = new StringBuilder();
+            var networkString = new StringBuilder();
 
-                                 var networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
-                                 foreach (NetworkInterface networkInterface in networkInterfaces) {
-                                     // The whole description must match the hardware name,
-                                     // ignoring case. The name is escaped, so it matches as text.
-                                     var regEx = new Regex("^" + Regex.Escape(interfaceName) + "$", RegexOptions.IgnoreCase);
-                                     Match m = regEx.Match(networkInterface.Description);
-                                     if (!m.Success) {
-                                         continue;
-                                     }
-                                     networkString.AppendLine("Description: " + networkInterface.Description);
-                                     networkString.AppendLine("Id:" + networkInterface.Id);
-                                     networkString.AppendLine("Name: " + networkInterface.Name);
-                                     networkString.AppendLine(
-                                         "NetworkInterfaceType: " + networkInterface.NetworkInterfaceType);
-                                     networkString.AppendLine("OperationalStatus: " + networkInterface.OperationalStatus);
-                                     networkString.AppendLine("Speed: " + networkInterface.Speed);
-                                     networkString.AppendLine("SupportsMulticast: " + networkInterface.SupportsMulticast);
-                                     networkString.AppendLine("MAC-Adress: " + networkInterface.GetPhysicalAddress());
-                                     IPInterfaceProperties ipProps = networkInterface.GetIPProperties();
-                                     foreach (UnicastIPAddressInformation ipInfo in ipProps.UnicastAddresses) {
-                                         networkString.AppendLine("Address: " + ipInfo.Address);
-                                         // Only IPv4 addresses carry a mask.
-                                         if (ipInfo.Address.AddressFamily == AddressFamily.InterNetwork) {
-                                             networkString.AppendLine("Mask: " + ipInfo.IPv4Mask);
-                                         }
-                                         networkString.AppendLine(
-                                             "DuplicateAddressDetectionState: " + ipInfo.DuplicateAddressDetectionState);
-                                         networkString.AppendLine("DhcpLeaseLifetime: " + ipInfo.DhcpLeaseLifetime);
-                                         networkString.AppendLine(
-                                             "AddressPreferredLifetime: " + ipInfo.AddressPreferredLifetime);
-                                         networkString.AppendLine(
-                                             "AddressValidLifetime: " + ipInfo.AddressValidLifetime);
-                                     }
-                                 }
+            var networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
+            foreach (NetworkInterface networkInterface in networkInterfaces) {
+                // The whole description must match the hardware name,
+                // ignoring case. The name is escaped, so it matches as text.
+                var regEx = new Regex("^" + Regex.Escape(interfaceName) + "$", RegexOptions.IgnoreCase);
+                Match m = regEx.Match(networkInterface.Description);
+                if (!m.Success) {
+                    continue;
+                }
+                networkString.AppendLine("Description: " + networkInterface.Description);
+                networkString.AppendLine("Id:" + networkInterface.Id);
+                networkString.AppendLine("Name: " + networkInterface.Name);
+                networkString.AppendLine(
+                    "NetworkInterfaceType: " + networkInterface.NetworkInterfaceType);
+                networkString.AppendLine("OperationalStatus: " + networkInterface.OperationalStatus);
+                networkString.AppendLine("Speed: " + networkInterface.Speed);
+                networkString.AppendLine("SupportsMulticast: " + networkInterface.SupportsMulticast);
+                networkString.AppendLine("MAC-Adress: " + networkInterface.GetPhysicalAddress());
+                IPInterfaceProperties ipProps = networkInterface.GetIPProperties();
+                foreach (UnicastIPAddressInformation ipInfo in ipProps.UnicastAddresses) {
+                    networkString.AppendLine("Address: " + ipInfo.Address);
+                    // Only IPv4 addresses carry a mask.
+                    if (ipInfo.Address.AddressFamily == AddressFamily.InterNetwork) {
+                        networkString.AppendLine("Mask: " + ipInfo.IPv4Mask);
+                    }
+                    networkString.AppendLine(
+                        "DuplicateAddressDetectionState: " + ipInfo.DuplicateAddressDetectionState);
+                    networkString.AppendLine("DhcpLeaseLifetime: " + ipInfo.DhcpLeaseLifetime);
+                    networkString.AppendLine(
+                        "AddressPreferredLifetime: " + ipInfo.AddressPreferredLifetime);
+                    networkString.AppendLine(
+                        "AddressValidLifetime: " + ipInfo.AddressValidLifetime);
+                }
+            }
 
-                                 networkString.AppendLine();
-                                 networkString.AppendLine("Adapter Properties:");
-                                 networkString.AppendLine(Veltanex.GetAdapterProperties());
+            networkString.AppendLine();
+            networkString.AppendLine("Adapter Properties:");
+            networkString.AppendLine(Veltanex.GetAdapterProperties());
 
-                                 veltanex.Nodes.Add(networkString.ToString(), "Network");
+            veltanex.Nodes.Add(networkString.ToString(), "Network");
 
-                                 veltanex.Nodes.Add(cStateSb.ToString(), "State-Dump");
+            veltanex.Nodes.Add(cStateSb.ToString(), "State-Dump");
 
-                                 if (cState != null && cState.xmlSource != null) {
-                                     veltanex.Nodes.Add(FormatXml(cState.xmlSource), "veltanex xml");
-                                 }
-                                 var sb = new StringBuilder();
-                                 VeltanexConfig.GetConfig().GetInstanceDump(sb, false);
-                                 TreeNode configNode = collected.Nodes.Add("Configuration");
-                                 configNode.Nodes.Add(sb.ToString(), "Client Config");
-                                 configNode.Nodes.Add(Veltanex.RunningConfig(), "Service Config");
+            if (cState != null && cState.xmlSource != null) {
+                veltanex.Nodes.Add(FormatXml(cState.xmlSource), "veltanex xml");
+            }
+            var sb = new StringBuilder();
+            VeltanexConfig.GetConfig().GetInstanceDump(sb, false);
+            TreeNode configNode = collected.Nodes.Add("Configuration");
+            configNode.Nodes.Add(sb.ToString(), "Client Config");
+            configNode.Nodes.Add(Veltanex.RunningConfig(), "Service Config");
 
-                                 // Runs after all nodes exist, so each node's final child count
-                                 // decides its icon.
-                                 foreach (TreeNode node in collected.Nodes) {
-                                     setIcons(node);
-                                 }
-                             }).Invoke();
+            // Runs after all nodes exist, so each node's final child count
+            // decides its icon.
+            foreach (TreeNode node in collected.Nodes) {
+                setIcons(node);
+            }
             return collected;
         }
 
@@ -411,33 +409,7 @@ namespace daltavel {
         private void searchField_KeyPress(object sender, KeyPressEventArgs e) {
             if (e.KeyChar == '\r') {
                 e.Handled = true;
-                searchField.Enabled = false;
-                _firstMatch = true;
-                _hits = 0;
-                _searchCount = 0;
-                _matchedContent = new Dictionary<int, TreeNode>();
-
-                Logging.Debug("Searching for " + searchField.Text);
-                searchResultLbl.Text = "";
-                foreach (TreeNode node in treeView.Nodes) {
-                    DoSearch(node);
-                }
-                // An error that DoSearch shows stays.
-                if (searchResultLbl.Text != i18n.T("ErrorSearching"))
-                    searchResultLbl.Text = String.Format("{0}: {1} {2} ({3})",
-                                                         i18n.T("Search"),
-                                                         _hits,
-                                                         i18n.T("Results"), _searchedString);
-                // The position starts at the first hit, so backward is always greyed; forward
-                // lights up only with at least two hits.
-                if (_hits > 1) {
-                    searchbackward.Image = Properties.Resources.skip_backward_grey_16;
-                    searchforward.Image = Properties.Resources.skip_forward_16;
-                } else {
-                    searchbackward.Image = Properties.Resources.skip_backward_grey_16;
-                    searchforward.Image = Properties.Resources.skip_forward_grey_16;
-                }
-                searchField.Enabled = true;
+                searchPicture_Click(sender, e);
             }
         }
 
@@ -453,12 +425,14 @@ namespace daltavel {
             foreach (TreeNode node in treeView.Nodes) {
                 DoSearch(node);
             }
+            // An error that DoSearch shows stays.
             if (searchResultLbl.Text != i18n.T("ErrorSearching"))
                 searchResultLbl.Text = String.Format("{0}: {1} {2} ({3})",
                                                      i18n.T("Search"),
                                                      _hits,
                                                      i18n.T("Results"), _searchedString);
-
+            // The position starts at the first hit, so backward is always greyed; forward
+            // lights up only with at least two hits.
             if (_hits > 1) {
                 searchbackward.Image = Properties.Resources.skip_backward_grey_16;
                 searchforward.Image = Properties.Resources.skip_forward_16;
